@@ -1,0 +1,10 @@
+namespace ClipFit.App.Models;
+
+/// <summary>
+/// FullScreen is the default capture kind.
+/// </summary>
+public enum CaptureKind
+{
+    FullScreen,
+    Window
+}

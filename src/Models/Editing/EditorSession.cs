@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Windows.Media.Editing;
+using Windows.Media.Playback;
+using ClipFit.App.Models.Editing;
+
+#nullable enable
+
+namespace ClipFit.App.Models.Editing
+{
+    /// <summary>Root object for an active editing session.</summary>
+    public sealed class EditorSession
+    {
+        /// <summary>
+        /// Null until a recording is opened; the session object outlives each open file.
+        /// </summary>
+        public EditProject? Project { get; set; }
+        public MediaClip? MasterClip { get; set; }
+
+        /// <summary>
+        /// Every part of the recording session (Part0, Part1, …), keyed by file path.
+        /// Playback traverses segments using each segment's SourceFile; this dictionary is the
+        /// lookup table. Populated alongside MasterClip by LoadOpenFileAsync.
+        /// </summary>
+        public Dictionary<string, MediaClip> MasterClipsByPath { get; set; }
+        /// <summary>
+        /// Created once with the session and never replaced, so handlers attached to it stay valid
+        /// across files.
+        /// </summary>
+        public MediaPlayer MediaPlayer { get; } = new();
+
+        /// <summary>
+        /// Holds a reference into the project's segments, so it must be cleared or reset when
+        /// Project changes.
+        /// </summary>
+        public EditSegment?  SelectedSegment    { get; set; }
+        public Annotation?   SelectedAnnotation { get; set; }
+
+        /// <summary>Voiceover MediaClips keyed by take ID, for mixing into the export timeline.</summary>
+        public Dictionary<string, MediaClip> VoiceoverClipsByTakeId { get; } = new();
+        /// <summary>
+        /// Text shown for the open file; null when nothing is open.
+        /// </summary>
+        public string?       OpenFileDisplayText { get; set; }
+
+        /// <summary>Multi-part session part numbers the user excluded from the timeline (Part0-only export).</summary>
+        public IReadOnlyList<int> ExcludedPartNumbers { get; set; }
+
+        /// <summary>
+        /// Part numbers for which the user acknowledged exporting despite unstitchable (0-byte) files.
+        /// During export these are spliced by their full stored duration (frozen frames); see
+        /// EditProject.ConfirmedIncompleteExportParts.
+        /// </summary>
+        public IReadOnlyList<int> ConfirmedIncompleteExportPartNumbers { get; set; }
+
+        /// <summary>On-disk project file path for the open recording (null until saved or opened from file).</summary>
+        public string?       CurrentProjectFilePath    { get; set; }
+
+        /// <summary>Called before opening a file or project so the voiceover recorder can release the mic and commit active takes.</summary>
+        public Func<Task>?   StopActiveVoiceoverRecordingAsync { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace ClipFit.App.Models;
+
+/// <summary>
+/// Idle is the default, matching a fresh recorder.
+/// </summary>
+public enum RecordingState
+{
+    Idle,
+    Recording,
+    Paused,
+    Stopping,
+    Finalizing
+}

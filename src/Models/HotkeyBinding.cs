@@ -52,11 +52,11 @@ public sealed class HotkeyBinding
 
         // Modifier order is fixed as Ctrl, Shift, Alt, whatever order the flags were set in.
         var parts = new List<string>();
-        if ((Modifiers & Win32.MOD_CONTROL) != 0)
+        if ((Modifiers & Native.NativeMethods.MOD_CONTROL) != 0)
             parts.Add("Ctrl");
-        if ((Modifiers & Win32.MOD_SHIFT) != 0)
+        if ((Modifiers & Native.NativeMethods.MOD_SHIFT) != 0)
             parts.Add("Shift");
-        if ((Modifiers & Win32.MOD_ALT) != 0)
+        if ((Modifiers & Native.NativeMethods.MOD_ALT) != 0)
             parts.Add("Alt");
         parts.Add(KeyName(VirtualKey));
 

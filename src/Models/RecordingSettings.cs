@@ -18,6 +18,8 @@ public sealed class RecordingSettings
 
     public AudioSettings Audio { get; set; } = new();
 
+    public VideoCodecPreference VideoCodec { get; set; } = VideoCodecPreference.H264;
+
     /// <summary>
     /// Manual override for the export video bitrate, in bits/s — e.g. 12_000_000 means
     /// "12 Mbps total". Null (the default) means no override.
@@ -72,6 +74,7 @@ public sealed class RecordingSettings
         AutoSplit = AutoSplit,
         KeepOriginalRecording = KeepOriginalRecording,
         ManualVideoBitrateBps = ManualVideoBitrateBps,
+        VideoCodec = VideoCodec,
         Audio = Audio.Clone(),
     };
 }

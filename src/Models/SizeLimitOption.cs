@@ -22,5 +22,8 @@ public sealed record SizeLimitOption(string Label, long? MaxBytes)
     public static SizeLimitOption Custom(long maxBytes)
         => new($"Custom ({maxBytes / 1_000_000.0:0.#} MB)", maxBytes);
 
+    /// <summary>Without a byte limit the recording runs on as one continuous file.</summary>
+    public SizeLimitMode Mode => MaxBytes is null ? SizeLimitMode.Continuous : SizeLimitMode.SizeLimited;
+
     public override string ToString() => Label;
 }

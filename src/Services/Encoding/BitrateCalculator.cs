@@ -135,6 +135,16 @@ public static class BitrateCalculator
             QualityWarning: qualityWarning);
     }
 
+    /// <summary>
+    /// The plan shown before recording starts, while the source's size is not known yet: the encode
+    /// size is taken as the chosen resolution's bounding box, the largest it can be.
+    /// </summary>
+    public static BitratePlan EstimatePreflight(RecordingSettings settings, bool includeAudio, double? learnedOverheadBytes)
+    {
+        var (width, height) = settings.ResolutionBoundingBox;
+        return Plan(settings, includeAudio, width, height, learnedOverheadBytes);
+    }
+
     private static int QualityDrivenBitrate(
         RecordingSettings settings,
         long pixelCount,

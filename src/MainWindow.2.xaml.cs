@@ -7,15 +7,10 @@ using ClipFit.App.Models.Editing;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Capture;
-using ClipFit.App.Services.Destination;
 using ClipFit.App.Services.Editing;
-using ClipFit.App.Services.FFmpeg;
 using ClipFit.App.Services.Hotkeys;
 using ClipFit.App.Services.Localization;
-using ClipFit.App.Services.Playback;
-using ClipFit.App.Services.Preview;
 using ClipFit.App.Services.Recording;
-using ClipFit.App.Services.Recording.Backends;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
@@ -26,7 +21,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Vortice.Direct3D11;
 using Microsoft.UI.Xaml.Media.Imaging;
 using QualityMode = ClipFit.App.Models.QualityMode;
-using SessionClip = ClipFit.App.Models.Library.SessionClip;
 using WindowsMediaPlaybackState = Windows.Media.Playback.MediaPlaybackState;
 
 namespace ClipFit.App;
@@ -164,12 +158,12 @@ public sealed partial class MainWindow : Window
     {
         if (_activeSession?.State is RecordingState.Recording or RecordingState.Paused)
         {
-            if (!await ConfirmAndStopActiveRecordingAsync()) return false;
+            if (!await ConfirmCloseWhileRecordingAsync()) return false;
         }
 
         if (_splitTask is { IsCompleted: false })
         {
-            if (!await ConfirmAndResolveActiveSplitAsync()) return false;
+            if (!await ConfirmCloseWhileSplitRunningAsync()) return false;
         }
 
         // A non-null delegate means a voiceover recording is in progress; it is passed to the
@@ -177,7 +171,7 @@ public sealed partial class MainWindow : Window
         var stopVoiceover = _editorSession.StopActiveVoiceoverRecordingAsync;
         if (stopVoiceover is not null)
         {
-            if (!await ConfirmAndStopVoiceoverRecordingAsync(stopVoiceover)) return false;
+            if (!await ConfirmCloseWhileVoiceoverAsync(stopVoiceover)) return false;
         }
 
         if (_editorSession.Project is { IsDirty: true })
@@ -492,7 +486,7 @@ public sealed partial class MainWindow : Window
         try
         {
             // The folder picker is shown only while the first run has not been completed.
-            await EnsureSaveFolderAsync(!_appSettings.FirstRunCompleted, false);
+            await ShowSaveFolderPickerAsync(forcePrompt: false, isFirstRun: !_appSettings.FirstRunCompleted);
         }
         catch (Exception ex)
         {
@@ -648,5 +642,7 @@ public sealed partial class MainWindow : Window
         _appSettings.Language = languageTag;
         _settingsStore.Save(_appSettings);
         Loc.SetLanguage(languageTag);
+        // The labels built from localized text are set again in the new language.
+        ApplyLanguage();
     }
 }

@@ -23,7 +23,6 @@ using System.Diagnostics.CodeAnalysis;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using System.Collections.Generic;
-using Windows.Security.AccessControl;
 using Localization = ClipFit.App.Services.Localization;
 
 namespace ClipFit.App;
@@ -263,7 +262,7 @@ public sealed partial class MainWindow
         try
         {
             // forcePrompt always opens the picker, even when a folder is already set.
-            await EnsureSaveFolderAsync(isFirstRun: false, forcePrompt: true);
+            await ShowSaveFolderPickerAsync(forcePrompt: true, isFirstRun: false);
         }
         catch (Exception ex)
         {
@@ -281,6 +280,7 @@ public sealed partial class MainWindow
         _selectedItem = item;
         _selectedWindowHandle = choice.Window?.Hwnd;
         _selectedProcessName = choice.Window?.ProcessName;
+        _selectedWindow = choice.Window;
         // Displays show just their label. Windows also show the process name in parentheses, for
         // example "Source: Notes (notepad)".
         SourceNameText.Text = choice.Display != null
@@ -442,7 +442,7 @@ public sealed partial class MainWindow
     private void OnChooseAnotherApplicationClick(object sender, RoutedEventArgs e)
     {
         SourceWarningPanel.Visibility = Visibility.Collapsed;
-        OnChooseSourceClick(sender, e);
+        ChangeCaptureSourceButton_OnClick(sender, e);
     }
 
     private void OnUsePrimaryDisplayClick(object sender, RoutedEventArgs e)
@@ -497,7 +497,7 @@ public sealed partial class MainWindow
     {
         // A fresh RoutedEventArgs stands in for a click event. The handler receives this window as
         // the sender.
-        OnSettingsClick(this, new RoutedEventArgs());
+        Settings_Click(this, new RoutedEventArgs());
     }
 
     // ------------ Size limit / duration / modes ------------

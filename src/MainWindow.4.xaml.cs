@@ -5,7 +5,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using ClipFit.App.Views.Pages;
 using System.Runtime.CompilerServices;
 using ClipFit.App.Models;
 using ClipFit.App.Services;
@@ -13,7 +12,6 @@ using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Capture;
 using ClipFit.App.Services.Encoding;
 using ClipFit.App.Services.Recording;
-using Vortice.MediaFoundation;
 using ClipFit.App.Services.Localization;
 
 namespace ClipFit.App
@@ -184,7 +182,7 @@ namespace ClipFit.App
         {
             UpdateBitrateRecommendationText();
             RefreshDashboardSmartQuality();
-            var includeAudioBitrate = _recordingSettings.Audio.Mode != AudioMode.None;
+            var includeAudioBitrate = _recordingSettings.Audio.Mode != AudioMode.NoAudio;
             var preflight = BitrateCalculator.EstimatePreflight(_recordingSettings, includeAudioBitrate, CurrentLearnedOverheadBytes());
             // Without a size limit there is nothing to estimate against. Only the target duration,
             // if one is set, is shown.
@@ -240,7 +238,7 @@ namespace ClipFit.App
                     _ => Loc.T("Recorder.Dashboard.BalancedQuality")
                 };
                 DashboardQualityProfileText.Text = Loc.T("Recorder.Dashboard.FixedQualityNotAppAware");
-                var fixedBitrate = settings.Audio.Mode != AudioMode.None;
+                var fixedBitrate = settings.Audio.Mode != AudioMode.NoAudio;
                 var planned = BitrateCalculator.EstimatePreflight(settings, fixedBitrate, CurrentLearnedOverheadBytes());
                 DashboardQualityBitrateText.Text = Loc.TF("Recorder.Dashboard.TargetBitrateFormat", $"{planned.VideoBitrateBps / 1000:N0}");
                 return;
@@ -257,7 +255,7 @@ namespace ClipFit.App
             }
 
             DashboardQualityProfileText.Text = Loc.T("Recorder.Dashboard.NotYetDetected");
-            var idleIncludeAudio = settings.Audio.Mode != AudioMode.None;
+            var idleIncludeAudio = settings.Audio.Mode != AudioMode.NoAudio;
             var idlePlan = BitrateCalculator.EstimatePreflight(settings, idleIncludeAudio, CurrentLearnedOverheadBytes());
             DashboardQualityBitrateText.Text = Loc.TF("Recorder.Dashboard.EstimatedTargetBitrateFormat", $"{idlePlan.VideoBitrateBps / 1000:N0}");
         }
@@ -397,7 +395,7 @@ namespace ClipFit.App
             {
                 RecordingCountdown.Cancel();
                 UpdateRecorderTopBarChip(RecorderBadgeState.Idle);
-                SetRecorderVisualState(RecorderVisualState.Ready);
+                SetRecorderVisualState(RecorderVisualState.Idle);
                 UpdateUiForCurrentState();
                 return;
             }
@@ -416,7 +414,6 @@ namespace ClipFit.App
                         return;
 
                     _addOnFinalizedSession = null;
-                    StartInAppDragHost();
                     await existingSession.StartAdditionAsync();
                     return;
                 }
@@ -444,9 +441,8 @@ namespace ClipFit.App
                 // The add-on limit is only reserved for a selected window with no process monitor.
                 // The same flag picks both the session maximum checked here and the cap passed to
                 // StartAsync.
-                reserveVideoAddOn = _processMonitor is null &&
-                    _selectedWindow is not null &&
-                    ClipFitVideoAddOnPackageManager.CanOfferTrial(_appState);
+                reserveVideoAddOn = _selectedWindow is not null &&
+                    ClipFitVideoAddOnPackageManager.CanOfferTrial();
                 var continuousSessionMaximum = ClipFitVideoAddOnLimits.ContinuousMaximum(reserveVideoAddOn);
 
                 // A Continuous target longer than the session maximum is refused before any
@@ -461,29 +457,20 @@ namespace ClipFit.App
                         $"{targetDuration:hh\\:mm\\:ss}",
                         $"{continuousSessionMaximum:hh\\:mm\\:ss}");
                     DurationText.Text = $"Requested {targetDuration:hh\\:mm\\:ss}";
-                    _appState.RecorderSettings = _recordingSettings;
-                    _appState.Save();
+                    PersistSettings();
                     return;
                 }
 
-                _activeSession = new RecordingSession(_appState)
-                {
-                    Settings = _recordingSettings,
-                    WindowHandle = _selectedWindow?.Handle ?? IntPtr.Zero,
-                    WindowTitle = _selectedWindow?.Title ?? NativeWindowEnumerator.DesktopTitle,
-                    MonitorDeviceName = _selectedMonitor?.DeviceName ?? NativeMonitorEnumerator.GetPrimaryMonitor().DeviceName,
-                    ProcessName = _selectedProcessName,
-                    PlaybackDevice = _recordingSettings.Audio.PlaybackDeviceId is { } playbackId ? AudioDeviceCatalog.FindPlaybackDevice(playbackId) : null,
-                    MicrophoneDevice = _recordingSettings.Audio.MicrophoneDeviceId is { } micId ? AudioDeviceCatalog.FindCaptureDevice(micId) : null,
-                    ConfigurationStore = _appState
-                };
+                _activeSession = new RecordingSession(_recordingSettings, destination, CurrentLearnedOverheadBytes(),
+                    CurrentLearnedMaxTickJumpBytes(), CurrentLearnedMaxFinalizeGrowthBytes());
 
                 // The format is initialized before the event handlers are attached, so no session
                 // events arrive while setup is only half done.
                 await InitializeRecordingFormatAsync(_activeSession);
 
                 _activeSession.PartSaved += OnSessionPartSaved;
-                _activeSession.Progress += OnSessionProgress;
+                _activeSession.ProgressChanged += OnSessionProgress;
+                _activeSession.Stopped += OnSessionStopped;
                 _activeSession.AudioWarning += OnSessionAudioWarning;
                 _activeSession.SourceLost += OnSessionSourceLost;
                 // StateChanged may be raised off the UI thread, so the UI update is marshaled
@@ -516,19 +503,16 @@ namespace ClipFit.App
 
             try
             {
-                StartInAppDragHost();
                 await _activeSession.StartAsync(reserveVideoAddOn ? ClipFitVideoAddOnLimits.FreeSessionMaximum : null);
                 OpenOverlay();
-                PositionWindow();
-                if (WindowState != WindowState.Minimized)
+                if ((_appWindow?.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.State != Microsoft.UI.Windowing.OverlappedPresenterState.Minimized)
                     RestoreRecorder();
                 UpdateHotkeyButtonLabels();
             }
             catch (Exception ex)
             {
-                // If the start fails, the drag host started just above is suppressed again, the
-                // overlay is hidden, and the recording format is re-initialized with no session.
-                SuppressInAppDragHostWhileRecording();
+                // If the start fails, the overlay is hidden, and the recording format is
+                // re-initialized with no session.
                 OverlayPanel.Visibility = Visibility.Collapsed;
                 StatusText.Text = ex.Message;
                 DetailText.Text = "The recording could not start. No video was saved.";
@@ -596,8 +580,8 @@ namespace ClipFit.App
         {
             _dispatcherQueue.TryEnqueue(() =>
             {
-                var cap = _appState.DiagnosticCaptureEnabled;
-                var logging = _appState.DiagnosticLogging;
+                var cap = RuntimeOptions.DiagnosticCaptureEnabled;
+                var logging = RuntimeOptions.DiagnosticLogging;
                 var lockCost = cap ? RuntimeOptions.DiagnosticLockCostMicroseconds : 0;
                 // The lock cost is only counted when diagnostic capture is on.
                 using var section = AppPerformanceDiagnostics.Measure("UpdateRecordingDashboard", 0.5, lockCost);

@@ -1,9 +1,6 @@
 using ClipFit.App.Services;
-using ClipFit.App.Services.FileIo;
 using ClipFit.App.Services.Hotkeys;
-using ClipFit.App.Services.Indicators;
 using ClipFit.App.Services.Recording;
-using ClipFit.App.Services.Theme;
 using WinRT.Interop;
 using System.ComponentModel;
 using Microsoft.UI;
@@ -363,7 +360,6 @@ public sealed partial class MainWindow : Window
         _lastRecordingPlayer.Source = null;
         LastRecordingThumbnailImage.Source = null;
         LastRecordingPositionText.Text = Loc.T("Recorder.Placeholder.LoadingPreview");
-        StopLastRecordingRingSpinner();
 
         // The panel is made visible only after the thumbnail has loaded, so it never appears with
         // the previous session's image.
@@ -634,7 +630,7 @@ public sealed partial class MainWindow : Window
         EditorSourceChoice? choice;
         try
         {
-            choice = await ShowEditorSourceSelectionDialogAsync(session);
+            choice = await AskEditorSourceAsync(session);
         }
         finally
         {
@@ -835,9 +831,6 @@ public sealed partial class MainWindow : Window
         _lastRecordingTimer.Stop();
         _lastRecordingPlayer.Pause();
         _lastRecordingPlayer.Source = null;
-        // The native replay host is also told to release its media, in case it has any of these
-        // files open.
-        _nativeReplayPlayerHost?.ReleaseMedia();
 
         // Without an in-memory session, one is rebuilt from the manifest on disk, so the delete
         // still covers the whole set.
@@ -862,11 +855,6 @@ public sealed partial class MainWindow : Window
             failures = [.. failures, "Unable to delete the recording session detail file."];
         }
 
-        // Every created-file entry under the session folder is dropped from the list, using a
-        // case-insensitive prefix match on the folder path.
-        _createdFiles.RemoveAll(createdFile =>
-            createdFile.FilePath.StartsWith(folder, StringComparison.OrdinalIgnoreCase));
-
         if (failures.Count == 0)
         {
             LastRecordingActionStatusText.Text = Loc.T("Recorder.LastAction.DeletedRecording");
@@ -882,7 +870,7 @@ public sealed partial class MainWindow : Window
         // All Last Recording state is reset whether or not some deletions failed, so the panel
         // never refers to a session that is partly gone.
         LastRecordingPanel.Visibility = Visibility.Collapsed;
-        LastRecordingPlayer.Source = null;
+        LastRecordingPlayerElement.Source = null;
         LastRecordingThumbnailImage.Source = null;
         _lastRecordingPath = null;
         _lastRecordingSession = null;

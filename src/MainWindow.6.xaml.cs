@@ -16,8 +16,6 @@ using ClipFit.App.Services;
 using ClipFit.App.Services.Localization;
 using ClipFit.App.Models.Editing;
 using ClipFit.App.Views;
-using ClipFit.RecorderApp;
-using ClipFit.RecorderApp.Services;
 using Windows.ApplicationModel.Core;
 using NAudioWaveFormat = NAudio.Wave.WaveFormat;
 using UiColor = Microsoft.UI.Colors;

@@ -1,7 +1,6 @@
 using Windows.Foundation;
 using ClipFit.App.Models;
 using ClipFit.App.Services;
-using ClipFit.Editor;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
@@ -16,6 +15,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.VisualBasic;
+using ClipFit.App.Services.Localization;
 
 namespace ClipFit.App;
 
@@ -166,6 +166,13 @@ public sealed partial class MainWindow : Window
     private readonly TextBlock RecorderNavLabel = new();
     private readonly Image BrandLogoImage = new();
     private readonly TextBlock VersionBadgeText = new();
+    private readonly RadioButton RecorderRecordingPage = new();
+    private readonly TabView ModeTabs = new();
+    private readonly ClipFit.App.Controls.RecordingCountdown RecordingCountdown = new();
+    private readonly Grid OverlayPanel = new();
+    private readonly TextBlock DurationText = new();
+    private readonly TextBlock DetailText = new();
+    private readonly Image LastRecordingThumbnailImage = new();
 
     /// <summary>
     /// Builds the whole visual tree in code and wires every handler. Each element is a readonly
@@ -182,9 +189,9 @@ public sealed partial class MainWindow : Window
         var recordingsNavButton = new Button { Content = RecordingsNavLabel };
         recordingsNavButton.Click += OnOpenFolderClick;
         var settingsNavButton = new Button { Content = SettingsNavLabel };
-        settingsNavButton.Click += OnSettingsClick;
+        settingsNavButton.Click += Settings_Click;
         SupportUsButton.Content = SupportUsLabel;
-        SupportUsButton.Click += OnSupportUsClick;
+        SupportUsButton.Click += SupportUs_Click;
 
         var navPanel = new StackPanel
         {
@@ -193,6 +200,7 @@ public sealed partial class MainWindow : Window
             {
                 BrandLogoImage,
                 VersionBadgeText,
+                RecorderRecordingPage,
                 RecorderNavButton,
                 EditorNavButton,
                 recordingsNavButton,
@@ -254,6 +262,11 @@ public sealed partial class MainWindow : Window
         CompletedCopyButton.Click += OnCopyRecordingClick;
         CompletedShareButton.Click += OnShareRecordingClick;
         CompletedDeleteButton.Click += OnDeleteRecordingClick;
+        // Deleting only the original and retaking have no overlapping handler, so they get their own buttons.
+        var deleteOriginalButton = new Button { Content = Loc.T("Dialogs.DeleteOriginal.Title") };
+        deleteOriginalButton.Click += DeleteLastPart_Click;
+        var retakeButton = new Button { Content = Loc.T("Dialogs.Retake.Title") };
+        retakeButton.Click += RedoLastRecording_Click;
 
         LastRecordingPanel.Children.Add(new StackPanel
         {
@@ -262,6 +275,7 @@ public sealed partial class MainWindow : Window
             {
                 LastRecordingNameText,
                 LastRecordingMetaText,
+                LastRecordingThumbnailImage,
                 LastRecordingPlayerElement,
                 new StackPanel
                 {
@@ -282,7 +296,9 @@ public sealed partial class MainWindow : Window
                         CompletedSaveAsButton,
                         CompletedCopyButton,
                         CompletedShareButton,
-                        CompletedDeleteButton
+                        CompletedDeleteButton,
+                        deleteOriginalButton,
+                        retakeButton
                     }
                 }
             }
@@ -324,6 +340,9 @@ public sealed partial class MainWindow : Window
             Spacing = 12,
             Children =
             {
+                ModeTabs,
+                RecordingCountdown,
+                OverlayPanel,
                 LiveRingRow,
                 LastRecordingPanel,
                 IdleHintText,
@@ -335,13 +354,15 @@ public sealed partial class MainWindow : Window
                 },
                 WarningText,
                 StatusText,
+                DurationText,
+                DetailText,
                 SplitProgressPanel,
                 SourceWarningPanel
             }
         };
 
         // Capture source
-        ChooseSourceButton.Click += OnChooseSourceClick;
+        ChooseSourceButton.Click += ChangeCaptureSourceButton_OnClick;
 
         // Recording limits
         AutoSplitToggle.Toggled += OnAutoSplitToggled;
@@ -479,7 +500,8 @@ public sealed partial class MainWindow : Window
     private void OnAppLanguageChanged(object? sender, EventArgs e) => ApplyLanguage();
 
     /// <summary>
-    /// AllParts tells whether every split part or only the file at SinglePath goes to the editor.
+    /// AllParts tells whether every split part or only the file at SinglePath goes to the editor;
+    /// with AllParts true SinglePath is unused.
     /// </summary>
-    private sealed record EditorSourceChoice(bool AllParts, string SinglePath);
+    private sealed record EditorSourceChoice(bool AllParts, string? SinglePath);
 }

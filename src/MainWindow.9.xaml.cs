@@ -4,13 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using ClipFit.App.Core;
 using ClipFit.App.Models;
 using ClipFit.App.Models.Recording;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Localization;
 using ClipFit.App.Services.Recorder;
-using ClipFit.App.Services.Transcription;
 using ClipFit.App.Views;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -23,9 +21,8 @@ using WinRT.Interop;
 
 namespace ClipFit.App;
 
-public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class MainWindow : Window
 {
-    private IntPtr _hwnd;
     /// <summary>
     /// Moves the last recording to the Recycle Bin. A multi-part session deletes every existing
     /// part plus the original; otherwise only the single file.
@@ -94,7 +91,7 @@ public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.ICompo
         var failure = await Task.Run(() => { try { ClipFit.App.Services.Recorder.RecordingSessionFiles.DeleteOriginalSourcePart(_lastRecordingSession.OriginalFullPath); return null; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ex.Message; } });
         // The session record is replaced with the original cleared, so later actions no longer
         // offer it.
-        if (failure == null) { _lastRecordingSession = _lastRecordingSession with { OriginalFullPath = null }; StatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); LastRecordingActionStatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); }
+        if (failure == null) { _lastRecordingSession = new RecordingSessionInfo { SessionId = _lastRecordingSession.SessionId, FolderPath = _lastRecordingSession.FolderPath, OriginalFullPath = null!, Parts = _lastRecordingSession.Parts, ConfiguredMaxBytesPerPart = _lastRecordingSession.ConfiguredMaxBytesPerPart, SplitComplete = _lastRecordingSession.SplitComplete }; StatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); LastRecordingActionStatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); }
         else { StatusText.Text = Loc.TF("Dialogs.DeleteOriginal.FailedFormat", failure); LastRecordingActionStatusText.Text = Loc.TF("Dialogs.DeleteOriginal.FailedFormat", failure); }
     }
 
@@ -217,7 +214,7 @@ public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.ICompo
         // saved.
         if (dialog.ChangeFolderRequested)
         {
-            try { await EnsureSaveFolderAsync(false, true); }
+            try { await ShowSaveFolderPickerAsync(forcePrompt: true, isFirstRun: false); }
             catch (Exception ex) { LogAndShowError("Couldn't change the recordings folder from Settings", ex); }
             RefreshDashboardStorage();
             return;
@@ -247,27 +244,5 @@ public sealed partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.ICompo
         {
             StatusText.Text = Loc.T("Recorder.LastAction.CouldNotOpenBrowserSupportUs");
         }
-    }
-
-    private void OnThemeSettingChanged(AppTheme appTheme)
-    {
-        _appSettings.Theme = appTheme.ToString();
-        _settingsStore.Save(_appSettings);
-        ApplyAppTheme();
-    }
-
-    /// <summary>
-    /// Saves and applies the language, then refills the lists built from localized text.
-    /// </summary>
-    private void OnLanguageSettingChanged(string languageTag)
-    {
-        _appSettings.Language = languageTag;
-        _settingsStore.Save(_appSettings);
-
-        ClipFit.App.Services.Localization.Loc.ApplyLanguage(languageTag);
-
-        PopulateAudioDevices();
-        PopulateSourceControls();
-        PopulateTranscriptionSettings();
     }
 }

@@ -23,12 +23,6 @@ namespace ClipFit.App;
 
 public sealed partial class MainWindow
 {
-    /// <summary>
-    /// Result of the source dialog. OpenAllSplitParts true means IndividualPath is unused; false
-    /// means IndividualPath names the one file to open.
-    /// </summary>
-    private sealed record EditorSourceChoice(bool OpenAllSplitParts, string? IndividualPath);
-
     private TimeSpan _editorPosition;
     private TimeSpan _editorDuration;
     private bool _updatingEditorClipEditor;
@@ -106,8 +100,8 @@ public sealed partial class MainWindow
     private async Task<bool> ConfigureEditorSourceAsync(EditorSourceChoice? choice)
     {
         if (choice == null) return false;
-        if (choice.OpenAllSplitParts) await _editorPreview.SetSessionAsync(_lastRecordingSession!);
-        else await _editorPreview.SetSingleFileAsync(choice.IndividualPath!);
+        if (choice.AllParts) await _editorPreview.SetSessionAsync(_lastRecordingSession!);
+        else await _editorPreview.SetSingleFileAsync(choice.SinglePath!);
         RenderEditorControls();
         return true;
     }

@@ -51,6 +51,8 @@ public sealed partial class MainWindow : Window
         WindowInterop.SetWindowIcon(this, WindowInterop.AppIconPath);
         PopulateCombos();
         LoadSettings();
+        // Every label is set again when the language changes (see OnLanguageSettingChanged).
+        Loc.LanguageChanged += OnAppLanguageChanged;
 
         _hotkeyService = new GlobalHotkeyService(_hwnd);
         _hotkeyService.HotkeyPressed += OnGlobalHotkeyPressed;
@@ -642,7 +644,5 @@ public sealed partial class MainWindow : Window
         _appSettings.Language = languageTag;
         _settingsStore.Save(_appSettings);
         Loc.SetLanguage(languageTag);
-        // The labels built from localized text are set again in the new language.
-        ApplyLanguage();
     }
 }

@@ -80,7 +80,7 @@ public sealed partial class MainWindow
         MicVolumeSlider.Value = s.Audio.MicrophoneVolume * 100;
         SaveFolderText.Text = _appSettings.SaveFolderPath;
 
-        ApplyTheme(Enum.TryParse<AppTheme>(_appSettings.Theme, out var theme) ? theme : AppTheme.System);
+        ApplyTheme(Enum.TryParse<AppTheme>(_appSettings.Theme, out var theme) ? theme : AppTheme.Dark);
         ApplyLanguage();
         UpdateAudioPanelVisibility();
         UpdateAutoSplitAvailability();

@@ -11,6 +11,7 @@ using ClipFit.App.Services.Editing;
 using ClipFit.App.Services.Hotkeys;
 using ClipFit.App.Services.Localization;
 using ClipFit.App.Services.Recording;
+using ClipFit.App.Services.Settings;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;

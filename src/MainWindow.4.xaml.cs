@@ -13,6 +13,7 @@ using ClipFit.App.Services.Capture;
 using ClipFit.App.Services.Encoding;
 using ClipFit.App.Services.Recording;
 using ClipFit.App.Services.Localization;
+using ClipFit.App.Services.Trial;
 
 namespace ClipFit.App
 {

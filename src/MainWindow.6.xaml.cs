@@ -86,9 +86,9 @@ public sealed partial class MainWindow : Window
         // The new window reuses the same _editorSession, so the editing state survives the move;
         // only the view is rebuilt.
         _popoutWindow = new ClipFit.App.Views.EditorPopoutWindow(_editorSession);
-        // An unrecognised or missing theme string falls back to the system theme rather than
+        // An unrecognised or missing theme string falls back to the default Dark theme rather than
         // throwing.
-        _popoutWindow.ApplyTheme(Enum.TryParse<AppTheme>(_appSettings.Theme, out var theme) ? theme : AppTheme.System);
+        _popoutWindow.ApplyTheme(Enum.TryParse<AppTheme>(_appSettings.Theme, out var theme) ? theme : AppTheme.Dark);
         _popoutWindow.Returned += OnEditorReturned;
         _popoutWindow.Activate();
     }

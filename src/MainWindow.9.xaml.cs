@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
             VirtualKey = _appSettings.PauseResumeHotkeyVirtualKey,
         };
 
-        AppTheme currentAppTheme = Enum.TryParse(_appSettings.Theme, out AppTheme parsedTheme) ? parsedTheme : AppTheme.System;
+        AppTheme currentAppTheme = Enum.TryParse(_appSettings.Theme, out AppTheme parsedTheme) ? parsedTheme : AppTheme.Dark;
         var dialog = new SettingsDialog(startStop, pauseResume, _appSettings.SaveFolderPath, _hotkeyService, currentAppTheme, OnThemeSettingChanged, Loc.CurrentTag, OnLanguageSettingChanged)
         {
             XamlRoot = Content.XamlRoot,

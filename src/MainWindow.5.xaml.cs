@@ -630,7 +630,7 @@ public sealed partial class MainWindow : Window
         EditorSourceChoice? choice;
         try
         {
-            choice = await AskEditorSourceAsync(session);
+            choice = await ShowEditorSourceSelectionDialogAsync(session);
         }
         finally
         {

@@ -3,7 +3,6 @@ using ClipFit.App.Models.Editing;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Geometry;
 using Microsoft.Graphics.Canvas.Text;
-using Microsoft.UI;
 
 namespace ClipFit.App.Services.Editing;
 
@@ -35,8 +34,9 @@ public sealed class FrameCompositor : IDisposable
         using var renderTarget = new CanvasRenderTarget(_device, _outWidth, _outHeight, 96);
         using (var ds = renderTarget.CreateDrawingSession())
         {
-            // Cleared to opaque black so the output alpha is always fully opaque.
-            ds.Clear(Colors.Black);
+            // Cleared to opaque black so the output alpha is always fully opaque. Plain ARGB rather
+            // than Microsoft.UI.Colors, a WinRT class that needs the Windows App Runtime.
+            ds.Clear(Windows.UI.Color.FromArgb(255, 0, 0, 0));
             ds.DrawImage(srcBitmap, new Windows.Foundation.Rect(0, 0, _outWidth, _outHeight),
                 new Windows.Foundation.Rect(0, 0, srcWidth, srcHeight));
 
@@ -160,7 +160,7 @@ public sealed class FrameCompositor : IDisposable
             || !byte.TryParse(hex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, null, out var g)
             || !byte.TryParse(hex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, null, out var b))
         {
-            return Colors.Orange;
+            return Windows.UI.Color.FromArgb(255, 255, 165, 0);
         }
         return Windows.UI.Color.FromArgb(255, r, g, b);
     }

@@ -27,6 +27,36 @@ public sealed class SplitProgressEventArgs : EventArgs
     public required int PartNumber { get; init; }
 
     public required int EstimatedTotalParts { get; init; }
+
+    // The recorder page reads the same two numbers under these names.
+    public int CurrentPart => PartNumber;
+
+    public int TotalParts => EstimatedTotalParts;
+
+    /// <summary>Share of the estimated parts finished so far.</summary>
+    public double Fraction => EstimatedTotalParts > 0 ? (double)PartNumber / EstimatedTotalParts : 0;
+
+    public SplitProgressStage Stage { get; init; }
+
+    /// <summary>Set on the last report of a run that produced its parts or was cancelled.</summary>
+    public bool Completed { get; init; }
+
+    public bool Cancelled { get; init; }
+
+    /// <summary>Stays null: this splitter re-encodes each part from the whole source and skips no input bytes.</summary>
+    public string? InputBytesSkipSummary { get; init; }
+}
+
+/// <summary>What a split is busy with; the recorder page shows a text for each.</summary>
+public enum SplitProgressStage
+{
+    Preparing,
+    Verifying,
+    Remuxing,
+    Verified,
+    Promoting,
+    CleaningUp,
+    Salvaging,
 }
 
 /// <summary>
@@ -168,7 +198,8 @@ public sealed class RecordingSplitter
                 return new SplitResult(false, false, Array.Empty<SplitPartResult>(), $"Couldn't produce the single upload-ready part: {ex.Message}", false);
             }
 
-            Progress?.Invoke(this, new SplitProgressEventArgs { PartNumber = 1, EstimatedTotalParts = 1 });
+            Progress?.Invoke(this, new SplitProgressEventArgs { PartNumber = 1, EstimatedTotalParts = 1, Stage = SplitProgressStage.Promoting });
+            ReportCompleted(1, cancelled: false);
 
             var finalBytes = new FileInfo(singlePartPath).Length;
             var part = new SplitPartResult(1, singlePartPath, finalBytes, probe.Duration, Success: true, ErrorMessage: null);
@@ -291,12 +322,13 @@ public sealed class RecordingSplitter
                 // The estimate comes from the average bitrate, so the real part count can exceed
                 // it. Max keeps the reported total from ever falling below the current part
                 // number.
-                Progress?.Invoke(this, new SplitProgressEventArgs { PartNumber = partNumber, EstimatedTotalParts = Math.Max(estimatedTotalParts, partNumber) });
+                Progress?.Invoke(this, new SplitProgressEventArgs { PartNumber = partNumber, EstimatedTotalParts = Math.Max(estimatedTotalParts, partNumber), Stage = SplitProgressStage.Remuxing });
                 partNumber++;
             }
         }
         catch (OperationCanceledException)
         {
+            ReportCompleted(parts.Count, cancelled: true);
             return new SplitResult(false, true, parts, null, false);
         }
 
@@ -318,8 +350,12 @@ public sealed class RecordingSplitter
             }
         }
 
+        ReportCompleted(parts.Count, cancelled: false);
         return new SplitResult(true, false, parts, null, originalDeleted);
     }
+
+    private void ReportCompleted(int parts, bool cancelled) =>
+        Progress?.Invoke(this, new SplitProgressEventArgs { PartNumber = parts, EstimatedTotalParts = parts, Completed = true, Cancelled = cancelled });
 
     private static ExportResult ExportOnePart(
         string sourcePath,

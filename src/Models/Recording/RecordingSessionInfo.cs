@@ -10,18 +10,31 @@ public sealed record RecordingSessionPartInfo(
     string FullPath,
     long Bytes,
     TimeSpan Duration,
-    bool Exists);
+    bool Exists)
+{
+    // The editor's part lists read the same path under this name.
+    public string Path => FullPath;
+}
 
 /// <summary>
 /// Logical recording that may consist of split <c>_partN</c> MP4 files.
 /// </summary>
-public sealed class RecordingSessionInfo
+public sealed record RecordingSessionInfo
 {
     public required string SessionId { get; init; }
     public required string FolderPath { get; init; }
 
     /// <summary>Original path passed to the editor (Part0 when using the standard naming scheme).</summary>
-    public string OriginalFullPath { get; init; }
+    public string? OriginalFullPath { get; init; }
+
+    /// <summary>The session's manifest sidecar; null when the session was not loaded from one.</summary>
+    public string? ManifestPath { get; init; }
+
+    /// <summary>The parts joined into one file, once that file exists.</summary>
+    public string? AssembledVideoPath { get; init; }
+
+    /// <summary>True for a session whose manifest says its recording or split did not complete.</summary>
+    public bool IsRecoverable { get; init; }
 
     public required IReadOnlyList<RecordingSessionPartInfo> Parts { get; init; }
 
@@ -58,6 +71,21 @@ public sealed class RecordingSessionInfo
     /// Same as FirstPart for a single-part session; null when Parts is empty.
     /// </summary>
     public RecordingSessionPartInfo? LastPart => Parts.Count > 0 ? Parts[Parts.Count - 1] : null;
+
+    /// <summary>Every part listed, missing ones included.</summary>
+    public int TotalExpectedParts => Parts.Count;
+
+    public string? FirstExistingPartFullPath => Parts.FirstOrDefault(p => p.Exists)?.FullPath;
+
+    /// <summary>The file that stands for the whole recording: the original when kept, else the first part on disk.</summary>
+    public string PrimaryFullPath => OriginalFullPath ?? FirstExistingPartFullPath ?? string.Empty;
+
+    /// <summary>The session's files on disk (parts, original, assembled file), for deleting the whole session.</summary>
+    public IReadOnlyList<string> AllKnownFilePaths =>
+        ExistingPartsInOrder.Select(p => p.FullPath)
+            .Concat(new[] { OriginalFullPath, AssembledVideoPath }.OfType<string>())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
 
     /// <summary>Approximate rollover limit used while recording (when known).</summary>
     public long? ConfiguredMaxBytesPerPart { get; init; }

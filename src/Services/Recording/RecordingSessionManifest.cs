@@ -25,6 +25,8 @@ public sealed class RecordingSessionManifestData
     /// Defaults to true, so manifests that lack the field load as complete.
     /// </summary>
     public bool SplitComplete { get; set; } = true;
+    // The file the parts were joined into, once one exists (<see cref="RecordingSessionInfo.AssembledVideoPath"/>).
+    public string? AssembledFileName { get; set; }
 }
 
 /// <summary>
@@ -67,6 +69,48 @@ public static class RecordingSessionManifestStore
         // Example: "ClipFit_2024-01-02_030405_Part002" gives "ClipFit_2024-01-02_030405". Names
         // without the suffix are returned unchanged.
         return match.Success ? baseName.Substring(0, match.Index) : baseName;
+    }
+
+    public static string ManifestFileNameFor(string sessionId) => sessionId + ManifestSuffix;
+
+    // Deletes a manifest sidecar named by its bare file name; a name reaching outside the folder is
+    // ignored. IOException is left to the caller.
+    public static void DeleteSidecarByFileName(string folderPath, string fileName)
+    {
+        string? path = ResolveSafe(folderPath, fileName);
+        if (path is not null) File.Delete(path);
+    }
+
+    // Gives a session found without a manifest one that marks it incomplete, so its parts are kept track of.
+    public static void EnsureInProgressManifest(RecordingSessionInfo session)
+    {
+        if (File.Exists(Path.Combine(session.FolderPath, ManifestFileNameFor(session.SessionId)))) return;
+        Save(session.FolderPath, session.SessionId, session.OriginalFullPath is { } original ? Path.GetFileName(original) : null,
+            session.Parts.Select(p => new SplitPartResult(p.PartNumber, p.FullPath, p.Bytes, p.Duration, p.Exists, null)).ToList(),
+            session.ConfiguredMaxBytesPerPart, splitComplete: false);
+    }
+
+    // Rewrites a manifest's part rows with the parts recovered from disk; the rest of the manifest stays.
+    public static void UpdateRecoveredParts(string manifestPath, IReadOnlyList<RecordingSessionPartInfo> parts)
+    {
+        try
+        {
+            var data = JsonSerializer.Deserialize<RecordingSessionManifestData>(File.ReadAllText(manifestPath), JsonOptions);
+            if (data is null) return;
+            data.Parts = parts.Select(p => new ManifestPartData
+            {
+                PartNumber = p.PartNumber,
+                FileName = Path.GetFileName(p.FullPath),
+                Bytes = p.Bytes,
+                DurationSeconds = p.Duration.TotalSeconds,
+            }).ToList();
+            File.WriteAllText(manifestPath + ".tmp", JsonSerializer.Serialize(data, JsonOptions));
+            File.Move(manifestPath + ".tmp", manifestPath, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            Diagnostics.Log($"Couldn't update recording session manifest '{manifestPath}': {ex.Message}");
+        }
     }
 
     public static void Save(
@@ -177,12 +221,17 @@ public static class RecordingSessionManifestStore
         // The original file is validated like the part rows and only kept when it exists.
         string? originalPath = ResolveSafe(folderPath, data.OriginalFileName!);
         if (originalPath is not null && !File.Exists(originalPath)) originalPath = null;
+        string? assembledPath = data.AssembledFileName is { } assembled ? ResolveSafe(folderPath, assembled) : null;
+        if (assembledPath is not null && !File.Exists(assembledPath)) assembledPath = null;
 
         return new()
         {
             SessionId = data.SessionId,
             FolderPath = folderPath,
             OriginalFullPath = originalPath,
+            ManifestPath = manifestPath,
+            AssembledVideoPath = assembledPath,
+            IsRecoverable = !data.SplitComplete,
             Parts = parts,
             ConfiguredMaxBytesPerPart = data.ConfiguredMaxBytesPerPart,
             SplitComplete = data.SplitComplete
@@ -259,7 +308,7 @@ public static class RecordingSessionManifestStore
         var recordingPart = new RecordingSessionPartInfo(
             PartNumber: 1,
             FullPath: anyPath,
-            FileBytes: exists ? new FileInfo(anyPath).Length : 0,
+            Bytes: exists ? new FileInfo(anyPath).Length : 0,
             Duration: duration,
             Exists: exists);
 

@@ -173,6 +173,19 @@ public sealed partial class MainWindow : Window
     private readonly TextBlock DurationText = new();
     private readonly TextBlock DetailText = new();
     private readonly Image LastRecordingThumbnailImage = new();
+    private readonly ContentControl Editor = new();
+    private readonly MediaPlayerElement EditorPreview = new();
+    private readonly Slider EditorSeekSlider = new();
+    private readonly TextBlock EditorCurrentTimeText = new();
+    private readonly TextBlock EditorDurationText = new();
+    private readonly TextBlock EditorSourceStatusText = new();
+    private readonly NumberBox EditorStartNumberBox = new();
+    private readonly NumberBox EditorEndNumberBox = new();
+    private readonly TextBlock EditorClipLengthText = new();
+    private readonly NumberBox EditorVolumeNumberBox = new();
+    private readonly CheckBox EditorMuteCheckBox = new();
+    private readonly TextBlock EditorMetadataStatusText = new();
+    private readonly Button EditorBackToRecorderButton = new();
 
     /// <summary>
     /// Builds the whole visual tree in code and wires every handler. Each element is a readonly
@@ -267,6 +280,8 @@ public sealed partial class MainWindow : Window
         deleteOriginalButton.Click += DeleteLastPart_Click;
         var retakeButton = new Button { Content = Loc.T("Dialogs.Retake.Title") };
         retakeButton.Click += RedoLastRecording_Click;
+        var trimButton = new Button { Content = Loc.T("Nav.Editor") };
+        trimButton.Click += async (_, _) => await OpenTrimEditorAsync();
 
         LastRecordingPanel.Children.Add(new StackPanel
         {
@@ -298,11 +313,49 @@ public sealed partial class MainWindow : Window
                         CompletedShareButton,
                         CompletedDeleteButton,
                         deleteOriginalButton,
-                        retakeButton
+                        retakeButton,
+                        trimButton
                     }
                 }
             }
         });
+
+        // In-window trim editor
+        EditorPreview.SetMediaPlayer(_editorPreview.Player);
+        EditorSeekSlider.ValueChanged += EditorSeek_ValueChanged;
+        EditorStartNumberBox.ValueChanged += EditorStart_ValueChanged;
+        EditorEndNumberBox.ValueChanged += EditorEnd_ValueChanged;
+        EditorVolumeNumberBox.ValueChanged += EditorVolume_ValueChanged;
+        EditorMuteCheckBox.Checked += EditorMute_CheckedChanged;
+        EditorMuteCheckBox.Unchecked += EditorMute_CheckedChanged;
+        EditorBackToRecorderButton.Click += EditorCancel_Click;
+        var editorPlayPauseButton = new Button { Content = Loc.T("Recorder.Completed.Play") };
+        editorPlayPauseButton.Click += EditorPlayPause_Click;
+        var editorSetStartButton = new Button { Content = "[" };
+        editorSetStartButton.Click += EditorSetStart_Click;
+        var editorSetEndButton = new Button { Content = "]" };
+        editorSetEndButton.Click += EditorSetEnd_Click;
+        var editorResetRangeButton = new Button { Content = "↺" };
+        editorResetRangeButton.Click += EditorResetRange_Click;
+        var editorApplyButton = new Button { Content = Loc.T("Recorder.Completed.Save") };
+        editorApplyButton.Click += EditorApply_Click;
+        Editor.Visibility = Visibility.Collapsed;
+        Editor.Content = new StackPanel
+        {
+            Spacing = 8,
+            Children =
+            {
+                EditorSourceStatusText,
+                EditorPreview,
+                EditorSeekSlider,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { editorPlayPauseButton, EditorCurrentTimeText, EditorDurationText } },
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { EditorStartNumberBox, editorSetStartButton, EditorEndNumberBox, editorSetEndButton, editorResetRangeButton } },
+                EditorClipLengthText,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { EditorVolumeNumberBox, EditorMuteCheckBox } },
+                EditorMetadataStatusText,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { editorApplyButton, EditorBackToRecorderButton } }
+            }
+        };
 
         // Split progress
         SplitCancelButton.Click += OnCancelSplitClick;
@@ -345,6 +398,7 @@ public sealed partial class MainWindow : Window
                 OverlayPanel,
                 LiveRingRow,
                 LastRecordingPanel,
+                Editor,
                 IdleHintText,
                 new StackPanel
                 {

@@ -26,6 +26,65 @@ public sealed partial class MainWindow
     private TimeSpan _editorPosition;
     private TimeSpan _editorDuration;
     private bool _updatingEditorClipEditor;
+    private readonly EditorTrimPreview _editorPreview = new();
+    private readonly RecordingMetadataStore _recordingMetadataStore = new();
+    private EditorSource? _activeEditorSource;
+    // ClipFit makes no transcripts itself; a transcript reaches the export only when one was loaded.
+    private TranscriptContext? _lastTranscriptContext;
+    private MetadataSectionV2? _pendingTranscript;
+
+    /// <summary>
+    /// Opens the last recording in the trim editor: a split session asks first which source to
+    /// edit, a single file opens directly.
+    /// </summary>
+    private async Task OpenTrimEditorAsync()
+    {
+        if (_lastRecordingPath == null || _editorSourceDialogOpen) return;
+        _editorSourceDialogOpen = true;
+        try
+        {
+            var choice = _lastRecordingSession is { IsMultiPart: true } session
+                ? await AskEditorSourceAsync(session)
+                : new EditorSourceChoice(false, _lastRecordingPath);
+            if (!await ConfigureEditorSourceAsync(choice)) return;
+            ReleaseLastRecordingPreview();
+            Editor.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = Loc.TF("Editor.Status.ExportFailedMessageFormat", ex.Message);
+            LogAndShowError("Couldn't open the trim editor", ex);
+        }
+        finally
+        {
+            _editorSourceDialogOpen = false;
+        }
+    }
+
+    /// <summary>Leaves the trim editor for the Last Recording panel; after a save the new video is what it shows.</summary>
+    private async Task ExitEditorAsync(bool saved)
+    {
+        await _editorPreview.PauseAsync();
+        Editor.Visibility = Visibility.Collapsed;
+        RestoreLastRecordingPreviewIfNeeded();
+    }
+
+    private string GetSaveFolder() => string.IsNullOrEmpty(_appSettings.SaveFolderPath)
+        ? Path.GetDirectoryName(_editorPreview.Session?.PrimaryFullPath) ?? "."
+        : _appSettings.SaveFolderPath;
+
+    /// <summary>The editor's status lines also go to the diagnostic log.</summary>
+    private static void Append(string message) => Services.Diagnostics.Log("Editor: " + message);
+
+    private static void TryLocateExportedFile(string path)
+    {
+        try { ShareHelper.RevealInExplorer(path); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException) { Append($"Couldn't show {path}: {ex.Message}"); }
+    }
+
+    /// <summary>The marker indexes live in the recording's metadata, not in the transcript, so the section is read as it is.</summary>
+    private static MetadataSectionV2 ParseTranscriptReplacingImportant(string contents, int? important, int? important2) =>
+        System.Text.Json.JsonSerializer.Deserialize<MetadataSectionV2>(contents) ?? new MetadataSectionV2([]);
 
     /// <summary>
     /// Asks which source to edit: the original, all split parts as one timeline, or one part.
@@ -100,6 +159,8 @@ public sealed partial class MainWindow
     private async Task<bool> ConfigureEditorSourceAsync(EditorSourceChoice? choice)
     {
         if (choice == null) return false;
+        _activeEditorSource = new EditorSource(choice.AllParts ? EditorSourceKind.MergedSession : EditorSourceKind.WholeTake,
+            choice.AllParts ? _lastRecordingSession?.SessionId : choice.SinglePath);
         if (choice.AllParts) await _editorPreview.SetSessionAsync(_lastRecordingSession!);
         else await _editorPreview.SetSingleFileAsync(choice.SinglePath!);
         RenderEditorControls();
@@ -224,8 +285,6 @@ public sealed partial class MainWindow
                 important2Out = result.ImportantIndex2;
             }
 
-            // Drop any cached decode for the output path before its metadata is loaded and saved.
-            _recorderDecodeService?.InvalidateForFiles(outputPath);
             var mergedMeta = _recordingMetadataStore.Load(outputPath);
             mergedMeta.ImportantIndex = importantOut ?? -1;
             mergedMeta.ImportantIndex2 = important2Out ?? -1;
@@ -256,7 +315,7 @@ public sealed partial class MainWindow
             EditorMetadataStatusText.Text = message;
             StatusText.Text = message;
             Append(message);
-            LogRecorderCrash("EditorApply_Click failed", ex);
+            LogAndShowError("EditorApply_Click failed", ex);
         }
         finally
         {
@@ -276,7 +335,7 @@ public sealed partial class MainWindow
 
         _editorPosition = _editorPreview.Position;
         _editorDuration = _editorPreview.Duration;
-        var seek = EditorPreview.GetSeek();
+        var seek = EditorSeekSlider;
         EditorCurrentTimeText.Text = FormatRecorderTime(_editorPosition);
         EditorDurationText.Text = FormatRecorderTime(_editorDuration);
         // The slider is written only when off by more than small tolerances, avoiding constant

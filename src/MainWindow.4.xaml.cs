@@ -406,17 +406,17 @@ namespace ClipFit.App
 
             try
             {
-                // When a session already exists, Start adds to it rather than creating a new one.
-                // Presses made during Starting or Stopping are ignored so that a transition is
-                // never interrupted.
+                // A session that failed to start cannot be started again, so it is let go and a
+                // new one is made below. Presses made while a session is starting, stopping or
+                // finishing its file are ignored so that a transition is never interrupted.
                 if (_activeSession is { } existingSession)
                 {
-                    if (existingSession.State is RecordingState.Starting or RecordingState.Stopping)
+                    if (existingSession.State is not RecordingState.Failed)
                         return;
 
                     _addOnFinalizedSession = null;
-                    await existingSession.StartAdditionAsync();
-                    return;
+                    existingSession.Dispose();
+                    _activeSession = null;
                 }
 
                 _addOnFinalizedSession = null;
@@ -504,7 +504,7 @@ namespace ClipFit.App
 
             try
             {
-                await _activeSession.StartAsync(reserveVideoAddOn ? ClipFitVideoAddOnLimits.FreeSessionMaximum : null);
+                await _activeSession.StartAsync(_selectedItem!, reserveVideoAddOn ? ClipFitVideoAddOnLimits.FreeSessionMaximum : null);
                 OpenOverlay();
                 if ((_appWindow?.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.State != Microsoft.UI.Windowing.OverlappedPresenterState.Minimized)
                     RestoreRecorder();

@@ -1,9 +1,6 @@
-using ClipFit.App.Controls;
-using ClipFit.App.Helpers;
 using ClipFit.App.Models.Editing;
 using ClipFit.App.Models.Recording;
 using ClipFit.App.Services.Editing;
-using ClipFit.App.ViewModels;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -23,10 +20,6 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.UI;
 using Windows.UI.Text;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Windows.Win32.UI.WindowsAndMessaging;
 using WinRT.Interop;
 
 namespace ClipFit.App.Views;

@@ -8,14 +8,9 @@ using Windows.UI;
 
 using ClipFit.App.Services;
 using ClipFit.App.Services.Recording;
-using ClipFit.App.Services.Updates;
 using ClipFit.App.Models.Recording;
 using ClipFit.App.Models.Editing;
-using ClipFit.App.Services.Themes;
 using ClipFit.App.Services.Localization;
-using ClipFit.App.Services.Assets;
-using ClipFit.App.ViewModels;
-using ClipFit.App.ViewModels.Editor;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -35,7 +30,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 
 using ClipFit.App.Services.Editing;
-using ClipFit.App.Controls;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Text.Json;
 using NAudio.CoreAudioApi;
@@ -90,8 +84,9 @@ namespace ClipFit.App.Views
         /// skipped and reported, not fatal. One usable part falls back to the single-file path, two
         /// or more are joined end to end.
         /// </summary>
-        private async Task OpenMultiPartSessionAsync(RecordingSessionInfo session)
+        public async Task OpenMultiPartSessionAsync(RecordingSessionInfo session)
         {
+            if (!await ConfirmReplaceProjectAsync()) return;
             // Voiceover clips belong to the project being replaced, so they are cleared before the
             // new session is loaded.
             CleanUpOrphanedVoiceoverAssetsForCurrentProject();

@@ -4,7 +4,6 @@ using ClipFit.App.Models.Editing;
 using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Editing;
 using ClipFit.App.Services.Localization;
-using ClipFit.App.Services.Video;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -73,7 +72,7 @@ public sealed partial class EditorView : UserControl
             {
                 // Only the first part is probed. Its width, height, frame rate and audio info
                 // stand for every part of the project.
-                probe = await Task.Run(() => FfmpegMp4Engine.Probe(parts[0].Path));
+                probe = await Task.Run(() => VideoProbe.Probe(parts[0].Path));
             }
             catch (Exception ex) when (ex is COMException or SharpGen.Runtime.SharpGenException or IOException)
             {
@@ -122,7 +121,7 @@ public sealed partial class EditorView : UserControl
             VideoProbeResult probe;
             try
             {
-                probe = await Task.Run(() => FfmpegMp4Engine.Probe(data.SourcePath));
+                probe = await Task.Run(() => VideoProbe.Probe(data.SourcePath));
             }
             catch (Exception ex) when (ex is COMException or SharpGen.Runtime.SharpGenException or IOException)
             {
@@ -173,7 +172,7 @@ public sealed partial class EditorView : UserControl
         VideoProbeResult probe;
         try
         {
-            probe = await Task.Run(() => FfmpegMp4Engine.Probe(path));
+            probe = await Task.Run(() => VideoProbe.Probe(path));
         }
         catch (Exception ex) when (ex is COMException or SharpGen.Runtime.SharpGenException or IOException)
         {

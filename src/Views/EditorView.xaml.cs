@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using ClipFit.App.Controls;
-using ClipFit.App.Helpers;
-using ClipFit.App.Models.Capture;
 using ClipFit.App.Models.Editing;
-using ClipFit.App.Models.Export;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Localization;
-using ClipFit.App.ViewModels;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -74,7 +69,6 @@ public sealed partial class EditorView : UserControl
     private TimeSpan _pendingTrimValue;
 
     // Canvas drag editing (move / resize annotations).
-    private enum CanvasDragMode { None, Create, Move, Resize }
     private CanvasDragMode _canvasDragMode;
     private Point _canvasDragStart;
     private List<(double X, double Y)> _canvasDragOriginalPoints;
@@ -85,7 +79,6 @@ public sealed partial class EditorView : UserControl
     private bool _canvasTransactionOpen;
 
     // Annotation timeline bar trim/move.
-    private enum TimelineDragMode { None, MoveBar, TrimStart, TrimEnd }
     private TimelineDragMode _annotationDragMode;
     private double _annotationDragStartX;
     private TimeSpan _annotationDragOriginalStart;

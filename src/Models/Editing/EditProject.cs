@@ -141,6 +141,9 @@ namespace ClipFit.App.Models.Editing
             VoiceoverTakes.Add(take);
         }
 
+        /// <summary>A take just recorded in the editor; undoable like <see cref="AddVoiceoverTake"/>.</summary>
+        public void AppendVoiceoverTake(VoiceoverTake take) => AddVoiceoverTake(take);
+
         /// <returns>False when <paramref name="take"/> isn't present — nothing to undo.</returns>
         public bool RemoveVoiceoverTake(VoiceoverTake take)
         {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Windows.Media.Editing;
 using Windows.Media.Playback;
-using ClipFit.App.Models.Editing;
+using ClipFit.App.Services.Editing;
 
 #nullable enable
 
@@ -24,7 +24,7 @@ namespace ClipFit.App.Models.Editing
         /// Playback traverses segments using each segment's SourceFile; this dictionary is the
         /// lookup table. Populated alongside MasterClip by LoadOpenFileAsync.
         /// </summary>
-        public Dictionary<string, MediaClip> MasterClipsByPath { get; set; }
+        public Dictionary<string, MediaClip>? MasterClipsByPath { get; set; }
         /// <summary>
         /// Created once with the session and never replaced, so handlers attached to it stay valid
         /// across files.
@@ -40,20 +40,38 @@ namespace ClipFit.App.Models.Editing
 
         /// <summary>Voiceover MediaClips keyed by take ID, for mixing into the export timeline.</summary>
         public Dictionary<string, MediaClip> VoiceoverClipsByTakeId { get; } = new();
+
+        private VoiceoverTimelinePlayback? _voiceoverPlayback;
+
+        /// <summary>
+        /// The loaded voiceover takes of the open project. The preview mixes takes from
+        /// <see cref="VoiceoverClipsByTakeId"/>, so setting this hands its clips on there.
+        /// </summary>
+        public VoiceoverTimelinePlayback? VoiceoverPlayback
+        {
+            get => _voiceoverPlayback;
+            set
+            {
+                _voiceoverPlayback = value;
+                VoiceoverClipsByTakeId.Clear();
+                foreach (var (takeId, clip) in value?.ClipsByTakeId ?? new Dictionary<string, MediaClip>())
+                    VoiceoverClipsByTakeId[takeId] = clip;
+            }
+        }
         /// <summary>
         /// Text shown for the open file; null when nothing is open.
         /// </summary>
         public string?       OpenFileDisplayText { get; set; }
 
         /// <summary>Multi-part session part numbers the user excluded from the timeline (Part0-only export).</summary>
-        public IReadOnlyList<int> ExcludedPartNumbers { get; set; }
+        public IReadOnlyList<int>? ExcludedPartNumbers { get; set; }
 
         /// <summary>
         /// Part numbers for which the user acknowledged exporting despite unstitchable (0-byte) files.
         /// During export these are spliced by their full stored duration (frozen frames); see
         /// EditProject.ConfirmedIncompleteExportParts.
         /// </summary>
-        public IReadOnlyList<int> ConfirmedIncompleteExportPartNumbers { get; set; }
+        public IReadOnlyList<int>? ConfirmedIncompleteExportPartNumbers { get; set; }
 
         /// <summary>On-disk project file path for the open recording (null until saved or opened from file).</summary>
         public string?       CurrentProjectFilePath    { get; set; }

@@ -47,6 +47,9 @@ public static class EditProjectFileStore
     /// </summary>
     public const string FileSuffix = ".clipfitproject.json";
 
+    /// <summary>File pickers filter on a single extension: the last one of <see cref="FileSuffix"/>.</summary>
+    public const string Extension = ".json";
+
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
@@ -134,6 +137,9 @@ public static class EditProjectFileStore
     /// The project file path that sits next to a given source file (same folder,
     /// <see cref="FileSuffix"/>).
     /// </summary>
+    /// <summary>Sibling working folder for face preparation of a project's source, like its voiceovers folder.</summary>
+    public static string ProjectFacePrepDirectory(string projectFilePath) => projectFilePath + ".faceprep";
+
     public static string DefaultPathFor(string sourcePath)
     {
         string? directory = Path.GetDirectoryName(sourcePath);

@@ -1,3 +1,5 @@
+using ClipFit.App.Models.Editing;
+
 namespace ClipFit.App.Services.Editing;
 
 /// <summary>
@@ -45,6 +47,13 @@ public static class VoiceoverAssetStore
         File.Move(tempFilePath, destinationPath, overwrite: false);
         return assetFileName;
     }
+
+    /// <summary>
+    /// Keeps a finished recording: moves the temp file into the assets folder and returns a new
+    /// take placed at <paramref name="startOffset"/> on the edited timeline.
+    /// </summary>
+    public static VoiceoverTake MoveTempToTake(string tempFilePath, string assetsDirectory, TimeSpan startOffset, TimeSpan duration)
+        => VoiceoverTake.Create(FinalizeRecordedTake(assetsDirectory, tempFilePath), startOffset, duration);
 
     /// <summary>Where chunks get written while a recording is live.</summary>
     public static string NewTempRecordingPath(string assetsDirectory)

@@ -19,6 +19,7 @@ using Windows.Media.Editing;
 using Windows.Media.Playback;
 using Windows.System;
 using Windows.UI.Core;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace ClipFit.App.Views;
 
@@ -29,8 +30,9 @@ public sealed partial class EditorView : UserControl
         InitializeComponent();
 
         _session = session;
+        _settingsStore = new SettingsStore();
 
-        _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+        _dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         ApplyLanguage();
         Loc.LanguageChanged += OnLanguageChanged;
 
@@ -442,7 +444,7 @@ public sealed partial class EditorView : UserControl
 
                 _project.SetTrackMuted(trackIndex, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                ScheduleAudioTrackPreviewRebuild();
+                RebuildPreviewKeepingPlayback();
             };
 
             // One undo entry per drag, not one per tick: the manual edit is opened once when the drag starts.
@@ -474,7 +476,7 @@ public sealed partial class EditorView : UserControl
                 // The 0–100 slider value is stored as a 0.0–1.0 volume. Example: 75 is stored as
                 // 0.75.
                 _project.AudioTracks[trackIndex] = current with { Volume = Math.Clamp(args.NewValue / 100.0, 0.0, 1.0) };
-                ScheduleAudioTrackPreviewRebuild();
+                RebuildPreviewKeepingPlayback();
             };
 
             row.Children.Add(muteToggle);
@@ -532,7 +534,7 @@ public sealed partial class EditorView : UserControl
             {
                 _project?.SetVoiceoverTakeMuted(take, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                ScheduleAudioTrackPreviewRebuild();
+                RebuildPreviewKeepingPlayback();
             };
 
             var volumeTransactionOpen = false;
@@ -557,7 +559,7 @@ public sealed partial class EditorView : UserControl
                 }
 
                 _project.SetVoiceoverTakeVolume(take, args.NewValue / 100.0);
-                ScheduleAudioTrackPreviewRebuild();
+                RebuildPreviewKeepingPlayback();
             };
 
             deleteButton.Click += (_, __) =>
@@ -713,9 +715,7 @@ public sealed partial class EditorView : UserControl
                 tempPath,
                 assetsDirectory,
                 _voiceoverAnchorOffset,
-                recording.Duration,
-                _project.SourceHalfWidth,
-                _project.SourceHalfHeight);
+                recording.Duration);
 
             // Read before the rebuild, because replacing the source changes the playback state.
             var previousState = _mediaPlayer.PlaybackSession?.PlaybackState ?? MediaPlaybackState.None;

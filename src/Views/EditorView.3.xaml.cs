@@ -21,6 +21,7 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Media.Playback;
 using Windows.UI;
 using WinRT.Interop;
+using AnnotationType = ClipFit.App.Models.Editing.AnnotationType;
 
 namespace ClipFit.App.Views;
 
@@ -208,7 +209,7 @@ public sealed partial class EditorView : UserControl
             XamlRoot, HostWindow, _selectedAnnotation, _project.EditedDuration);
         if (saved)
         {
-            SyncAnnotationEditorControls();
+            SyncSelectionUi();
             RenderAnnotationOverlay(_mediaPlayer.PlaybackSession.Position);
             RenderAnnotationTimeline();
             ClipFit.App.Services.Localization.Announce.Polite(this, ClipFit.App.Services.Localization.Loc.T("Accessibility.Live.AnnotationTextUpdated"));
@@ -322,14 +323,15 @@ public sealed partial class EditorView : UserControl
         InitializeWithWindow.Initialize(picker, hwnd);
         var file = await picker.PickSingleFileAsync();
         if (file == null) return;
-        await OpenProjectFileAsync(file.Path);
+        await LoadProjectFromFileAsync(file.Path);
     }
 
     private async Task OpenProjectFileAsync(string path)
     {
         try
         {
-            EditProjectFileData data = EditProjectFileStore.Load(path);
+            ProjectLoadResult load = EditProjectFileStore.Load(path);
+            EditProjectFileData data = load.Data ?? throw new InvalidDataException(load.ErrorMessage);
 
             VideoProbeResult probe;
             TimeSpan totalDuration;
@@ -341,14 +343,13 @@ public sealed partial class EditorView : UserControl
                 FacePrepSourceInfo faceInfo = await FacePrepProbeRetry.ProbeVideoAsync(
                     savedParts[0].Path, EditProjectFileStore.ProjectFacePrepDirectory(path));
                 probe = faceInfo.Probe;
-                totalDuration = new TimeSpan(savedParts.Sum(p => p.DurationTicks));
-                sourceParts = new List<SourcePart>(savedParts.Select(p => new SourcePart(p.Path, new TimeSpan(p.DurationTicks))));
+                totalDuration = TimeSpan.FromSeconds(savedParts.Sum(p => p.DurationSeconds));
+                sourceParts = new List<SourcePart>(savedParts.Select(p => new SourcePart(p.Path, TimeSpan.FromSeconds(p.VirtualStartSeconds), TimeSpan.FromSeconds(p.DurationSeconds))));
                 TrimMarkerParts?.LoadParts(sourceParts);
             }
             else
             {
-                (totalDuration, probe) = await EditorVideoLoader.LoadVideoAsync(
-                    data.SourcePath, _mediaPlayer, _settingsStore);
+                (totalDuration, probe) = await EditorVideoLoader.LoadVideoAsync(data.SourcePath);
                 TrimMarkerParts?.Clear();
             }
 
@@ -465,8 +466,8 @@ public sealed partial class EditorView : UserControl
                 try
                 {
                     RecordingSessionManifestStore.EnsureInProgressManifest(session);
-                    openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts, _mediaPlayer);
-                    List<RecordingSessionPart> restoredParts = EditorVideoLoader.MergeDiscoveredParts(session.Parts, openResult.RecoveredParts);
+                    openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts);
+                    List<RecordingSessionPartInfo> restoredParts = EditorVideoLoader.MergeDiscoveredParts(session.Parts, openResult.RecoveredParts);
                     RecordingSessionManifestStore.UpdateRecoveredParts(session.ManifestPath, restoredParts);
                     SessionExportRequest? request = RecordingSessionManifestStore.TryBuildLegacyRecoveredSessionRequest(session.ManifestPath, restoredParts);
                     // Finalize can return null, and no request may be built at all; in both cases
@@ -489,7 +490,7 @@ public sealed partial class EditorView : UserControl
             }
             else
             {
-                openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts, _mediaPlayer);
+                openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts);
                 excludedPartNumbers.AddRange(openResult.MissingPartNumbers);
                 excludedPartNumbers.AddRange(openResult.CorruptedPartNumbers);
                 Diagnostics.Log("Opening session after loudness re-encode: " + session.OriginalFullPath);
@@ -507,7 +508,7 @@ public sealed partial class EditorView : UserControl
             // artifact is only marked for deletion when the session is still recoverable.
             if (openResult.Parts.Count == 1)
             {
-                sourcePath = openResult.Parts[0].Path;
+                sourcePath = openResult.Parts[0].FullPath;
                 if (session.IsRecoverable)
                     deleteOnClose = SessionExportPipeline.GetArtifactPath(session.ManifestPath, ExportArtifactKinds.Normalized)!;
             }

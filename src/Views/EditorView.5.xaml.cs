@@ -168,7 +168,7 @@ public sealed partial class EditorView : UserControl
         // Stroke width scales with preview height; at least 1px. Example: 0.01 × 540 = 5.4px.
         var pen = Math.Max(1, a.ThicknessFraction * h);
         // Points are stored as 0..1 fractions of the frame and are scaled here to canvas pixels.
-        var points = a.Points.Select(p => new Point(p.x * w, p.y * h)).ToList();
+        var points = a.Points.Select(p => new Point(p.X * w, p.Y * h)).ToList();
         if (points.Count == 0) return;
         switch (a.Type)
         {
@@ -182,7 +182,7 @@ public sealed partial class EditorView : UserControl
                 // Shortens the shaft to the midpoint of the head's base so a thick round-capped
                 // line does not poke through the arrow tip; if there is no head, it draws to the
                 // full end point.
-                var lineEnd = head?.left is { } left && head?.right is { } right ? new Point((left.X + right.X) / 2, (left.Y + right.Y) / 2) : points[1];
+                var lineEnd = head?.Left is { } left && head?.Right is { } right ? new Point((left.X + right.X) / 2, (left.Y + right.Y) / 2) : points[1];
                 AnnotationCanvas.Children.Add(new Line { X1 = points[0].X, Y1 = points[0].Y, X2 = lineEnd.X, Y2 = lineEnd.Y, Stroke = brush, StrokeThickness = pen, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
                 if (head is var (tip, left2, right2))
                 {

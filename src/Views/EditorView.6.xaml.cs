@@ -116,8 +116,8 @@ public sealed partial class EditorView : UserControl
     /// </summary>
     private void BuildLayout()
     {
-        ExportButton.Click += OnExportClick;
-        EditTextButton.Click += OnEditTextClick;
+        ExportButton.Click += OnExportButtonClick;
+        EditTextButton.Click += OnEditAnnotationButtonClick;
         DeleteAnnotationButton.Click += OnDeleteAnnotationClick;
         UndoButton.Click += OnUndoClick;
         RedoButton.Click += OnRedoClick;
@@ -164,7 +164,7 @@ public sealed partial class EditorView : UserControl
         PlayPauseButton.Click += OnPlayPauseClick;
         SplitButton.Click += OnSplitClick;
         DeleteSegmentButton.Click += OnDeleteSegmentButtonClick;
-        AnnotationCanvas.PointerPressed += OnCanvasPointerPressed;
+        AnnotationCanvas.PointerPressed += OnAnnotationCanvasPointerPressed;
         AnnotationCanvas.PointerMoved += OnCanvasPointerMoved;
         AnnotationCanvas.PointerReleased += OnCanvasPointerReleased;
         PopOutButton.Click += OnPopOutClick;

@@ -71,7 +71,7 @@ namespace ClipFit.App.Views
                 picker.FileTypeFilter.Add(".json");
                 var file = await picker.PickSingleFileAsync();
                 if (file != null)
-                    await OpenProjectFileAsync(file.Path);
+                    await LoadProjectFromFileAsync(file.Path);
             }
             catch (Exception ex)
             {

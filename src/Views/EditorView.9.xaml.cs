@@ -40,7 +40,7 @@ public sealed partial class EditorView : UserControl
         _session.VoiceoverClipsByTakeId.Clear();
 
         ProjectLoadResult load = EditProjectFileStore.Load(path);
-        if (load.Status != ProjectLoadStatus.Ok || load.Data == null)
+        if (load.Status != ProjectLoadStatus.Success || load.Data == null)
         {
             EditorStatusText.Text = load.ErrorMessage ?? "Couldn't open this project file.";
             return;

@@ -184,11 +184,11 @@ public sealed partial class EditorView
         {
             return;
         }
-        if (!_mediaPlayer.IsLoaded)
+        if (_mediaPlayer.Source == null)
         {
             // The first press only starts loading the media. No annotation is created until a
             // later press finds the player loaded.
-            _ = SetMediaSourceAsync(_project.SourceVideoPath, generateThumbnails: true);
+            RebuildPreviewComposition();
             return;
         }
         if (_mediaPlayer.PlaybackSession?.CanPause == true)
@@ -217,19 +217,14 @@ public sealed partial class EditorView
             Type = tool,
             StartTime = _project.EditedToSourceTime(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero),
             EndTime = _project.EditedToSourceTime(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero) + TimeSpan.FromSeconds(2),
-            StrokeColorHex = StrokeColorHex,
-            FillColorHex = tool == AnnotationType.Rectangle || tool == AnnotationType.Circle ? FillColorHex : null,
+            ColorHex = _selectedColor,
+            ThicknessFraction = ThicknessSlider.Value / 400.0,
             Points = new List<(double X, double Y)>
             {
                 (nx, ny),
                 (nx, ny),
             },
         };
-        if (tool == AnnotationType.Text)
-        {
-            _drawingAnnotation.Text = TextContent;
-            _drawingAnnotation.FontSizeFraction = FontSizeFraction;
-        }
         if (tool == AnnotationType.Freehand)
         {
             // Freehand gets a third point so later moves append to the stroke instead of replacing
@@ -699,7 +694,7 @@ public sealed partial class EditorView
     /// Assigns each annotation (split along segment boundaries) to a lane so
     /// overlapping annotations stack on separate rows instead of overlapping each other.
     /// </summary>
-    private List<(AnnotationPiece Piece, int Lane)> ComputeAnnotationPieces()
+    private List<(AnnotationPiece piece, int lane)> ComputeAnnotationPieces()
     {
         var result = new List<(AnnotationPiece, int)>();
         if (_project is null)

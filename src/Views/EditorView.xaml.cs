@@ -34,7 +34,7 @@ public sealed partial class EditorView : UserControl
     private readonly SettingsStore _settingsStore;
     private readonly DispatcherTimer _uiTimer;
     private readonly EditorSession _session;
-    private string _selectedColor;
+    private string _selectedColor = PresetColors[0];
     private AnnotationType? _activeTool;
 
     // Transient editing state not held by the session.

@@ -15,6 +15,9 @@ public static class ImageFileExtensions
 /// </summary>
 public static class PhotoDisplaySession
 {
+    /// <summary>Length of a photo opened without a chosen display time.</summary>
+    public static readonly TimeSpan DefaultDisplayDuration = TimeSpan.FromSeconds(10);
+
     public static string? ImagePath { get; private set; }
     public static TimeSpan DisplayDuration { get; private set; }
 

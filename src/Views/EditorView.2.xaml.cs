@@ -1,6 +1,7 @@
 using ClipFit.App.Models.Editing;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Localization;
+using ClipFit.App.Services.Settings;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;

@@ -9,6 +9,7 @@ using ClipFit.App.Models.Recording;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Editing;
 using ClipFit.App.Services.Localization;
+using ClipFit.App.Services.Settings;
 using ClipFit.App.Services.Recording;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -362,7 +363,7 @@ public sealed partial class EditorView : UserControl
         }
     }
 
-    private static EditProject BuildProjectFromFileData(
+    internal static EditProject BuildProjectFromFileData(
         EditProjectFileData data, TimeSpan totalDuration, VideoProbeResult probe,
         List<SourcePart>? sourceParts)
     {
@@ -423,7 +424,7 @@ public sealed partial class EditorView : UserControl
     /// has no stored array or the track count is unknown, so LoadAudioTracks
     /// defaults it.
     /// </summary>
-    private static List<AudioTrackEdit>? BuildLoadedAudioTracks(List<ProjectAudioTrackData>? saved, int trackCount)
+    internal static List<AudioTrackEdit>? BuildLoadedAudioTracks(List<ProjectAudioTrackData>? saved, int trackCount)
     {
         if (saved == null || saved.Count == 0 || trackCount <= 0) return null;
         // The list always has exactly trackCount entries; tracks the file doesn't mention keep the
@@ -571,14 +572,14 @@ public sealed partial class EditorView : UserControl
     /// Merges missing and corrupted part numbers into one sorted list without
     /// duplicates.
     /// </summary>
-    private static IReadOnlyList<int> CombineExcludedPartNumbers(
+    internal static IReadOnlyList<int> CombineExcludedPartNumbers(
         IReadOnlyList<int> missingPartNumbers, IReadOnlyList<int> corruptedPartNumbers)
     {
         // Example: missing [3, 1] and corrupted [1, 5] give [1, 3, 5].
         return missingPartNumbers.Concat(corruptedPartNumbers).Distinct().OrderBy(n => n).ToList();
     }
 
-    private static string? BuildExcludedPartsNote(
+    internal static string? BuildExcludedPartsNote(
         IReadOnlyList<int> missingPartNumbers, IReadOnlyList<int> corruptedPartNumbers)
     {
         // Returns null when nothing was excluded, so callers can treat "no note" as the ordinary
@@ -907,7 +908,7 @@ public sealed partial class EditorView : UserControl
         return hit.Value.Item1;
     }
 
-    private static double PickRulerIntervalSeconds(double totalSeconds)
+    internal static double PickRulerIntervalSeconds(double totalSeconds)
     {
         double[] intervals = { 1, 2, 5, 10, 15, 30, 60, 120, 300, 600, 1200 };
         foreach (double interval in intervals)

@@ -6,6 +6,7 @@ using ClipFit.App.Models.Editing;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Localization;
+using ClipFit.App.Services.Settings;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;

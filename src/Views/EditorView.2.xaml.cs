@@ -72,21 +72,8 @@ public sealed partial class EditorView : UserControl
         // the key as handled.
         RootGrid.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(OnGlobalKeyDown), handledEventsToo: true);
 
-        RootGrid.Loaded += (_, __) =>
-        {
-            RestoreFromSessionIfNeeded();
-            RenderTimeline();
-            RenderAnnotationTimeline();
-            FocusDefaultControl();
-        };
-
-        RootGrid.ActualThemeChanged += (_, __) =>
-        {
-            UpdateToolButtonStates();
-            RefreshAudioTracksPanel();
-            RenderTimeline();
-            RenderAnnotationTimeline();
-        };
+        RootGrid.Loaded += OnRootLoaded;
+        RootGrid.ActualThemeChanged += OnThemeChanged;
 
         SyncSelectionUi();
     }

@@ -91,25 +91,56 @@ public static class RecordingSessionManifestStore
     }
 
     // Rewrites a manifest's part rows with the parts recovered from disk; the rest of the manifest stays.
-    public static void UpdateRecoveredParts(string manifestPath, IReadOnlyList<RecordingSessionPartInfo> parts)
+    public static void UpdateRecoveredParts(string manifestPath, IReadOnlyList<RecordingSessionPartInfo> parts) =>
+        Rewrite(manifestPath, data => data.Parts = parts.Select(p => new ManifestPartData
+        {
+            PartNumber = p.PartNumber,
+            FileName = Path.GetFileName(p.FullPath),
+            Bytes = p.Bytes,
+            DurationSeconds = p.Duration.TotalSeconds,
+        }).ToList());
+
+    // A request to join a recovered session's parts that are on disk into one file beside its
+    // manifest; null without a manifest or without a part on disk.
+    public static SessionExportRequest? TryBuildLegacyRecoveredSessionRequest(string? manifestPath, IReadOnlyList<RecordingSessionPartInfo> parts)
+    {
+        string? outputPath = SessionExportPipeline.GetArtifactPath(manifestPath, ExportArtifactKinds.Normalized);
+        List<RecordingSessionPartInfo> onDisk = parts.Where(p => p.Exists).ToList();
+        return outputPath is null || onDisk.Count == 0 || !File.Exists(manifestPath)
+            ? null
+            : new SessionExportRequest(manifestPath!, onDisk, outputPath);
+    }
+
+    // Marks a recovered session complete with the request's parts, naming the joined file once it
+    // exists; returns the session as it now loads, or null when the manifest couldn't be rewritten.
+    public static RecordingSessionInfo? Finalize(SessionExportRequest request)
+    {
+        UpdateRecoveredParts(request.ManifestPath, request.Parts);
+        RecordingSessionManifestData? data = Rewrite(request.ManifestPath, data =>
+        {
+            data.SplitComplete = true;
+            if (File.Exists(request.OutputPath)) data.AssembledFileName = Path.GetFileName(request.OutputPath);
+        });
+        return data is null ? null : Load(Path.GetDirectoryName(request.ManifestPath) ?? ".", data.SessionId);
+    }
+
+    // Reads a manifest, applies the change and writes it back through a temp file; null when it
+    // couldn't be read or written.
+    private static RecordingSessionManifestData? Rewrite(string manifestPath, Action<RecordingSessionManifestData> change)
     {
         try
         {
             var data = JsonSerializer.Deserialize<RecordingSessionManifestData>(File.ReadAllText(manifestPath), JsonOptions);
-            if (data is null) return;
-            data.Parts = parts.Select(p => new ManifestPartData
-            {
-                PartNumber = p.PartNumber,
-                FileName = Path.GetFileName(p.FullPath),
-                Bytes = p.Bytes,
-                DurationSeconds = p.Duration.TotalSeconds,
-            }).ToList();
+            if (data is null) return null;
+            change(data);
             File.WriteAllText(manifestPath + ".tmp", JsonSerializer.Serialize(data, JsonOptions));
             File.Move(manifestPath + ".tmp", manifestPath, overwrite: true);
+            return data;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             Diagnostics.Log($"Couldn't update recording session manifest '{manifestPath}': {ex.Message}");
+            return null;
         }
     }
 

@@ -9,6 +9,7 @@ using ClipFit.App.Models.Recording;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Editing;
 using ClipFit.App.Services.Localization;
+using ClipFit.App.Services.Settings;
 using ClipFit.App.Services.Recording;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -21,6 +22,7 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Media.Playback;
 using Windows.UI;
 using WinRT.Interop;
+using AnnotationType = ClipFit.App.Models.Editing.AnnotationType;
 
 namespace ClipFit.App.Views;
 
@@ -208,7 +210,7 @@ public sealed partial class EditorView : UserControl
             XamlRoot, HostWindow, _selectedAnnotation, _project.EditedDuration);
         if (saved)
         {
-            SyncAnnotationEditorControls();
+            SyncSelectionUi();
             RenderAnnotationOverlay(_mediaPlayer.PlaybackSession.Position);
             RenderAnnotationTimeline();
             ClipFit.App.Services.Localization.Announce.Polite(this, ClipFit.App.Services.Localization.Loc.T("Accessibility.Live.AnnotationTextUpdated"));
@@ -322,14 +324,15 @@ public sealed partial class EditorView : UserControl
         InitializeWithWindow.Initialize(picker, hwnd);
         var file = await picker.PickSingleFileAsync();
         if (file == null) return;
-        await OpenProjectFileAsync(file.Path);
+        await LoadProjectFromFileAsync(file.Path);
     }
 
     private async Task OpenProjectFileAsync(string path)
     {
         try
         {
-            EditProjectFileData data = EditProjectFileStore.Load(path);
+            ProjectLoadResult load = EditProjectFileStore.Load(path);
+            EditProjectFileData data = load.Data ?? throw new InvalidDataException(load.ErrorMessage);
 
             VideoProbeResult probe;
             TimeSpan totalDuration;
@@ -341,14 +344,13 @@ public sealed partial class EditorView : UserControl
                 FacePrepSourceInfo faceInfo = await FacePrepProbeRetry.ProbeVideoAsync(
                     savedParts[0].Path, EditProjectFileStore.ProjectFacePrepDirectory(path));
                 probe = faceInfo.Probe;
-                totalDuration = new TimeSpan(savedParts.Sum(p => p.DurationTicks));
-                sourceParts = new List<SourcePart>(savedParts.Select(p => new SourcePart(p.Path, new TimeSpan(p.DurationTicks))));
+                totalDuration = TimeSpan.FromSeconds(savedParts.Sum(p => p.DurationSeconds));
+                sourceParts = new List<SourcePart>(savedParts.Select(p => new SourcePart(p.Path, TimeSpan.FromSeconds(p.VirtualStartSeconds), TimeSpan.FromSeconds(p.DurationSeconds))));
                 TrimMarkerParts?.LoadParts(sourceParts);
             }
             else
             {
-                (totalDuration, probe) = await EditorVideoLoader.LoadVideoAsync(
-                    data.SourcePath, _mediaPlayer, _settingsStore);
+                (totalDuration, probe) = await EditorVideoLoader.LoadVideoAsync(data.SourcePath);
                 TrimMarkerParts?.Clear();
             }
 
@@ -361,7 +363,7 @@ public sealed partial class EditorView : UserControl
         }
     }
 
-    private static EditProject BuildProjectFromFileData(
+    internal static EditProject BuildProjectFromFileData(
         EditProjectFileData data, TimeSpan totalDuration, VideoProbeResult probe,
         List<SourcePart>? sourceParts)
     {
@@ -422,7 +424,7 @@ public sealed partial class EditorView : UserControl
     /// has no stored array or the track count is unknown, so LoadAudioTracks
     /// defaults it.
     /// </summary>
-    private static List<AudioTrackEdit>? BuildLoadedAudioTracks(List<ProjectAudioTrackData>? saved, int trackCount)
+    internal static List<AudioTrackEdit>? BuildLoadedAudioTracks(List<ProjectAudioTrackData>? saved, int trackCount)
     {
         if (saved == null || saved.Count == 0 || trackCount <= 0) return null;
         // The list always has exactly trackCount entries; tracks the file doesn't mention keep the
@@ -452,12 +454,6 @@ public sealed partial class EditorView : UserControl
         await OpenVideoAsync(path);
     }
 
-    public async Task OpenMultiPartSessionAsync(RecordingSessionInfo session)
-    {
-        if (!await ConfirmReplaceProjectAsync()) return;
-        await OpenMultiPartSessionCoreAsync(session);
-    }
-
     private async Task OpenMultiPartSessionCoreAsync(RecordingSessionInfo session)
     {
         try
@@ -471,8 +467,8 @@ public sealed partial class EditorView : UserControl
                 try
                 {
                     RecordingSessionManifestStore.EnsureInProgressManifest(session);
-                    openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts, _mediaPlayer);
-                    List<RecordingSessionPart> restoredParts = EditorVideoLoader.MergeDiscoveredParts(session.Parts, openResult.RecoveredParts);
+                    openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts);
+                    List<RecordingSessionPartInfo> restoredParts = EditorVideoLoader.MergeDiscoveredParts(session.Parts, openResult.RecoveredParts);
                     RecordingSessionManifestStore.UpdateRecoveredParts(session.ManifestPath, restoredParts);
                     SessionExportRequest? request = RecordingSessionManifestStore.TryBuildLegacyRecoveredSessionRequest(session.ManifestPath, restoredParts);
                     // Finalize can return null, and no request may be built at all; in both cases
@@ -495,7 +491,7 @@ public sealed partial class EditorView : UserControl
             }
             else
             {
-                openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts, _mediaPlayer);
+                openResult = await EditorVideoLoader.EnsurePartsOpenableAsync(session.Parts);
                 excludedPartNumbers.AddRange(openResult.MissingPartNumbers);
                 excludedPartNumbers.AddRange(openResult.CorruptedPartNumbers);
                 Diagnostics.Log("Opening session after loudness re-encode: " + session.OriginalFullPath);
@@ -513,7 +509,7 @@ public sealed partial class EditorView : UserControl
             // artifact is only marked for deletion when the session is still recoverable.
             if (openResult.Parts.Count == 1)
             {
-                sourcePath = openResult.Parts[0].Path;
+                sourcePath = openResult.Parts[0].FullPath;
                 if (session.IsRecoverable)
                     deleteOnClose = SessionExportPipeline.GetArtifactPath(session.ManifestPath, ExportArtifactKinds.Normalized)!;
             }
@@ -576,14 +572,14 @@ public sealed partial class EditorView : UserControl
     /// Merges missing and corrupted part numbers into one sorted list without
     /// duplicates.
     /// </summary>
-    private static IReadOnlyList<int> CombineExcludedPartNumbers(
+    internal static IReadOnlyList<int> CombineExcludedPartNumbers(
         IReadOnlyList<int> missingPartNumbers, IReadOnlyList<int> corruptedPartNumbers)
     {
         // Example: missing [3, 1] and corrupted [1, 5] give [1, 3, 5].
         return missingPartNumbers.Concat(corruptedPartNumbers).Distinct().OrderBy(n => n).ToList();
     }
 
-    private static string? BuildExcludedPartsNote(
+    internal static string? BuildExcludedPartsNote(
         IReadOnlyList<int> missingPartNumbers, IReadOnlyList<int> corruptedPartNumbers)
     {
         // Returns null when nothing was excluded, so callers can treat "no note" as the ordinary
@@ -912,7 +908,7 @@ public sealed partial class EditorView : UserControl
         return hit.Value.Item1;
     }
 
-    private static double PickRulerIntervalSeconds(double totalSeconds)
+    internal static double PickRulerIntervalSeconds(double totalSeconds)
     {
         double[] intervals = { 1, 2, 5, 10, 15, 30, 60, 120, 300, 600, 1200 };
         foreach (double interval in intervals)

@@ -62,6 +62,37 @@ public static partial class UnsavedChangesPrompt
     }
 
     /// <summary>
+    /// Saves the open project and marks it clean. A first save writes the project file next to its
+    /// source (where voiceover takes recorded so far already live); a failure is shown and gives
+    /// false, so the caller keeps the editor and its changes.
+    /// </summary>
+    public static async Task<bool> SaveProjectAsync(EditorSession session, Window ownerWindow, XamlRoot xamlRoot)
+    {
+        if (session.Project is not { } project) return false;
+        string path = session.CurrentProjectFilePath ?? EditProjectFileStore.DefaultPathFor(project.SourcePath);
+        try
+        {
+            EditProjectFileStore.Save(path, BuildFileData(project));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Diagnostics.Log($"Couldn't save project '{path}': {ex.Message}", ex);
+            await new ContentDialog
+            {
+                XamlRoot = xamlRoot,
+                RequestedTheme = (ownerWindow.Content as FrameworkElement)?.ActualTheme ?? ElementTheme.Default,
+                Title = "Couldn't save the project",
+                Content = ex.Message,
+                CloseButtonText = Loc.T("Common.Close")
+            }.ShowAsync();
+            return false;
+        }
+        session.CurrentProjectFilePath = path;
+        project.MarkSaved();
+        return true;
+    }
+
+    /// <summary>
     /// Time spans are stored as seconds, and annotation types as enum names so the file does not
     /// depend on enum numbering.
     /// </summary>

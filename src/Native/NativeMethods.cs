@@ -15,7 +15,7 @@ internal static class NativeMethods
 
     public const uint WM_HOTKEY = 0x0312;
     public const int GWL_EXSTYLE = -20;
-    public const long WS_EX_TOOLWINDOW = 0x00000080;
+    public const int WS_EX_TOOLWINDOW = 0x00000080;
     public const uint GW_OWNER = 4;
     public const int SW_RESTORE = 9;
     public const uint MONITORINFOF_PRIMARY = 0x1;
@@ -78,8 +78,9 @@ internal static class NativeMethods
     [DllImport("user32.dll")]
     public static extern nint GetWindow(nint hWnd, uint uCmd);
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    public static extern nint GetWindowLongPtr(nint hWnd, int nIndex);
+    // The 32-bit form exists on every platform and the extended style fits in it.
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+    public static extern int GetWindowLong(nint hWnd, int nIndex);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern int GetWindowTextLength(nint hWnd);

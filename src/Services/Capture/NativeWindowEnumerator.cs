@@ -23,7 +23,7 @@ public static class NativeWindowEnumerator
         {
             if (hwnd == shell || !IsStillValidWindow(hwnd) || NativeMethods.GetWindow(hwnd, NativeMethods.GW_OWNER) != 0)
                 return true;
-            if ((NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE) & NativeMethods.WS_EX_TOOLWINDOW) != 0)
+            if ((NativeMethods.GetWindowLong(hwnd, NativeMethods.GWL_EXSTYLE) & NativeMethods.WS_EX_TOOLWINDOW) != 0)
                 return true;
             // Cloaked windows (other virtual desktops, suspended store apps) are not on screen.
             if (NativeMethods.DwmGetWindowAttribute(hwnd, NativeMethods.DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0)

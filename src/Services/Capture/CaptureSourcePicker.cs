@@ -37,9 +37,9 @@ public sealed class Direct3DDeviceProvider : IDisposable
             Vortice.Direct3D.DriverType.Hardware,
             creationFlags,
             null,
-            out Vortice.Direct3D11.ID3D11Device device);
+            out Vortice.Direct3D11.ID3D11Device? device);
         result.CheckError();
-        D3DDevice = device;
+        D3DDevice = device!; // CheckError threw if creation failed, so the device is set.
 
         D3DContext = D3DDevice.ImmediateContext;
 

@@ -9,5 +9,8 @@ public enum RecordingState
     Recording,
     Paused,
     Stopping,
-    Finalizing
+    Finalizing,
+    // Appended so the earlier members keep their values.
+    Starting,
+    Failed
 }

@@ -26,6 +26,13 @@ public sealed partial class AudioDeviceUnavailableException : Exception
 {
     public string Role { get; }
     public string DeviceId { get; }
+
+    public AudioDeviceUnavailableException(string role, string deviceId)
+        : base($"The selected {role} device is no longer available.")
+    {
+        Role = role;
+        DeviceId = deviceId;
+    }
 }
 
 /// <summary>

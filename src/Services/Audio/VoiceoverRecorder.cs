@@ -140,6 +140,16 @@ public sealed class VoiceoverRecorder : IDisposable
         return new VoiceoverRecordingResult { Duration = TimeSpan.FromTicks(_writtenDuration100ns) };
     }
 
+    /// <summary>
+    /// <see cref="Stop"/> off the caller's thread, so finalizing the MP4 doesn't block the UI;
+    /// null when the take holds no audio at all.
+    /// </summary>
+    public async Task<VoiceoverRecordingResult?> StopAsync()
+    {
+        var result = await Task.Run(Stop);
+        return result.Duration > TimeSpan.Zero ? result : null;
+    }
+
     public void Dispose()
     {
         if (_disposed)

@@ -96,7 +96,7 @@ public sealed partial class RecordingSession : IDisposable
         // tracks.
         _settings = settings;
         _outputPath = outputPath;
-        _includeAudio = settings.Audio.Mode != AudioMode.Off;
+        _includeAudio = settings.Audio.Mode != AudioMode.NoAudio;
         _dualAudioTracks = settings.Audio.Mode == AudioMode.Both;
         // Learned values come from earlier sessions; null means there is no history yet, and the
         // size checks then count them as zero.
@@ -197,7 +197,7 @@ public sealed partial class RecordingSession : IDisposable
         _paceTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         _audioPipeline?.Pause();
         _recordedTime.Stop();
-        State = RecordingState.Paused;
+        SetState(RecordingState.Paused);
     }
 
     public void Resume()
@@ -210,7 +210,7 @@ public sealed partial class RecordingSession : IDisposable
         _recordedTime.Start();
         _paceTimer?.Change(intervalMs, intervalMs);
         _audioPipeline?.Resume();
-        State = RecordingState.Recording;
+        SetState(RecordingState.Recording);
     }
 
     public void SetMicrophoneVolume(bool muted, double volume)
@@ -421,7 +421,7 @@ public sealed partial class RecordingSession : IDisposable
                 return;
             }
 
-            if (_settings.TargetDuration.Duration is { } target && tickElapsed >= target)
+            if (_stopAfter is { } target && tickElapsed >= target)
             {
                 StopInternal(StopReason.TargetDurationReached, null);
                 return;

@@ -39,8 +39,9 @@ public sealed class AudioCaptureSource : IDisposable
     public AudioCaptureSource(MMDevice device, bool isLoopback)
     {
         _capture = isLoopback ? new WasapiLoopbackCapture(device) : new WasapiCapture(device);
-        // The shared-mode mix format; the conversion chain below brings it to 48 kHz stereo.
-        _buffer = new BufferedWaveProvider(_capture.WaveFormat)
+        // The shared-mode mix format, as plain float/PCM (the sample converters refuse the
+        // extensible form); the chain below brings it to 48 kHz stereo.
+        _buffer = new BufferedWaveProvider(_capture.WaveFormat.AsStandardWaveFormat())
         {
             ReadFully = false,
             // A stalled reader drops the newest audio rather than failing the capture thread.

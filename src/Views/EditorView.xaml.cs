@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using ClipFit.App.Controls;
-using ClipFit.App.Helpers;
-using ClipFit.App.Models.Capture;
 using ClipFit.App.Models.Editing;
-using ClipFit.App.Models.Export;
 using ClipFit.App.Services;
 using ClipFit.App.Services.Audio;
 using ClipFit.App.Services.Localization;
-using ClipFit.App.ViewModels;
+using ClipFit.App.Services.Settings;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -39,7 +35,7 @@ public sealed partial class EditorView : UserControl
     private readonly SettingsStore _settingsStore;
     private readonly DispatcherTimer _uiTimer;
     private readonly EditorSession _session;
-    private string _selectedColor;
+    private string _selectedColor = PresetColors[0];
     private AnnotationType? _activeTool;
 
     // Transient editing state not held by the session.
@@ -74,7 +70,6 @@ public sealed partial class EditorView : UserControl
     private TimeSpan _pendingTrimValue;
 
     // Canvas drag editing (move / resize annotations).
-    private enum CanvasDragMode { None, Create, Move, Resize }
     private CanvasDragMode _canvasDragMode;
     private Point _canvasDragStart;
     private List<(double X, double Y)> _canvasDragOriginalPoints;
@@ -85,7 +80,6 @@ public sealed partial class EditorView : UserControl
     private bool _canvasTransactionOpen;
 
     // Annotation timeline bar trim/move.
-    private enum TimelineDragMode { None, MoveBar, TrimStart, TrimEnd }
     private TimelineDragMode _annotationDragMode;
     private double _annotationDragStartX;
     private TimeSpan _annotationDragOriginalStart;

@@ -24,7 +24,6 @@ public sealed partial class MainWindow
     private CapturableWindowInfo? _selectedWindow;
     private RecordingSession? _addOnFinalizedSession;
     private bool _hasAttemptedRecordingThisLaunch;
-    private string? _currentQualityProfileLabel;
     private bool _lastRecordingIsMultiPart;
     private TimeSpan _lastRecordingTotalVirtualDuration;
     private TimeSpan? _lastRecordingLastObservedPosition;

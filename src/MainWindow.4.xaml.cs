@@ -486,7 +486,7 @@ namespace ClipFit.App
                 // Lock the now-chosen Audio + Quality values into the session, so the in-recording
                 // "Current Audio Mix" / "Current Quality" labels show the actual start state.
                 _activeSession.CurrentQualityMode = _recordingSettings.Quality;
-                _activeSession.CurrentQualityProfileLabel = _currentQualityProfileLabel;
+                _activeSession.CurrentQualityProfileLabel = DashboardQualityProfileText.Text;
                 RefreshDashboardAudioSources();
                 RefreshDashboardSmartQuality();
                 _dispatcherQueue.TryEnqueue(UpdateUiForCurrentState);

@@ -18,7 +18,8 @@ public sealed class FrameScaler : IDisposable
     public FrameScaler(ID3D11Device device, int sourceWidth, int sourceHeight, int outputWidth, int outputHeight)
     {
         _videoDevice = device.QueryInterface<ID3D11VideoDevice>();
-        _videoContext = device.ImmediateContext.QueryInterface<ID3D11VideoContext>();
+        using (var context = device.ImmediateContext)
+            _videoContext = context.QueryInterface<ID3D11VideoContext>();
 
         var content = new VideoProcessorContentDescription
         {

@@ -61,6 +61,10 @@ public sealed partial class RecordingSession
     private void StartCore(GraphicsCaptureItem item)
     {
         _deviceProvider = new Direct3DDeviceProvider();
+        // Media Foundation's encoder works on the device from its own threads, beside the capture
+        // and pace threads.
+        using (var multithread = _deviceProvider.D3DDevice.QueryInterface<Vortice.Direct3D11.ID3D11Multithread>())
+            multithread.SetMultithreadProtected(true);
         _captureWidth = item.Size.Width;
         _captureHeight = item.Size.Height;
         (_encodeWidth, _encodeHeight) = FitWithinBoundingBox(_captureWidth, _captureHeight, _settings.ResolutionBoundingBox);

@@ -51,4 +51,14 @@ public class LastRecordingPanelTests
         Assert.Equal(["a.mp4", "c.mp4"], deleted);
         Assert.Equal("b.mp4: in use", Assert.Single(failures));
     }
+
+    [Fact]
+    public void The_playing_part_is_the_last_one_started_at_or_before_the_position()
+    {
+        TimeSpan[] starts = [TimeSpan.Zero, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(120)];
+        Assert.Equal(2, MainWindow.PartNumberAtPosition(TimeSpan.FromSeconds(90), starts, [1, 2, 4]));
+        Assert.Equal(4, MainWindow.PartNumberAtPosition(TimeSpan.FromSeconds(120), starts, [1, 2, 4]));
+        Assert.Equal(1, MainWindow.PartNumberAtPosition(TimeSpan.FromSeconds(-1), starts, [1, 2, 4]));
+        Assert.Equal(1, MainWindow.PartNumberAtPosition(TimeSpan.Zero, [], []));
+    }
 }

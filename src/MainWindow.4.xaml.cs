@@ -463,7 +463,10 @@ namespace ClipFit.App
                 }
 
                 _activeSession = new RecordingSession(_recordingSettings, destination, CurrentLearnedOverheadBytes(),
-                    CurrentLearnedMaxTickJumpBytes(), CurrentLearnedMaxFinalizeGrowthBytes());
+                    CurrentLearnedMaxTickJumpBytes(), CurrentLearnedMaxFinalizeGrowthBytes())
+                {
+                    ProcessName = _selectedProcessName,
+                };
 
                 // The format is initialized before the event handlers are attached, so no session
                 // events arrive while setup is only half done.

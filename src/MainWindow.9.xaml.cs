@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         var failure = await Task.Run(() => { try { ClipFit.App.Services.Recorder.RecordingSessionFiles.DeleteOriginalSourcePart(_lastRecordingSession.OriginalFullPath); return null; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ex.Message; } });
         // The session record is replaced with the original cleared, so later actions no longer
         // offer it.
-        if (failure == null) { _lastRecordingSession = new RecordingSessionInfo { SessionId = _lastRecordingSession.SessionId, FolderPath = _lastRecordingSession.FolderPath, OriginalFullPath = null!, Parts = _lastRecordingSession.Parts, ConfiguredMaxBytesPerPart = _lastRecordingSession.ConfiguredMaxBytesPerPart, SplitComplete = _lastRecordingSession.SplitComplete }; StatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); LastRecordingActionStatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); }
+        if (failure == null) { _lastRecordingSession = _lastRecordingSession with { OriginalFullPath = null }; StatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); LastRecordingActionStatusText.Text = Loc.T("Dialogs.DeleteOriginal.Deleted"); }
         else { StatusText.Text = Loc.TF("Dialogs.DeleteOriginal.FailedFormat", failure); LastRecordingActionStatusText.Text = Loc.TF("Dialogs.DeleteOriginal.FailedFormat", failure); }
     }
 

@@ -20,6 +20,9 @@ public sealed partial class RecordingSession
 
     /// <summary>The quality the session started with, for the recorder's in-recording labels.</summary>
     public QualityMode CurrentQualityMode { get; set; }
+
+    /// <summary>The captured window's process; Smart quality takes its bitrate profile from it.</summary>
+    public string? ProcessName { get; init; }
     public string? CurrentQualityProfileLabel { get; set; }
 
     /// <summary>
@@ -72,6 +75,7 @@ public sealed partial class RecordingSession
         // With auto-split the recording may run past the limit (it is split into parts after it
         // stops), so the bitrate follows quality rather than squeezing the whole duration in.
         _autoSplitActive = _settings.AutoSplit && _settings.SizeLimit.MaxBytes is not null;
+        _appProfile = AppQualityClassifier.Classify(ProcessName);
         _plan = BitrateCalculator.Plan(_settings, _includeAudio, _encodeWidth, _encodeHeight, _learnedOverheadBytes,
             unconstrainedDurationForBitrate: _autoSplitActive, appProfile: _appProfile);
         QualityWarning = _plan.QualityWarning;

@@ -5,9 +5,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Point = Windows.Foundation.Point;
 
-// The editor's pure rules (ruler spacing, excluded parts, reopened projects) are tested directly.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ClipFit.App.Tests")]
-
 namespace ClipFit.App.Views;
 
 public sealed partial class EditorView

@@ -1,8 +1,3 @@
-using System.Runtime.CompilerServices;
-
-// Tests may set the stand-in's answer; nothing in the app can.
-[assembly: InternalsVisibleTo("ClipFit.App.Tests")]
-
 namespace ClipFit.App.Services.Trial;
 
 /// <summary>

@@ -1,3 +1,4 @@
+// Stand-in for the Microsoft Store licence query, which an unpackaged build cannot make: always "not owned".
 namespace ClipFit.App.Services.Trial;
 
 /// <summary>

@@ -1,3 +1,4 @@
+// Stand-in for the update server, which is not part of this code: contacts nothing, reports no update.
 namespace ClipFit.App.Services;
 
 /// <summary>

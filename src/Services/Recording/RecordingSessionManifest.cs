@@ -92,13 +92,16 @@ public static class RecordingSessionManifestStore
 
     // Rewrites a manifest's part rows with the parts recovered from disk; the rest of the manifest stays.
     public static void UpdateRecoveredParts(string manifestPath, IReadOnlyList<RecordingSessionPartInfo> parts) =>
-        Rewrite(manifestPath, data => data.Parts = parts.Select(p => new ManifestPartData
+        Rewrite(manifestPath, data => data.Parts = PartRows(parts));
+
+    private static List<ManifestPartData> PartRows(IReadOnlyList<RecordingSessionPartInfo> parts) =>
+        parts.Select(p => new ManifestPartData
         {
             PartNumber = p.PartNumber,
             FileName = Path.GetFileName(p.FullPath),
             Bytes = p.Bytes,
             DurationSeconds = p.Duration.TotalSeconds,
-        }).ToList());
+        }).ToList();
 
     // A request to join a recovered session's parts that are on disk into one file beside its
     // manifest; null without a manifest or without a part on disk.
@@ -115,9 +118,9 @@ public static class RecordingSessionManifestStore
     // exists; returns the session as it now loads, or null when the manifest couldn't be rewritten.
     public static RecordingSessionInfo? Finalize(SessionExportRequest request)
     {
-        UpdateRecoveredParts(request.ManifestPath, request.Parts);
         RecordingSessionManifestData? data = Rewrite(request.ManifestPath, data =>
         {
+            data.Parts = PartRows(request.Parts);
             data.SplitComplete = true;
             if (File.Exists(request.OutputPath)) data.AssembledFileName = Path.GetFileName(request.OutputPath);
         });

@@ -47,24 +47,13 @@ public sealed partial class MainWindow : Window
         // Only multi-part sessions or sessions with missing parts are kept here; a plain
         // single-file recording leaves this null.
         _lastRecordingSession = session.IsMultiPart || session.HasMissingParts ? session : null;
-        _dashboardRecentSession = session;
-        RefreshDashboardRecentRecording();
         var existingParts = session.ExistingPartsInOrder;
         UpdatePartSelectorCombo(session);
         _selectedLastRecordingPartIndex = 0;
         // Falls back to the first listed part when no part exists on disk, so a path is still
         // shown; this assumes Parts has at least one entry.
         _lastRecordingPath = (existingParts.Count > 0 ? existingParts[0] : session.Parts[0]).FullPath;
-        LastRecordingNameText.Text = session.IsMultiPart
-            ? $"{session.SessionId} — {existingParts.Count} part{(existingParts.Count == 1 ? "" : "s")}"
-            : Path.GetFileName(_lastRecordingPath);
-
-        var missingSuffix = session.HasMissingParts
-            ? $" — {session.MissingPartNumbers.Count} part{(session.MissingPartNumbers.Count == 1 ? "" : "s")} missing (Part {string.Join(", Part ", session.MissingPartNumbers.Select(n => n.ToString("000")))})"
-            : string.Empty;
-        LastRecordingMetaText.Text = session.IsMultiPart
-            ? $"Total duration {FormatRecorderTime(session.TotalDuration)} — {session.TotalBytes / 1_000_000.0:0.0} MB across {existingParts.Count} parts — Verified{missingSuffix}"
-            : $"Duration {FormatRecorderTime(session.TotalDuration)} — {session.TotalBytes / 1_000_000.0:0.0} MB — Verified{missingSuffix}";
+        ShowLastRecordingDetails(session);
         LastRecordingActionStatusText.Text = string.Empty;
 
         _lastRecordingPlayer.Pause();
@@ -124,5 +113,26 @@ public sealed partial class MainWindow : Window
         LastRecordingPositionText.Text = SessionPlaybackStatusText(TimeSpan.Zero, session.TotalDuration, MediaPlaybackState.None);
 
         LastRecordingPanel.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// The panel's name and details lines for a session, and the dashboard's recent card, which
+    /// View recent reopens.
+    /// </summary>
+    private void ShowLastRecordingDetails(RecordingSessionInfo session)
+    {
+        _dashboardRecentSession = session;
+        RefreshDashboardRecentRecording();
+        var existingParts = session.ExistingPartsInOrder;
+        LastRecordingNameText.Text = session.IsMultiPart
+            ? $"{session.SessionId} — {existingParts.Count} part{(existingParts.Count == 1 ? "" : "s")}"
+            : Path.GetFileName(_lastRecordingPath);
+
+        var missingSuffix = session.HasMissingParts
+            ? $" — {session.MissingPartNumbers.Count} part{(session.MissingPartNumbers.Count == 1 ? "" : "s")} missing (Part {string.Join(", Part ", session.MissingPartNumbers.Select(n => n.ToString("000")))})"
+            : string.Empty;
+        LastRecordingMetaText.Text = session.IsMultiPart
+            ? $"Total duration {FormatRecorderTime(session.TotalDuration)} — {session.TotalBytes / 1_000_000.0:0.0} MB across {existingParts.Count} parts — Verified{missingSuffix}"
+            : $"Duration {FormatRecorderTime(session.TotalDuration)} — {session.TotalBytes / 1_000_000.0:0.0} MB — Verified{missingSuffix}";
     }
 }

@@ -342,7 +342,8 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Reveals the Last Recording panel for a just-finished session and loads whichever file should be
-    /// previewed: the original continuous file while it still exists, otherwise a playable part.
+    /// previewed: the original continuous file while it still exists, otherwise the parts still on
+    /// disk as one timeline (a lone part plays on its own).
     /// </summary>
     private async Task ShowLastRecordingPanelAsync(RecordingSessionInfo session)
     {
@@ -361,14 +362,24 @@ public sealed partial class MainWindow : Window
         LastRecordingThumbnailImage.Source = null;
         LastRecordingPositionText.Text = Loc.T("Recorder.Placeholder.LoadingPreview");
 
+        var (previewPath, durations) =
+            PartTransitionPlaybackLogic.ResolveSessionForPreview(session, File.Exists);
+
         // The panel is made visible only after the thumbnail has loaded, so it never appears with
-        // the previous session's image.
-        var thumbnail = await RecordingThumbnailService.LoadAsync(session.SessionId);
+        // the previous session's image. A missing thumbnail is made from the previewed file.
+        var thumbnail = await RecordingThumbnailService.LoadAsync(session.SessionId, previewPath);
         LastRecordingThumbnailImage.Source = thumbnail;
         LastRecordingPanel.Visibility = Visibility.Visible;
 
-        var (previewPath, durations) =
-            PartTransitionPlaybackLogic.ResolveSessionForPreview(session, File.Exists);
+        // Without the original, the parts still on disk play stitched into one timeline, so the
+        // seek slider and "Part X of N" follow what plays.
+        if (previewPath != session.OriginalFullPath && session.ExistingPartsInOrder.Count > 1)
+        {
+            await PopulateLastRecordingPanelAsync(session);
+            LastRecordingSeekSlider.IsEnabled = _lastRecordingPlayer.Source != null;
+            return;
+        }
+
         _lastRecordingPath = previewPath;
         _lastRecordingSession = session;
 
@@ -403,6 +414,7 @@ public sealed partial class MainWindow : Window
         LastRecordingSeekSlider.IsEnabled = _lastRecordingPlayer.Source != null;
 
         UpdatePartSelectorCombo(session);
+        ShowLastRecordingDetails(session);
     }
 
     private string SessionPlaybackStatusText(TimeSpan position, TimeSpan duration, MediaPlaybackState state)

@@ -47,8 +47,11 @@ public sealed partial class MainWindow
         RecordingsNavLabel.Text = Localization.Loc.T("Nav.Recordings");
         SupportUsLabel.Text = Localization.Loc.T("Nav.SupportUs");
         ToolTipService.SetToolTip(SupportUsButton, Localization.Loc.T("Nav.SupportUsTooltip"));
+        RecorderRecordingPage.Content = Localization.Loc.T("Nav.RecordingPage");
 
         // Recorder.
+        ((TabViewItem)ModeTabs.TabItems[0]).Header = Localization.Loc.T("Recorder.Mode.Source");
+        ((TabViewItem)ModeTabs.TabItems[1]).Header = Localization.Loc.T("Recorder.Mode.Process");
         CaptureSourceHeaderText.Text = Localization.Loc.T("Recorder.CaptureSource.Header");
         ChooseSourceButton.Content = Localization.Loc.T("Recorder.CaptureSource.ChooseButton");
         SourceWarningTitleText.Text = Localization.Loc.T("Recorder.CaptureSource.UnavailableTitle");

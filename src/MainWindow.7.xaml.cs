@@ -322,6 +322,9 @@ public sealed partial class MainWindow : Window
 
         // In-window trim editor
         EditorPreview.SetMediaPlayer(_editorPreview.Player);
+        // The time text, slider and Set start/end follow the preview as it plays; the position is
+        // reported off the UI thread.
+        _editorPreview.Player.PlaybackSession.PositionChanged += (_, _) => _dispatcherQueue.TryEnqueue(RenderEditorControls);
         EditorSeekSlider.ValueChanged += EditorSeek_ValueChanged;
         EditorStartNumberBox.ValueChanged += EditorStart_ValueChanged;
         EditorEndNumberBox.ValueChanged += EditorEnd_ValueChanged;
@@ -356,6 +359,12 @@ public sealed partial class MainWindow : Window
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { editorApplyButton, EditorBackToRecorderButton } }
             }
         };
+
+        // The recorder's two modes: OnStartClick reads the second as choosing a process.
+        ModeTabs.IsAddTabButtonVisible = false;
+        ModeTabs.TabItems.Add(new TabViewItem { IsClosable = false });
+        ModeTabs.TabItems.Add(new TabViewItem { IsClosable = false });
+        ModeTabs.SelectedIndex = 0;
 
         // Split progress
         SplitCancelButton.Click += OnCancelSplitClick;

@@ -225,7 +225,8 @@ public sealed partial class MainWindow
 
         var session = _editorPreview.Session;
         var cut = _editorPreview.EffectiveCutRange;
-        var volume = _editorPreview.VolumePercent;
+        // The preview keeps mute apart from the volume; a muted edit saves silent.
+        var volume = _editorPreview.IsMuted ? 0 : _editorPreview.VolumePercent;
         var activeSource = _activeEditorSource;
         // The key falls back through the loaded key, the source's key, the original path and the
         // first existing part; all empty aborts before export.
@@ -300,6 +301,8 @@ public sealed partial class MainWindow
             EditorMetadataStatusText.Text = status;
             StatusText.Text = status;
             Append(status);
+            // The Last Recording panel reloads from this path on the way out.
+            _lastRecordingPath = outputPath;
             await ExitEditorAsync(true);
         }
         catch (EditorExportException ex)

@@ -1,5 +1,8 @@
 using ClipFit.App.Models.Editing;
+using System.Runtime.InteropServices;
 using ClipFit.App.Services.Editing;
+using ClipFit.App.Services.Recorder;
+using Vortice.MediaFoundation;
 
 namespace ClipFit.App.Tests;
 
@@ -65,5 +68,34 @@ public class VideoExporterTests
         Assert.Equal("keep me", File.ReadAllText(existing));
         Assert.True(oversize.ExceededSizeLimit);
         Assert.Equal(new[] { "existing.mp4", "source.mp4" }, Directory.GetFiles(media.Folder).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public async Task Trim_editor_save_at_volume_zero_writes_silent_audio()
+    {
+        using var media = new SyntheticMedia();
+        var source = media.Recording("take.mp4", 2);
+        var whole = new EditorCutRange(TimeSpan.Zero, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
+
+        var output = await EditorExportService.ExportSingleRecordingAsync(source, media.Folder, whole, volumePercent: 0);
+
+        using var reader = MediaFactory.MFCreateSourceReaderFromURL(output, null);
+        using var pcm = MediaFactory.MFCreateMediaType();
+        pcm.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+        pcm.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
+        reader.SetCurrentMediaType((int)SourceReaderIndex.FirstAudioStream, pcm);
+        var decoded = new List<byte>();
+        while (reader.ReadSample((int)SourceReaderIndex.FirstAudioStream, SourceReaderControlFlag.None, out _, out _, out _) is { } sample)
+        {
+            using var buffer = sample.ConvertToContiguousBuffer();
+            buffer.Lock(out var data, out _, out var length);
+            var bytes = new byte[length];
+            Marshal.Copy(data, bytes, 0, length);
+            buffer.Unlock();
+            decoded.AddRange(bytes);
+            sample.Dispose();
+        }
+        Assert.NotEmpty(decoded);
+        Assert.All(decoded, b => Assert.Equal(0, b));
     }
 }

@@ -71,6 +71,8 @@ public static class EditorExportService
             Width = probe.Width,
             Height = probe.Height,
             IncludeAudio = probe.HasAudio,
+            // The exporter mixes at these volumes, not the project's.
+            AudioTrackVolumes = Enumerable.Range(0, project.AudioTracks.Count).Select(project.EffectiveVolume).ToList(),
         }, CancellationToken.None);
         if (!result.Success) throw new EditorExportException(result.ErrorMessage ?? "The export did not finish.");
         return output;

@@ -454,6 +454,12 @@ public sealed partial class EditorView : UserControl
         await OpenVideoAsync(path);
     }
 
+    public async Task OpenMultiPartSessionAsync(RecordingSessionInfo session)
+    {
+        if (!await ConfirmReplaceProjectAsync()) return;
+        await OpenMultiPartSessionCoreAsync(session);
+    }
+
     private async Task OpenMultiPartSessionCoreAsync(RecordingSessionInfo session)
     {
         try

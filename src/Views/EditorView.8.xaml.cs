@@ -84,9 +84,8 @@ namespace ClipFit.App.Views
         /// skipped and reported, not fatal. One usable part falls back to the single-file path, two
         /// or more are joined end to end.
         /// </summary>
-        public async Task OpenMultiPartSessionAsync(RecordingSessionInfo session)
+        private async Task OpenMultiPartSessionDirectAsync(RecordingSessionInfo session)
         {
-            if (!await ConfirmReplaceProjectAsync()) return;
             // Voiceover clips belong to the project being replaced, so they are cleared before the
             // new session is loaded.
             CleanUpOrphanedVoiceoverAssetsForCurrentProject();

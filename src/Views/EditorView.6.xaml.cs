@@ -117,7 +117,7 @@ public sealed partial class EditorView : UserControl
     private void BuildLayout()
     {
         ExportButton.Click += OnExportButtonClick;
-        EditTextButton.Click += OnEditAnnotationButtonClick;
+        EditTextButton.Click += OnEditTextClick;
         DeleteAnnotationButton.Click += OnDeleteAnnotationClick;
         UndoButton.Click += OnUndoClick;
         RedoButton.Click += OnRedoClick;

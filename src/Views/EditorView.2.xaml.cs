@@ -705,6 +705,10 @@ public sealed partial class EditorView : UserControl
                 _voiceoverAnchorOffset,
                 recording.Duration);
 
+            // The clip is registered under the take's Id before the take is added, because the
+            // preview rebuild looks clips up by that Id.
+            _session.VoiceoverClipsByTakeId[take.Id] = await MediaClip.CreateFromFileAsync(
+                await StorageFile.GetFileFromPathAsync(System.IO.Path.Combine(assetsDirectory, take.AssetFileName)));
             // Read before the rebuild, because replacing the source changes the playback state.
             var previousState = _mediaPlayer.PlaybackSession?.PlaybackState ?? MediaPlaybackState.None;
             _project.AppendVoiceoverTake(take);
@@ -714,7 +718,7 @@ public sealed partial class EditorView : UserControl
 
             VoiceoverStatusText.Visibility = Visibility.Collapsed;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or JsonException or System.Runtime.InteropServices.COMException)
         {
             // On save failure the temp file is removed and no take is added.
             TryDeleteFile(tempPath);

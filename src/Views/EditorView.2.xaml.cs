@@ -432,7 +432,7 @@ public sealed partial class EditorView : UserControl
 
                 _project.SetTrackMuted(trackIndex, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             // One undo entry per drag, not one per tick: the manual edit is opened once when the drag starts.
@@ -464,7 +464,7 @@ public sealed partial class EditorView : UserControl
                 // The 0–100 slider value is stored as a 0.0–1.0 volume. Example: 75 is stored as
                 // 0.75.
                 _project.AudioTracks[trackIndex] = current with { Volume = Math.Clamp(args.NewValue / 100.0, 0.0, 1.0) };
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             row.Children.Add(muteToggle);
@@ -522,7 +522,7 @@ public sealed partial class EditorView : UserControl
             {
                 _project?.SetVoiceoverTakeMuted(take, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             var volumeTransactionOpen = false;
@@ -547,7 +547,7 @@ public sealed partial class EditorView : UserControl
                 }
 
                 _project.SetVoiceoverTakeVolume(take, args.NewValue / 100.0);
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             deleteButton.Click += (_, __) =>

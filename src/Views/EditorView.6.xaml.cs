@@ -210,6 +210,23 @@ public sealed partial class EditorView : UserControl
     }
 
     /// <summary>
+    /// Audio-track and take sliders change on every drag tick; the rebuild waits until the changes
+    /// pause for a moment, then runs RebuildPreviewKeepingPlayback once.
+    /// </summary>
+    private void ScheduleAudioTrackPreviewRebuild()
+    {
+        if (_audioTrackRebuildTimer == null)
+        {
+            _audioTrackRebuildTimer = _dispatcherQueue.CreateTimer();
+            _audioTrackRebuildTimer.Interval = TimeSpan.FromMilliseconds(150);
+            _audioTrackRebuildTimer.IsRepeating = false;
+            _audioTrackRebuildTimer.Tick += (_, __) => RebuildPreviewKeepingPlayback();
+        }
+        _audioTrackRebuildTimer.Stop();
+        _audioTrackRebuildTimer.Start();
+    }
+
+    /// <summary>
     /// Same capture-then-rebuild as RebuildPreviewKeepingPlayback. Position and play state must be
     /// read before RebuildPreviewComposition replaces what the player is showing.
     /// </summary>

@@ -52,6 +52,8 @@ public sealed partial class EditorView : UserControl
     /// </summary>
     private DateTime _lastDragSeek = DateTime.MinValue;
     private CancellationTokenSource? _exportCts;
+    // Restarted by each mute or volume change, so a slider drag rebuilds the preview once.
+    private DispatcherQueueTimer? _audioTrackRebuildTimer;
 
     // Voiceover recording state.
     private VoiceoverRecorder? _voiceoverRecorder;

@@ -22,6 +22,19 @@ public class EditorVideoLoaderTests
     }
 
     [Fact]
+    public async Task Part_files_on_disk_that_the_list_lacks_come_back_as_recovered()
+    {
+        using var media = new SyntheticMedia();
+        string first = media.Recording("ClipFit_2024-01-02_030405_Part001.mp4", 1);
+        media.Recording("ClipFit_2024-01-02_030405_Part002.mp4", 1);
+        var listed = new[] { new RecordingSessionPartInfo(1, first, new FileInfo(first).Length, TimeSpan.FromSeconds(1), true) };
+
+        EditorVideoLoader.PartOpenResult result = await EditorVideoLoader.EnsurePartsOpenableAsync(listed);
+
+        Assert.Equal(new[] { 2 }, result.RecoveredParts.Select(p => p.PartNumber));
+    }
+
+    [Fact]
     public void Discovered_parts_replace_listed_ones_by_number_in_order()
     {
         var listed = new[] { new RecordingSessionPartInfo(2, "b", 0, TimeSpan.Zero, false), new RecordingSessionPartInfo(1, "a", 1, TimeSpan.Zero, true) };

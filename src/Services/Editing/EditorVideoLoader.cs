@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using ClipFit.App.Models.Recording;
+using ClipFit.App.Services.Recording;
 
 namespace ClipFit.App.Services.Editing;
 
@@ -66,7 +67,8 @@ public static class EditorVideoLoader
 
     /// <summary>
     /// Sorts a session's parts into those that open and those left out: missing on disk, or present
-    /// but unreadable or empty (a recording cut off before its first frame was written).
+    /// but unreadable or empty (a recording cut off before its first frame was written). The
+    /// session's part files found on disk under numbers the list lacks come back as RecoveredParts.
     /// </summary>
     public static Task<PartOpenResult> EnsurePartsOpenableAsync(IReadOnlyList<RecordingSessionPartInfo> parts) => Task.Run(() =>
     {
@@ -82,7 +84,12 @@ public static class EditorVideoLoader
             else
                 openable.Add(part);
         }
-        return new PartOpenResult(openable, corrupted) { MissingPartNumbers = missing };
+        // The session's folder and id are read off a listed part that has a real path on disk.
+        RecordingSessionPartInfo? onDisk = parts.FirstOrDefault(p => p.Exists);
+        RecordingSessionInfo? found = onDisk == null ? null : RecordingSessionManifestStore.DiscoverFromDisk(
+            Path.GetDirectoryName(onDisk.FullPath) ?? ".", RecordingSessionManifestStore.SessionIdFor(onDisk.FullPath));
+        var recovered = found?.Parts.Where(f => parts.All(p => p.PartNumber != f.PartNumber)).ToList() ?? new List<RecordingSessionPartInfo>();
+        return new PartOpenResult(openable, corrupted) { MissingPartNumbers = missing, RecoveredParts = recovered };
     });
 
     /// <summary>The listed parts with any found on disk added or replacing theirs, by part number.</summary>

@@ -432,7 +432,7 @@ public sealed partial class EditorView : UserControl
 
                 _project.SetTrackMuted(trackIndex, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             // One undo entry per drag, not one per tick: the manual edit is opened once when the drag starts.
@@ -464,7 +464,7 @@ public sealed partial class EditorView : UserControl
                 // The 0–100 slider value is stored as a 0.0–1.0 volume. Example: 75 is stored as
                 // 0.75.
                 _project.AudioTracks[trackIndex] = current with { Volume = Math.Clamp(args.NewValue / 100.0, 0.0, 1.0) };
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             row.Children.Add(muteToggle);
@@ -522,7 +522,7 @@ public sealed partial class EditorView : UserControl
             {
                 _project?.SetVoiceoverTakeMuted(take, muteToggle.IsOn);
                 volumeSlider.IsEnabled = !muteToggle.IsOn;
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             var volumeTransactionOpen = false;
@@ -547,7 +547,7 @@ public sealed partial class EditorView : UserControl
                 }
 
                 _project.SetVoiceoverTakeVolume(take, args.NewValue / 100.0);
-                RebuildPreviewKeepingPlayback();
+                ScheduleAudioTrackPreviewRebuild();
             };
 
             deleteButton.Click += (_, __) =>
@@ -705,6 +705,10 @@ public sealed partial class EditorView : UserControl
                 _voiceoverAnchorOffset,
                 recording.Duration);
 
+            // The clip is registered under the take's Id before the take is added, because the
+            // preview rebuild looks clips up by that Id.
+            _session.VoiceoverClipsByTakeId[take.Id] = await MediaClip.CreateFromFileAsync(
+                await StorageFile.GetFileFromPathAsync(System.IO.Path.Combine(assetsDirectory, take.AssetFileName)));
             // Read before the rebuild, because replacing the source changes the playback state.
             var previousState = _mediaPlayer.PlaybackSession?.PlaybackState ?? MediaPlaybackState.None;
             _project.AppendVoiceoverTake(take);
@@ -714,7 +718,7 @@ public sealed partial class EditorView : UserControl
 
             VoiceoverStatusText.Visibility = Visibility.Collapsed;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or JsonException or System.Runtime.InteropServices.COMException)
         {
             // On save failure the temp file is removed and no take is added.
             TryDeleteFile(tempPath);

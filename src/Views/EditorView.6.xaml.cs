@@ -117,7 +117,7 @@ public sealed partial class EditorView : UserControl
     private void BuildLayout()
     {
         ExportButton.Click += OnExportButtonClick;
-        EditTextButton.Click += OnEditAnnotationButtonClick;
+        EditTextButton.Click += OnEditTextClick;
         DeleteAnnotationButton.Click += OnDeleteAnnotationClick;
         UndoButton.Click += OnUndoClick;
         RedoButton.Click += OnRedoClick;
@@ -207,6 +207,23 @@ public sealed partial class EditorView : UserControl
         var position = _mediaPlayer.PlaybackSession?.Position;
         var wasPlaying = _mediaPlayer.PlaybackSession?.PlaybackState == MediaPlaybackState.Playing;
         RebuildPreviewComposition(position, wasPlaying);
+    }
+
+    /// <summary>
+    /// Audio-track and take sliders change on every drag tick; the rebuild waits until the changes
+    /// pause for a moment, then runs RebuildPreviewKeepingPlayback once.
+    /// </summary>
+    private void ScheduleAudioTrackPreviewRebuild()
+    {
+        if (_audioTrackRebuildTimer == null)
+        {
+            _audioTrackRebuildTimer = _dispatcherQueue.CreateTimer();
+            _audioTrackRebuildTimer.Interval = TimeSpan.FromMilliseconds(150);
+            _audioTrackRebuildTimer.IsRepeating = false;
+            _audioTrackRebuildTimer.Tick += (_, __) => RebuildPreviewKeepingPlayback();
+        }
+        _audioTrackRebuildTimer.Stop();
+        _audioTrackRebuildTimer.Start();
     }
 
     /// <summary>

@@ -84,6 +84,7 @@ public static class MediaTypeAttributeKeys
     public static readonly Guid AudioBitsPerSample = FormatGuid.Key(8);
     public static readonly Guid AudioSamplesPerSecond = FormatGuid.Key(9);
     public static readonly Guid AudioNumChannels = FormatGuid.Key(10);
+    public static readonly Guid AudioAvgBytesPerSecond = FormatGuid.Key(11);
 }
 
 public static class SinkWriterAttributeKeys

@@ -63,13 +63,19 @@ public class IMFSinkWriter : ComObject, IDisposable
     }
 
     /// <summary>
-    /// An encoded stream (one whose output type carries MF_MT_AVG_BITRATE) stores what its bit rate
-    /// allows over the time written so far; others store the input as is.
+    /// An encoded stream stores what its bit rate allows over the time written so far: AAC at its
+    /// MF_MT_AUDIO_AVG_BYTES_PER_SECOND (the AAC encoder's 12000 when unset), others at their
+    /// MF_MT_AVG_BITRATE; others store the input as is.
     /// </summary>
     private int PayloadLength(int streamIndex, long duration, int inputLength)
     {
         var type = _outputTypes[streamIndex];
-        if (!type.Values.TryGetValue(MediaTypeAttributeKeys.AvgBitrate, out var rate) || rate is not uint bitsPerSecond)
+        uint bitsPerSecond;
+        if (type.Is(AudioFormatGuids.Aac))
+            bitsPerSecond = 8 * (type.Values.TryGetValue(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, out var avg) && avg is uint b ? b : 12_000u);
+        else if (type.Values.TryGetValue(MediaTypeAttributeKeys.AvgBitrate, out var rate) && rate is uint r)
+            bitsPerSecond = r;
+        else
             return inputLength;
         var (ticks, bytes) = _written[streamIndex];
         ticks += Math.Max(0, duration);

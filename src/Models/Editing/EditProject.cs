@@ -510,9 +510,8 @@ namespace ClipFit.App.Models.Editing
         /// </summary>
         public bool RemoveSegment(EditSegment segment)
         {
-            // The count check runs before PushUndo, but a segment not in the list still pushes an
-            // undo snapshot and then returns false.
-            if (Segments.Count <= 1) return false;
+            // Both checks run before PushUndo, so a segment not in the list records no undo step.
+            if (Segments.Count <= 1 || !Segments.Contains(segment)) return false;
             PushUndo();
             return Segments.Remove(segment);
         }

@@ -64,6 +64,10 @@ public sealed class AudioPipeline : IDisposable
     private AudioCaptureSource? _micSource;
     private readonly bool _dualTrackMode;
     private System.Threading.Timer? _pumpTimer;
+    // Serialises pump passes (a late pass waits for the one still running) and lets Pause, Stop
+    // and Dispose wait out a running pass; _pumping turns away a pass that was already queued.
+    private readonly object _pumpLock = new();
+    private bool _pumping;
     private bool _disposed;
 
     public event EventHandler<AudioSampleBlockEventArgs>? SamplesReady;
@@ -129,13 +133,15 @@ public sealed class AudioPipeline : IDisposable
         _systemSource?.Start();
         _micSource?.Start();
         // Sources start before the timer so the first pass has a chance to find buffered data.
+        _pumping = true;
         _pumpTimer = new System.Threading.Timer(OnPumpTick, null, dueTime: 20, period: 20);
     }
 
     public void Pause()
     {
-        // The timer is halted before the sources stop, so no pass reads from a stopping source.
-        _pumpTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        // The timer is halted, and a running pass finished, before the sources stop, so no pass
+        // reads from a stopping source.
+        HaltPump();
         _systemSource?.Stop();
         _micSource?.Stop();
     }
@@ -144,14 +150,25 @@ public sealed class AudioPipeline : IDisposable
     {
         _systemSource?.Start();
         _micSource?.Start();
+        lock (_pumpLock)
+            _pumping = true;
         _pumpTimer?.Change(dueTime: 20, period: 20);
     }
 
     public void Stop()
     {
-        _pumpTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        HaltPump();
         _systemSource?.Stop();
         _micSource?.Stop();
+    }
+
+    private void HaltPump()
+    {
+        lock (_pumpLock)
+        {
+            _pumping = false;
+            _pumpTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        }
     }
 
     public void SetMicrophoneVolume(bool muted, double volume)
@@ -168,33 +185,38 @@ public sealed class AudioPipeline : IDisposable
 
     private void OnPumpTick(object? state)
     {
-        try
+        lock (_pumpLock)
         {
-            var nowTicks = _getElapsedTicks100ns();
-            // The block covers the *previous* 20 ms of elapsed time, timed back from now.
-            var blockStart = Math.Max(0L, nowTicks - QuantumDuration100ns);
+            if (!_pumping)
+                return;
+            try
+            {
+                var nowTicks = _getElapsedTicks100ns();
+                // The block covers the *previous* 20 ms of elapsed time, timed back from now.
+                var blockStart = Math.Max(0L, nowTicks - QuantumDuration100ns);
 
-            if (_dualTrackMode)
-            {
-                // Keep sources independent: one provider per track, system first.
-                ReadAndDispatch(_systemSource!.Output, streamIndex: 0, sampleTime: blockStart);
-                // Both tracks share the same blockStart so they stay aligned in time.
-                ReadAndDispatch(_micSource!.Output, streamIndex: 1, sampleTime: blockStart);
+                if (_dualTrackMode)
+                {
+                    // Keep sources independent: one provider per track, system first.
+                    ReadAndDispatch(_systemSource!.Output, streamIndex: 0, sampleTime: blockStart);
+                    // Both tracks share the same blockStart so they stay aligned in time.
+                    ReadAndDispatch(_micSource!.Output, streamIndex: 1, sampleTime: blockStart);
+                }
+                else
+                {
+                    // Outside dual mode at most one source exists; whichever it is goes out as track
+                    // 0.
+                    ISampleProvider? single = _systemSource?.Output ?? _micSource?.Output;
+                    if (single is not null)
+                        ReadAndDispatch(single, streamIndex: 0, sampleTime: blockStart);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                // Outside dual mode at most one source exists; whichever it is goes out as track
-                // 0.
-                ISampleProvider? single = _systemSource?.Output ?? _micSource?.Output;
-                if (single is not null)
-                    ReadAndDispatch(single, streamIndex: 0, sampleTime: blockStart);
+                // Exceptions are logged and swallowed because an escape from a timer callback would
+                // end the process; that pass's blocks are lost.
+                Diagnostics.Log($"AudioPipeline.OnPumpTick EXCEPTION: {ex}");
             }
-        }
-        catch (Exception ex)
-        {
-            // Exceptions are logged and swallowed because an escape from a timer callback would
-            // end the process; that pass's blocks are lost.
-            Diagnostics.Log($"AudioPipeline.OnPumpTick EXCEPTION: {ex}");
         }
     }
 
@@ -233,6 +255,7 @@ public sealed class AudioPipeline : IDisposable
             return;
         _disposed = true;
 
+        HaltPump();
         _pumpTimer?.Dispose();
         _pumpTimer = null;
         _systemSource?.Dispose();

@@ -34,6 +34,8 @@ public sealed class VoiceoverRecorder : IDisposable
     private AudioCaptureSource? _source;
     private AudioOnlyEncoder? _encoder;
     private System.Threading.Timer? _pumpTimer;
+    // Held by each pump pass and by Stop while it halts the pump, so Stop waits out a running pass.
+    private readonly object _pumpLock = new();
     private TaskCompletionSource<bool>? _firstSampleTcs;
     private long _writtenDuration100ns;
     private bool _disposed;
@@ -57,6 +59,11 @@ public sealed class VoiceoverRecorder : IDisposable
 
         // Timestamps restart at 0 for every take and are independent of wall-clock time.
         _writtenDuration100ns = 0;
+
+        // A recorder used for another take releases the previous take's capture, encoder and timer.
+        _pumpTimer?.Dispose();
+        _source?.Dispose();
+        _encoder?.Dispose();
 
         _source = new AudioCaptureSource(device, isLoopback: false);
         _source.Failed += (_, msg) => Failed?.Invoke(this, msg);
@@ -95,32 +102,38 @@ public sealed class VoiceoverRecorder : IDisposable
 
     private void OnPumpTick(object? state)
     {
-        if (_source is null || _encoder is null)
-            return;
-
-        try
+        lock (_pumpLock)
         {
-            int read = _source.Output.Read(_readBuffer, 0, _readBuffer.Length);
-            for (int i = read; i < _readBuffer.Length; i++)
-                _readBuffer[i] = 0f;
+            // A pass queued before Stop halted the pump finds the take stopped and writes nothing.
+            if (_source is null || _encoder is null || !IsRecording)
+                return;
 
-            for (int i = 0; i < _readBuffer.Length; i++)
+            try
             {
-                var s = (short)(Math.Clamp(_readBuffer[i], -1f, 1f) * 32767f);
-                _pcmBuffer[i * 2] = (byte)(s & 0xFF);
-                _pcmBuffer[i * 2 + 1] = (byte)((s >> 8) & 0xFF);
-            }
+                int read = _source.Output.Read(_readBuffer, 0, _readBuffer.Length);
+                for (int i = read; i < _readBuffer.Length; i++)
+                    _readBuffer[i] = 0f;
 
-            // Each pass writes exactly 20 ms, so duration counts pump passes, not captured audio;
-            // a stalled device still yields silent time.
-            _encoder.WriteSamples(_pcmBuffer, _writtenDuration100ns, QuantumDuration100ns);
-            _writtenDuration100ns += QuantumDuration100ns;
-        }
-        catch (Exception ex)
-        {
-            // Swallowed like in AudioPipeline; a failed pass does not advance
-            // _writtenDuration100ns, so no gap is stamped.
-            Diagnostics.Log($"VoiceoverRecorder.OnPumpTick EXCEPTION: {ex}");
+                for (int i = 0; i < _readBuffer.Length; i++)
+                {
+                    var s = (short)(Math.Clamp(_readBuffer[i], -1f, 1f) * 32767f);
+                    _pcmBuffer[i * 2] = (byte)(s & 0xFF);
+                    _pcmBuffer[i * 2 + 1] = (byte)((s >> 8) & 0xFF);
+                }
+
+                // Each pass writes exactly 20 ms, so duration counts pump passes, not captured audio;
+                // a stalled device still yields silent time.
+                _encoder.WriteSamples(_pcmBuffer, _writtenDuration100ns, QuantumDuration100ns);
+                _writtenDuration100ns += QuantumDuration100ns;
+            }
+            catch (Exception ex)
+            {
+                // Not rethrown, since an escape from a timer callback would end the process; a failed
+                // pass does not advance _writtenDuration100ns, so no gap is stamped. Failed tells the
+                // caller, which stops the take and keeps what was written.
+                Diagnostics.Log($"VoiceoverRecorder.OnPumpTick EXCEPTION: {ex}");
+                Failed?.Invoke(this, ex.Message);
+            }
         }
     }
 
@@ -130,11 +143,15 @@ public sealed class VoiceoverRecorder : IDisposable
     /// </summary>
     public VoiceoverRecordingResult Stop()
     {
-        // Order matters: the pump stops first so no WriteSamples call races Finish.
-        _pumpTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        // Order matters: the pump stops first, and a running pass finishes, so no WriteSamples
+        // call races Finish.
+        lock (_pumpLock)
+        {
+            _pumpTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            IsRecording = false;
+        }
         _source?.Stop();
         _encoder?.Finish();
-        IsRecording = false;
         // 100 ns units equal TimeSpan ticks, so no conversion is needed; e.g. 250 passes give
         // 50_000_000 ticks = 5 s.
         return new VoiceoverRecordingResult { Duration = TimeSpan.FromTicks(_writtenDuration100ns) };

@@ -48,10 +48,12 @@ public sealed class Direct3DDeviceProvider : IDisposable
     }
 
     /// <summary>
-    /// Only the D3D objects are disposed here; WinRtDevice is not released.
+    /// Releases the WinRT device wrapper and the D3D objects; the capture session made on
+    /// WinRtDevice is disposed before this.
     /// </summary>
     public void Dispose()
     {
+        WinRtDevice.Dispose();
         D3DContext.Dispose();
         D3DDevice.Dispose();
     }

@@ -79,8 +79,9 @@ public static class ExportBitrateCalculator
             // (10,000,000 - 60,000) * 0.93 * 8 / 60 ≈ 1,232,560 bps in total.
             var totalRateAvail = usableBytes * RateControlHeadroom * 8.0 / durationSec;
             // Audio is paid for first; when audio alone exceeds the budget, video still gets the
-            // floor, so the estimate can overshoot the limit.
-            videoBps = (int)Math.Max(MinVideoBitrateBps, totalRateAvail - totalAudioRate);
+            // floor, so the estimate can overshoot the limit. Clamped before the cast, since a large
+            // budget on a short clip exceeds the int range.
+            videoBps = (int)Math.Clamp(totalRateAvail - totalAudioRate, MinVideoBitrateBps, MaxReasonableBitrateBps);
             videoBps = Math.Clamp(videoBps, MinVideoBitrateBps, MaxReasonableBitrateBps);
 
             // Below 0.02 bits/pixel/frame warn instead of silently producing a poor encode.

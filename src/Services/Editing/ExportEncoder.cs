@@ -85,6 +85,8 @@ public sealed class ExportEncoder : IDisposable
                 audioOut.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
                 audioOut.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
                 audioOut.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)audioBitrateBps);
+                // The AAC encoder takes its rate from the bytes-per-second attribute alone.
+                audioOut.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(audioBitrateBps / 8));
                 _audioStreamIndex = _sinkWriter.AddStream(audioOut);
 
                 using var audioIn = MediaFactory.MFCreateMediaType();
@@ -105,6 +107,7 @@ public sealed class ExportEncoder : IDisposable
                     audioOut2.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
                     audioOut2.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
                     audioOut2.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)audioBitrateBps);
+                    audioOut2.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(audioBitrateBps / 8));
                     _audioStreamIndex2 = _sinkWriter.AddStream(audioOut2);
 
                     using var audioIn2 = MediaFactory.MFCreateMediaType();
@@ -143,15 +146,15 @@ public sealed class ExportEncoder : IDisposable
     /// </summary>
     public void WriteVideoFrame(byte[] bgraData, long sampleTime100ns, long sampleDuration100ns)
     {
-        if (!_started || _sinkWriter is null)
-        {
-            return;
-        }
-
         // Writes from video and audio threads are serialised, and Finish takes the same lock so it
-        // never runs during a write.
+        // never runs during a write; the started check sits under it too.
         lock (_writeLock)
         {
+            if (!_started || _sinkWriter is null)
+            {
+                return;
+            }
+
             using var buffer = MediaFactory.MFCreateMemoryBuffer(bgraData.Length);
             buffer.Lock(out var ptr, out _, out _);
             Marshal.Copy(bgraData, 0, ptr, bgraData.Length);
@@ -178,14 +181,14 @@ public sealed class ExportEncoder : IDisposable
         // Any track index other than 1 writes to the first audio track; the second is -1 unless
         // dual tracks were configured, so those writes are dropped.
         var streamIndex = trackIndex == 1 ? _audioStreamIndex2 : _audioStreamIndex;
-        // Empty buffers are skipped rather than handed to the writer as zero-length samples.
-        if (!_started || _sinkWriter is null || streamIndex < 0 || pcmData.Length == 0)
-        {
-            return;
-        }
-
         lock (_writeLock)
         {
+            // Empty buffers are skipped rather than handed to the writer as zero-length samples.
+            if (!_started || _sinkWriter is null || streamIndex < 0 || pcmData.Length == 0)
+            {
+                return;
+            }
+
             using var buffer = MediaFactory.MFCreateMemoryBuffer(pcmData.Length);
             buffer.Lock(out var ptr, out _, out _);
             Marshal.Copy(pcmData, 0, ptr, pcmData.Length);
@@ -229,7 +232,7 @@ public sealed class ExportEncoder : IDisposable
             // Dispose finalizes an unfinished export so a partly written file still gets closed.
             Finish();
         }
-        catch (COMException)
+        catch (Exception ex) when (ex is COMException or SharpGen.Runtime.SharpGenException)
         {
             // Finalizing a failed writer may throw; disposal continues regardless.
         }

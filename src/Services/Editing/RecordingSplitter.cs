@@ -342,7 +342,7 @@ public sealed class RecordingSplitter
                 File.Delete(sourcePath);
                 originalDeleted = true;
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // Leaving the original in place is the safe fallback if deletion
                 // fails — the outputs themselves are still valid, so the run is

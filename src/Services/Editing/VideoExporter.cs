@@ -162,7 +162,8 @@ public sealed class VideoExporter
             options.Height,
             outputFrameRate,
             options.Quality,
-            options.IncludeAudio,
+            // Audio is budgeted only when it is written: a silent source leaves its share to video.
+            wantsAudio,
             options.PlanningMaxBytes ?? options.MaxBytes,
             outputAudioTrackCount);
 
@@ -230,13 +231,21 @@ public sealed class VideoExporter
                     bool hasVoiceover = options.VoiceoverAssetsDirectory != null
                         && project.VoiceoverTakes.Count > 0;
 
-                    // Voiceover is not mixed in this branch. With two separate embedded tracks,
-                    // narration is left out of the output.
                     if (shouldWriteSharedPcmTrack && secondAudioIndex != null)
                     {
-                        // Each embedded track lands in its own output audio track.
-                        ExportAudioSegment(audioTrackZeroReaders.Get(partPath), encoder, segment,
-                            cumulativeKept, cancellationToken, outputTrackIndex: 0, volume: 1.0);
+                        // Each embedded track lands in its own output audio track. Narration is
+                        // mixed into track 0, the one players play by default.
+                        if (hasVoiceover)
+                        {
+                            byte[] firstPcm = DecodeAudioSegmentToPcm(audioTrackZeroReaders.Get(partPath), segment);
+                            MixInVoiceoverTakes(
+                                firstPcm, project, voiceoverReaders, options.VoiceoverAssetsDirectory!,
+                                cumulativeKept, originalSegment.Duration);
+                            WritePcmInChunks(encoder, firstPcm, cumulativeKept, trackIndex: 0);
+                        }
+                        else
+                            ExportAudioSegment(audioTrackZeroReaders.Get(partPath), encoder, segment,
+                                cumulativeKept, cancellationToken, outputTrackIndex: 0, volume: 1.0);
                         ExportAudioSegment(
                             audioTrackOneReaders.Get(partPath, secondAudioIndex.Value), encoder, segment,
                             cumulativeKept, cancellationToken, outputTrackIndex: 1,
@@ -874,32 +883,42 @@ public sealed class VideoExporter
         if (!forAudio)
             attributes.Set(SourceReaderAttributeKeys.EnableVideoProcessing, true);
         var reader = MediaFactory.MFCreateSourceReaderFromURL(path, attributes);
-        // Deselects every stream first, so each reader delivers only the one stream it decodes.
-        reader.SetStreamSelection(unchecked((int)SourceReaderIndex.AllStreams), false);
-
-        if (forAudio)
+        try
         {
-            // Selection and output type use the same native index, so ReadSample must be called
-            // with that index too.
-            reader.SetStreamSelection(audioNativeStreamIndex, true);
-            using var audioType = MediaFactory.MFCreateMediaType();
-            audioType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
-            audioType.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
-            audioType.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
-            // The 48 kHz, stereo, 16-bit format set here is what every frame and byte calculation
-            // in this class assumes.
-            audioType.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
-            audioType.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
-            reader.SetCurrentMediaType(audioNativeStreamIndex, audioType);
+            // Deselects every stream first, so each reader delivers only the one stream it decodes.
+            reader.SetStreamSelection(unchecked((int)SourceReaderIndex.AllStreams), false);
+
+            if (forAudio)
+            {
+                // Selection and output type use the same native index, so ReadSample must be called
+                // with that index too.
+                reader.SetStreamSelection(audioNativeStreamIndex, true);
+                using var audioType = MediaFactory.MFCreateMediaType();
+                audioType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
+                audioType.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Pcm);
+                audioType.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
+                // The 48 kHz, stereo, 16-bit format set here is what every frame and byte calculation
+                // in this class assumes.
+                audioType.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
+                audioType.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
+                reader.SetCurrentMediaType(audioNativeStreamIndex, audioType);
+            }
+            else
+            {
+                reader.SetStreamSelection(unchecked((int)SourceReaderIndex.FirstVideoStream), true);
+                using var outputType = MediaFactory.MFCreateMediaType();
+                outputType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+                outputType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
+
+                reader.SetCurrentMediaType(unchecked((int)SourceReaderIndex.FirstVideoStream), outputType);
+            }
         }
-        else
+        catch
         {
-            reader.SetStreamSelection(unchecked((int)SourceReaderIndex.FirstVideoStream), true);
-            using var outputType = MediaFactory.MFCreateMediaType();
-            outputType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-            outputType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
-
-            reader.SetCurrentMediaType(unchecked((int)SourceReaderIndex.FirstVideoStream), outputType);
+            // A reader whose stream or type setup fails never reaches a caller, so it is released
+            // here.
+            reader.Dispose();
+            throw;
         }
 
         return reader;

@@ -58,6 +58,8 @@ public sealed class AudioOnlyEncoder : IDisposable
             audioOut.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48_000u);
             audioOut.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
             audioOut.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)audioBitrateBps);
+            // The AAC encoder takes its rate from the bytes-per-second attribute alone.
+            audioOut.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(audioBitrateBps / 8));
 
             _audioStreamIndex = _sinkWriter.AddStream(audioOut);
         }
@@ -88,14 +90,15 @@ public sealed class AudioOnlyEncoder : IDisposable
 
     public void WriteSamples(byte[] pcmData, long sampleTime100ns, long sampleDuration100ns)
     {
-        // Samples arriving before Start or after Finish are dropped silently rather than throwing.
-        if (!_started || _sinkWriter is null || _audioStreamIndex < 0)
-        {
-            return;
-        }
-
         lock (_writeLock)
         {
+            // Samples arriving before Start or after Finish are dropped silently rather than
+            // throwing; checked under the lock so a Finish on another thread can't slip in between.
+            if (!_started || _sinkWriter is null || _audioStreamIndex < 0)
+            {
+                return;
+            }
+
             // The PCM bytes are copied into a native buffer; an empty array yields a zero-length
             // sample.
             using var mediaBuffer = MediaFactory.MFCreateMemoryBuffer(pcmData.Length);
@@ -128,8 +131,8 @@ public sealed class AudioOnlyEncoder : IDisposable
             if (_started && _sinkWriter is not null)
             {
                 _sinkWriter.Finalize();
-                // Cleared under the lock so a concurrent WriteSamples that already passed its
-                // check cannot write after Finalize.
+                // Cleared under the lock, where WriteSamples checks it, so no sample is written
+                // after Finalize.
                 _started = false;
             }
         }
@@ -150,7 +153,7 @@ public sealed class AudioOnlyEncoder : IDisposable
             // idempotent through _disposed.
             Finish();
         }
-        catch (System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or SharpGen.Runtime.SharpGenException)
         {
             // Encoder output may already be finalized during shutdown.
         }

@@ -74,8 +74,9 @@ public static class BitrateCalculator
             // 50,000,000 bytes over 100 s gives 4,000,000 bps before audio is subtracted.
             double availableVideoBps = safeStopBytes * 8.0 / duration.Value.TotalSeconds;
             // Never below 300 kbps, even if audio alone exceeds the available rate, so a tight
-            // limit can yield a plan that overshoots.
-            videoBitrateBps = (int)Math.Max(MinVideoBitrateBps, availableVideoBps - totalAudioBitrateBps);
+            // limit can yield a plan that overshoots. Clamped before the cast, since a large limit
+            // over a short duration exceeds the int range.
+            videoBitrateBps = (int)Math.Clamp(availableVideoBps - totalAudioBitrateBps, MinVideoBitrateBps, MaxReasonableBitrateBps);
 
             // Don't exceed one and a half times the quality-driven rate just
             // to fill headroom.

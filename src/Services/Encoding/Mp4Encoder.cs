@@ -133,6 +133,8 @@ public sealed class Mp4Encoder : IDisposable
                 audioOutputType.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
                 audioOutputType.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
                 audioOutputType.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)audioBitrateBps);
+                // The AAC encoder takes its rate from the bytes-per-second attribute alone.
+                audioOutputType.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(audioBitrateBps / 8));
                 _audioStreamIndex = _sinkWriter.AddStream(audioOutputType);
             }
 
@@ -160,6 +162,7 @@ public sealed class Mp4Encoder : IDisposable
                         audioOutputType2.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48000u);
                         audioOutputType2.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
                         audioOutputType2.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)audioBitrateBps);
+                        audioOutputType2.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)(audioBitrateBps / 8));
                         _audioStreamIndex2 = _sinkWriter.AddStream(audioOutputType2);
                     }
 
@@ -217,10 +220,11 @@ public sealed class Mp4Encoder : IDisposable
     /// </summary>
     public void WriteVideoFrame(ID3D11Texture2D frameTexture, int width, int height, long sampleTime100ns)
     {
-        if (!_started || _sinkWriter is null) return;
-
         lock (_writeLock)
         {
+            // Checked under the lock Finish takes, so no frame is written after Finalize.
+            if (!_started || _sinkWriter is null) return;
+
             Texture2DDescription desc = new()
             {
                 Width = (uint)width,
@@ -272,10 +276,11 @@ public sealed class Mp4Encoder : IDisposable
         // Any trackIndex other than 0 selects the second stream. The call becomes a no-op when
         // that stream was never created.
         int streamIdx = trackIndex == 0 ? _audioStreamIndex : _audioStreamIndex2;
-        if (!_started || _sinkWriter is null || streamIdx < 0) return;
 
         lock (_writeLock)
         {
+            if (!_started || _sinkWriter is null || streamIdx < 0) return;
+
             using IMFMediaBuffer buffer = MediaFactory.MFCreateMemoryBuffer(pcmData.Length);
             buffer.Lock(out nint ptr, out _, out _);
             Marshal.Copy(pcmData, 0, ptr, pcmData.Length);
@@ -314,23 +319,31 @@ public sealed class Mp4Encoder : IDisposable
             long totalBytes = 0;
             ulong totalSamples = 0;
 
+            // Any failed query returns before the totals are set, so partial sums never replace
+            // them.
             if (TryGetStatistics(_videoStreamIndex, out SinkWriterStatistics videoStats))
             {
                 totalBytes += (long)videoStats.ByteCountProcessed;
                 totalSamples += videoStats.NumSamplesProcessed;
             }
+            else
+                return;
 
             if (_audioStreamIndex >= 0 && TryGetStatistics(_audioStreamIndex, out SinkWriterStatistics audioStats))
             {
                 totalBytes += (long)audioStats.ByteCountProcessed;
                 totalSamples += audioStats.NumSamplesProcessed;
             }
+            else if (_audioStreamIndex >= 0)
+                return;
 
             if (_audioStreamIndex2 >= 0 && TryGetStatistics(_audioStreamIndex2, out SinkWriterStatistics audioStats2))
             {
                 totalBytes += (long)audioStats2.ByteCountProcessed;
                 totalSamples += audioStats2.NumSamplesProcessed;
             }
+            else if (_audioStreamIndex2 >= 0)
+                return;
 
             EncodedBytesProcessed = totalBytes;
             SamplesEncoded = totalSamples;
@@ -382,7 +395,7 @@ public sealed class Mp4Encoder : IDisposable
             // called Finish.
             Finish();
         }
-        catch (COMException)
+        catch (Exception ex) when (ex is COMException or SharpGen.Runtime.SharpGenException)
         {
         }
 

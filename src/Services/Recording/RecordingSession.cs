@@ -405,7 +405,7 @@ public sealed partial class RecordingSession : IDisposable
                 PredictedFinalBytes = predicted,
                 TargetBytes = _settings.SizeLimit.MaxBytes,
                 EstimatedRemaining = remaining,
-                PartNumber = 1,
+                PartNumber = _completedPartsCount + 1,
                 CompletedPartsCount = _completedPartsCount,
             });
 

@@ -132,8 +132,8 @@ public sealed partial class MainWindow : Window
 
     private async Task CloseApprovedWindowAsync()
     {
-        // Close() is tried up to 5 times, 30 ms apart; a COMException on attempts 1 to 4 triggers
-        // a retry, while one on attempt 5 is not caught and propagates out of this method.
+        // Close() is tried up to 5 times, 30 ms apart; a COMException on any attempt is caught,
+        // so the approval below is withdrawn even when the fifth fails too.
         for (var attempt = 1; attempt <= 5; attempt++)
         {
             try
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
                 Close();
                 return;
             }
-            catch (System.Runtime.InteropServices.COMException) when (attempt < 5)
+            catch (System.Runtime.InteropServices.COMException)
             {
                 await Task.Delay(30);
             }

@@ -450,9 +450,17 @@ public sealed partial class MainWindow
 
     private void OnUsePrimaryDisplayClick(object sender, RoutedEventArgs e)
     {
-        // Unlike TryResolvePreferredSource, exceptions from display enumeration are not caught
-        // here.
-        List<DisplayInfo> displays = DisplayEnumerator.GetActiveDisplays();
+        // As in TryResolvePreferredSource, a failed display enumeration is reported, not thrown.
+        List<DisplayInfo> displays;
+        try
+        {
+            displays = DisplayEnumerator.GetActiveDisplays();
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException)
+        {
+            StatusText.Text = "Couldn't use the primary display: " + ex.Message;
+            return;
+        }
         DisplayInfo? display = displays.FirstOrDefault(d => d.IsPrimary) ?? displays.FirstOrDefault();
         if (display is null)
         {

@@ -496,6 +496,10 @@ namespace ClipFit.App
             }
             catch (Exception ex)
             {
+                // A session whose setup failed was never started; it is let go so the next press
+                // makes a new one instead of being turned away by it.
+                _activeSession?.Dispose();
+                _activeSession = null;
                 StatusText.Text = ex.Message;
                 // An InvalidOperationException here is treated as a settings problem that the user
                 // can fix, such as a size or duration. Any other exception is reported only as a

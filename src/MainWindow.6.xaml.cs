@@ -56,6 +56,9 @@ public sealed partial class MainWindow : Window
         {
             if (button == active)
             {
+                // The inactive colors are local values, which would override the accent style.
+                button.ClearValue(Control.BackgroundProperty);
+                button.ClearValue(Control.ForegroundProperty);
                 button.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
             }
             else

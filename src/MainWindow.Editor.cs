@@ -115,9 +115,8 @@ public sealed partial class MainWindow
         // back to all parts.
         partCombo.SelectedIndex = 0;
         radios.Items.Add(new RadioButton { Content = "Individual Part —", Tag = "individual" });
-        // Both branches of the inner conditional give 1, so without an original the default is
-        // always All Split Parts.
-        radios.SelectedIndex = hasOriginal ? 0 : (parts.Count == session.Parts.Count ? 1 : 1);
+        // The first option is the default: Original when there is one, else All Split Parts.
+        radios.SelectedIndex = 0;
         // The part picker is enabled only while Individual Part is the selected option.
         radios.SelectionChanged += (_, _) => partCombo.IsEnabled = (radios.SelectedItem as RadioButton)?.Tag as string == "individual";
         panel.Children.Add(radios);

@@ -54,9 +54,12 @@ public sealed partial class EditorPopoutWindow : Window
 
     private void OnReturnClick(object sender, RoutedEventArgs e)
     {
-        // This goes through the same Closing check, so returning also asks about an active
-        // recording.
-        Close();
+        // Close() raises no AppWindow.Closing, so returning runs the same check itself and also
+        // asks about an active recording.
+        if (!_closeConfirmationInProgress)
+        {
+            _ = HandleCloseRequestAsync();
+        }
     }
 
     private void OnAppWindowClosing(AppWindow sender, AppWindowClosingEventArgs args)

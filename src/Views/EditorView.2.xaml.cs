@@ -553,9 +553,9 @@ public sealed partial class EditorView : UserControl
             deleteButton.Click += (_, __) =>
             {
                 _project?.RemoveVoiceoverTake(take);
-                // Deleting a take rebuilds the preview right away, then redraws the rows so the
-                // removed take disappears.
-                RebuildPreviewComposition();
+                // Deleting a take rebuilds the preview right away, at the current position, then
+                // redraws the rows so the removed take disappears.
+                RefreshPreviewComposition();
                 RefreshVoiceoverTakesPanel();
             };
 

@@ -680,7 +680,7 @@ public sealed partial class EditorView : UserControl
                     try
                     {
                         TimeSpan rawDuration = Services.Editing.RecordingIntakeConverter.LastProbeDuration(path);
-                        TimeSpan normalizedDuration = Services.Editing.RecordingIntakeConverter.LastProbeDuration(candidate);
+                        TimeSpan normalizedDuration = Services.Editing.RecordingIntakeConverter.LastProbeDuration(normalizedCandidate);
                         if (EditorView.IsPlausibleRuntimePaddingOvershoot(path, rawDuration, normalizedDuration)) continue;
                     }
                     catch (Exception durationProbeEx)
@@ -717,10 +717,10 @@ public sealed partial class EditorView : UserControl
                     return;
                 }
 
-                // Legacy case: open the existing intake as-is so the video
-                // plays now, and replace it in the background.
-                probe = await LoadWithFreshFacePrepDotDirectoryAsync(normalized);
-                await ApplyLoadedVideoAsync(normalized, path, probe, statusText: Loc.T("Editor.Status.OpenedNoHeadroomWhileUpdating"));
+                // Legacy case: open the existing legacy intake as-is so the video
+                // plays now, and build its replacement at the normalized path in the background.
+                probe = await LoadWithFreshFacePrepDotDirectoryAsync(legacyStaleNormalized);
+                await ApplyLoadedVideoAsync(legacyStaleNormalized, path, probe, statusText: Loc.T("Editor.Status.OpenedNoHeadroomWhileUpdating"));
 
                 string sourcePath = path;
                 string intakePath = normalized;
@@ -864,7 +864,8 @@ public sealed partial class EditorView : UserControl
         // Sub-second clips show tenths so they don't read as 00:00.
         if (t < TimeSpan.FromSeconds(1) && t > TimeSpan.Zero)
             return $"00:{t.TotalSeconds:00.0}";
-        return t.ToString(@"mm\:ss");
+        // An hour or more shows its hours instead of wrapping.
+        return t.TotalHours >= 1 ? t.ToString(@"hh\:mm\:ss") : t.ToString(@"mm\:ss");
     }
 
     #endregion

@@ -86,11 +86,6 @@ namespace ClipFit.App.Views
         /// </summary>
         private async Task OpenMultiPartSessionDirectAsync(RecordingSessionInfo session)
         {
-            // Voiceover clips belong to the project being replaced, so they are cleared before the
-            // new session is loaded.
-            CleanUpOrphanedVoiceoverAssetsForCurrentProject();
-            _session.VoiceoverClipsByTakeId.Clear();
-
             var parts = session.ExistingPartsInOrder;
             if (parts.Count == 0)
             {
@@ -162,6 +157,11 @@ namespace ClipFit.App.Views
                 sourceParts.Add(new SourcePart(part.FullPath, total, part.Duration));
                 total += part.Duration;
             }
+
+            // Voiceover clips belong to the project being replaced, so they are cleared only now,
+            // when the new session replaces it; an early return above leaves that project whole.
+            CleanUpOrphanedVoiceoverAssetsForCurrentProject();
+            _session.VoiceoverClipsByTakeId.Clear();
 
             // SourcePath points at the first part, while SourceDuration covers the joined length
             // of all usable parts.

@@ -33,12 +33,6 @@ public sealed partial class EditorView : UserControl
 
     private async Task LoadProjectFromFileAsync(string path)
     {
-        // Orphaned takes of the project still open are swept out before its clip map is cleared.
-        // This runs even if the load below fails, so the old session's voiceover clips are gone
-        // either way.
-        CleanUpOrphanedVoiceoverAssetsForCurrentProject();
-        _session.VoiceoverClipsByTakeId.Clear();
-
         ProjectLoadResult load = EditProjectFileStore.Load(path);
         if (load.Status != ProjectLoadStatus.Success || load.Data == null)
         {
@@ -102,6 +96,10 @@ public sealed partial class EditorView : UserControl
                 ? sourceParts[^1].VirtualEnd
                 : TimeSpan.Zero;
 
+            // Orphaned takes of the project still open are swept out before its clip map is
+            // cleared, only once the load can no longer fail, so a failed load keeps them.
+            CleanUpOrphanedVoiceoverAssetsForCurrentProject();
+            _session.VoiceoverClipsByTakeId.Clear();
             _project = BuildProjectFromFileData(data, totalVirtual, probe, sourceParts);
             // Exactly one of _masterClip and _masterClipsByPath is non-null. Multipart projects
             // use the map.
@@ -129,6 +127,8 @@ public sealed partial class EditorView : UserControl
                 return;
             }
 
+            CleanUpOrphanedVoiceoverAssetsForCurrentProject();
+            _session.VoiceoverClipsByTakeId.Clear();
             _project = BuildProjectFromFileData(data, probe.Duration, probe, sourceParts: null);
 
             StorageFile file = await StorageFile.GetFileFromPathAsync(data.SourcePath);

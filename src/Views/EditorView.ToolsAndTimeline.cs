@@ -191,6 +191,8 @@ public sealed partial class EditorView
             RebuildPreviewComposition();
             return;
         }
+        _canvasPressInProgress = true;
+        _canvasReleasedDuringPress = false;
         if (_mediaPlayer.PlaybackSession?.CanPause == true)
         {
             _mediaPlayer.Pause();
@@ -205,6 +207,7 @@ public sealed partial class EditorView
         if (_activeTool is not { } tool)
         {
             HandleSelectPointerPressed(point);
+            EndCanvasPress(sender, e);
             return;
         }
 
@@ -240,8 +243,8 @@ public sealed partial class EditorView
             await ShowAnnotationEditorAsync(_drawingAnnotation);
         }
 
-        // Non-text shapes are added here on press and again by OnCanvasPointerReleased once the
-        // pointer is released. Text with preset content is not added here.
+        // Non-text shapes are added here on press, and OnCanvasPointerReleased adds only what is
+        // not in the project yet. Text with preset content is not added here.
         if (tool != AnnotationType.Text)
         {
             // Text is committed once, after the user has edited its content.
@@ -256,6 +259,17 @@ public sealed partial class EditorView
         SyncSelectionUi();
         RenderAnnotationOverlay(_mediaPlayer.PlaybackSession.Position);
         RenderAnnotationTimeline();
+        EndCanvasPress(sender, e);
+    }
+
+    /// <summary>Ends a press, replaying a release that arrived while it was still awaiting.</summary>
+    private void EndCanvasPress(object sender, PointerRoutedEventArgs e)
+    {
+        _canvasPressInProgress = false;
+        if (_canvasReleasedDuringPress)
+        {
+            OnCanvasPointerReleased(sender, e);
+        }
     }
 
     private void OnCanvasPointerMoved(object sender, PointerRoutedEventArgs e)
@@ -293,6 +307,11 @@ public sealed partial class EditorView
 
     private void OnCanvasPointerReleased(object sender, PointerRoutedEventArgs e)
     {
+        if (_canvasPressInProgress)
+        {
+            _canvasReleasedDuringPress = true;
+            return;
+        }
         // In select mode, release ends any move or resize drag. Clearing the transaction flag
         // makes the next drag open a new manual edit.
         if (_activeTool is null)
@@ -304,9 +323,10 @@ public sealed partial class EditorView
             FocusDefaultControl();
             return;
         }
-        // A shape is committed only with at least two points. This happens after the drawing state
-        // is cleared only when that condition holds.
-        if (_drawingAnnotation is not null && _project is not null && _drawingAnnotation.Points.Count >= 2)
+        // A shape is committed only with at least two points, and only once: one the press already
+        // added is not added again.
+        if (_drawingAnnotation is not null && _project is not null && _drawingAnnotation.Points.Count >= 2
+            && !_project.Annotations.Contains(_drawingAnnotation))
         {
             _project.AddAnnotation(_drawingAnnotation);
             _selectedAnnotation = _drawingAnnotation;
@@ -389,7 +409,8 @@ public sealed partial class EditorView
         {
             _canvasDragMode = CanvasDragMode.None;
         }
-        RenderAnnotationOverlay(position);
+        // The overlay takes the edited position; position above is already mapped to source time.
+        RenderAnnotationOverlay(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero);
         RenderAnnotationTimeline();
     }
 

@@ -80,6 +80,12 @@ public sealed partial class EditorView : UserControl
     /// grouped as a single step.
     /// </summary>
     private bool _canvasTransactionOpen;
+    /// <summary>
+    /// True while OnCanvasPointerPressed is still awaiting (the pause delay or the text editor); a
+    /// release in that time is only noted, and the press replays it once its annotation exists.
+    /// </summary>
+    private bool _canvasPressInProgress;
+    private bool _canvasReleasedDuringPress;
 
     // Annotation timeline bar trim/move.
     private TimelineDragMode _annotationDragMode;

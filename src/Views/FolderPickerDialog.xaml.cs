@@ -122,11 +122,13 @@ public sealed partial class FolderPickerDialog : ContentDialog
             File.WriteAllText(probe, string.Empty);
             File.Delete(probe);
 
-            // Require 50 MB of free space.
-            var drive = new DriveInfo(Path.GetPathRoot(path) ?? path);
+            // Require 50 MB of free space. A network share's root is no drive DriveInfo accepts, so
+            // its space goes unchecked.
+            string root = Path.GetPathRoot(path) ?? path;
+            var drive = root.StartsWith(@"\\", StringComparison.Ordinal) ? null : new DriveInfo(root);
             // IsReady false (e.g. a drive that is not mounted) skips the space check rather than
             // rejecting. 50L * 1024 * 1024 = 52,428,800 bytes; the L keeps the product in long.
-            if (drive.IsReady && drive.AvailableFreeSpace < 50L * 1024 * 1024)
+            if (drive is { IsReady: true } && drive.AvailableFreeSpace < 50L * 1024 * 1024)
                 return Loc.T("Dialogs.FolderPicker.DriveAlmostFull");
 
             return null;

@@ -285,6 +285,13 @@ namespace ClipFit.App.Views
             HotkeyBinding detected = new HotkeyBinding { Enabled = true, Modifiers = _listeningModifiers, VirtualKey = _listeningVirtualKey };
             ListeningDetectedText.Text = detected.DisplayText();
 
+            // A bare letter or digit would be taken from typing in every app, so it needs a modifier.
+            if (_listeningModifiers == 0 && e.Key is >= VirtualKey.A and <= VirtualKey.Z or >= VirtualKey.Number0 and <= VirtualKey.Number9)
+            {
+                ShowListeningError(Loc.T("Settings.KeyboardShortcuts.ModifierRequiredError"));
+                return;
+            }
+
             // The conflict check compares against the other action only, and only when that action
             // is enabled. A disabled binding may share the same keys.
             HotkeyBinding other = _listeningTarget == "StartStop" ? _workingPauseResume : _workingStartStop;

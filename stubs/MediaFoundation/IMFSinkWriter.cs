@@ -64,8 +64,8 @@ public class IMFSinkWriter : ComObject, IDisposable
 
     /// <summary>
     /// An encoded stream stores what its bit rate allows over the time written so far: AAC at its
-    /// MF_MT_AUDIO_AVG_BYTES_PER_SECOND (the AAC encoder's 12000 when unset), others at their
-    /// MF_MT_AVG_BITRATE; others store the input as is.
+    /// MF_MT_AUDIO_AVG_BYTES_PER_SECOND (the AAC encoder's 12000 when unset), any other at its
+    /// MF_MT_AVG_BITRATE. A stream with no rate stores the input as is.
     /// </summary>
     private int PayloadLength(int streamIndex, long duration, int inputLength)
     {

@@ -82,7 +82,6 @@ public static class ExportBitrateCalculator
             // floor, so the estimate can overshoot the limit. Clamped before the cast, since a large
             // budget on a short clip exceeds the int range.
             videoBps = (int)Math.Clamp(totalRateAvail - totalAudioRate, MinVideoBitrateBps, MaxReasonableBitrateBps);
-            videoBps = Math.Clamp(videoBps, MinVideoBitrateBps, MaxReasonableBitrateBps);
 
             // Below 0.02 bits/pixel/frame warn instead of silently producing a poor encode.
             var qualityFloorBps = MinimumAcceptableBitrate(pixelCount, frameRate);

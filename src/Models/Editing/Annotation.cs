@@ -15,9 +15,9 @@ public sealed class Annotation
 
     /// <summary>
     /// Normalized [0,1] points.
-    /// FreehandArrow/Shape: ordered vertex list (Shape drawer uses first two or interpolates).
-    /// Arrow: kept at 2 points for legacy compat.
-    /// Highlight/Spotlight/Pixelate: 2 opposite corners of the bounding rect.
+    /// Freehand: ordered vertex list.
+    /// Arrow/Line: 2 points, tail then head.
+    /// Rectangle: 2 opposite corners. Circle: the centre, then a point on the circle.
     /// Text: single top-left anchor point.
     /// </summary>
     public required List<(double X, double Y)> Points { get; init; }
@@ -29,7 +29,7 @@ public sealed class Annotation
     public required string ColorHex { get; set; }
 
     /// <summary>
-    /// Stroke thickness as a fraction of the output video width (e.g. 0.003 = 0.3 % of width).
+    /// Stroke thickness as a fraction of the output video height (e.g. 0.003 = 0.3 % of height).
     /// Renders proportionally at any resolution — preview, 4K export, crop, and scaled output all look identical.
     /// </summary>
     public required double ThicknessFraction { get; set; }

@@ -21,8 +21,8 @@ namespace ClipFit.App.Models.Editing
 
         /// <summary>
         /// Every part of the recording session (Part0, Part1, …), keyed by file path.
-        /// Playback traverses segments using each segment's SourceFile; this dictionary is the
-        /// lookup table. Populated alongside MasterClip by LoadOpenFileAsync.
+        /// The preview looks up each segment's source part here by its Path. Set in place of
+        /// MasterClip, which is then null, when a multi-part session or its project opens.
         /// </summary>
         public Dictionary<string, MediaClip>? MasterClipsByPath { get; set; }
         /// <summary>
@@ -38,7 +38,7 @@ namespace ClipFit.App.Models.Editing
         public EditSegment?  SelectedSegment    { get; set; }
         public Annotation?   SelectedAnnotation { get; set; }
 
-        /// <summary>Voiceover MediaClips keyed by take ID, for mixing into the export timeline.</summary>
+        /// <summary>Voiceover MediaClips keyed by take ID, for mixing into the preview composition.</summary>
         public Dictionary<string, MediaClip> VoiceoverClipsByTakeId { get; } = new();
 
         private VoiceoverTimelinePlayback? _voiceoverPlayback;
@@ -63,13 +63,12 @@ namespace ClipFit.App.Models.Editing
         /// </summary>
         public string?       OpenFileDisplayText { get; set; }
 
-        /// <summary>Multi-part session part numbers the user excluded from the timeline (Part0-only export).</summary>
+        /// <summary>Multi-part session part numbers left out of the timeline as missing or unopenable.</summary>
         public IReadOnlyList<int>? ExcludedPartNumbers { get; set; }
 
         /// <summary>
-        /// Part numbers for which the user acknowledged exporting despite unstitchable (0-byte) files.
-        /// During export these are spliced by their full stored duration (frozen frames); see
-        /// EditProject.ConfirmedIncompleteExportParts.
+        /// The excluded part numbers the user agreed to export without; export warns again only
+        /// when the excluded set differs from this one.
         /// </summary>
         public IReadOnlyList<int>? ConfirmedIncompleteExportPartNumbers { get; set; }
 

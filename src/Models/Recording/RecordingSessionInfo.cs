@@ -46,7 +46,7 @@ public sealed record RecordingSessionInfo
 
     public bool HasMissingParts => Parts.Any(p => !p.Exists);
 
-    /// <summary>Part numbers that expected on disk but are missing (in order).</summary>
+    /// <summary>Part numbers that are expected on disk but are missing (in order).</summary>
     public IReadOnlyList<int> MissingPartNumbers =>
         Parts.Where(p => !p.Exists).Select(p => p.PartNumber).ToList();
 

@@ -6,8 +6,6 @@ using Windows.Media.Editing;
 using Windows.Media.Playback;
 using ClipFit.App.Services.Editing;
 
-#nullable enable
-
 namespace ClipFit.App.Models.Editing
 {
     /// <summary>Root object for an active editing session.</summary>

@@ -16,7 +16,7 @@ public sealed class AppSettings
     /// <summary>Empty until the user picks a folder on first run.</summary>
     public string SaveFolderPath { get; set; } = string.Empty;
     /// <summary>Recording base name; {date} is yyyy-MM-dd and {time} HHmmss, the form the session store recognises.</summary>
-    public string FileNameTemplate { get; set; } = "ClipFit_{date}_{time}";
+    public string FileNameTemplate { get; set; } = TemplateFileNameFormatter.DefaultTemplate;
     public string Theme { get; set; } = nameof(AppTheme.Dark);
     /// <summary>Null until the user picks a language.</summary>
     public string? Language { get; set; }

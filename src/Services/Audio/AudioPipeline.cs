@@ -22,7 +22,7 @@ public sealed class AudioSampleBlockEventArgs : EventArgs
 /// Thrown when a user-selected capture endpoint could not be used. Carries the
 /// endpoint role and id so callers can offer a system-default fallback.
 /// </summary>
-public sealed partial class AudioDeviceUnavailableException : Exception
+public sealed class AudioDeviceUnavailableException : Exception
 {
     public string Role { get; }
     public string DeviceId { get; }
@@ -89,7 +89,6 @@ public sealed class AudioPipeline : IDisposable
                 // the default; having no device at all is a plain InvalidOperationException.
                 throw playbackSelectionWasStale
                     ? new AudioDeviceUnavailableException("playback", settings.PlaybackDeviceId!)
-                    { }
                     : new InvalidOperationException("No playback device is available for system audio capture.");
             }
 
@@ -112,7 +111,6 @@ public sealed class AudioPipeline : IDisposable
             {
                 throw micSelectionWasStale
                     ? new AudioDeviceUnavailableException("microphone", settings.MicrophoneDeviceId!)
-                    { }
                     : new InvalidOperationException("No microphone is available.");
             }
 

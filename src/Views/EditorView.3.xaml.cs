@@ -615,7 +615,7 @@ public sealed partial class EditorView : UserControl
             }
 
             if (foundSession is { OriginalFullPath: not null, AssembledVideoPath: null })
-                EditorStatusText.Text = Loc.T("Editor.Status.CleaningUpRecording").Replace(Loc.EngineFileToken, foundSession.OriginalFullPath);
+                EditorStatusText.Text = Loc.T("Editor.Status.CleaningUpRecording").Replace(Loc.FilePathToken, foundSession.OriginalFullPath);
             else
                 EditorStatusText.Text = Loc.T("Editor.Status.OpeningRecording");
 
@@ -623,7 +623,7 @@ public sealed partial class EditorView : UserControl
 
             if (foundSession.ManifestPath != null)
             {
-                EditorStatusText.Text = Loc.T("Editor.Status.CleaningUpRecording").Replace(Loc.EngineFileToken, path);
+                EditorStatusText.Text = Loc.T("Editor.Status.CleaningUpRecording").Replace(Loc.FilePathToken, path);
                 SessionExportRequest? conversionOutput = RecordingSessionManifestStore.TryBuildLegacyRecoveredSessionRequest(foundSession.ManifestPath, foundSession.Parts);
                 if (conversionOutput != null)
                 {

@@ -10,7 +10,7 @@ namespace ClipFit.App.Services.Localization;
 public static class Loc
 {
     /// <summary>Stands for a file path in a text; the caller swaps in the path with Replace.</summary>
-    public const string EngineFileToken = "{file}";
+    public const string FilePathToken = "{file}";
 
     private static Dictionary<string, string>? _texts;
 

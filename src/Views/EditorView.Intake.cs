@@ -9,7 +9,7 @@ using Windows.Storage;
 namespace ClipFit.App.Views;
 
 /// <summary>
-/// What the open paths of EditorView.3 hand a probed source to: the project, preview and status
+/// What the open paths of EditorView.OpenAndSave hand a probed source to: the project, preview and status
 /// that follow from it.
 /// </summary>
 public sealed partial class EditorView

@@ -42,8 +42,8 @@ public sealed partial class EditorView : UserControl
         foreach (var (piece, lane) in pieces)
         {
             var annotation = piece.Annotation;
-            var left = AnnTimeToX(piece.EditedStart);
-            var right = AnnTimeToX(piece.EditedEnd);
+            var left = EditedTimeToAnnotationX(piece.EditedStart);
+            var right = EditedTimeToAnnotationX(piece.EditedEnd);
             var selected = annotation == _selectedAnnotation;
             var y = lane * (AnnotationRowHeight + 2) + 2;
 
@@ -69,12 +69,12 @@ public sealed partial class EditorView : UserControl
             }
         }
 
-        AddPlayhead("AnnotationPlayheadLine", "AnnotationPlayheadFlag", 0, AnnotationTimelineCanvas.Height, AnnTimeToX(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero));
+        AddPlayhead("AnnotationPlayheadLine", "AnnotationPlayheadFlag", 0, AnnotationTimelineCanvas.Height, EditedTimeToAnnotationX(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero));
     }
 
     private void RenderAnnotationTimelinePlayhead(TimeSpan editedPosition)
     {
-        var x = AnnTimeToX(editedPosition);
+        var x = EditedTimeToAnnotationX(editedPosition);
         foreach (var child in AnnotationTimelineCanvas.Children)
         {
             // Moves only the named playhead elements instead of re-rendering, so playback updates
@@ -95,7 +95,7 @@ public sealed partial class EditorView : UserControl
         var lane = (int)(point.Y / (AnnotationRowHeight + 2));
         // Hit zone is widened 6px on each side so narrow blocks and their edges stay grabbable.
         // The first match wins when pieces overlap.
-        var hit = ComputeAnnotationPieces().Where(p => p.lane == lane && point.X >= AnnTimeToX(p.piece.EditedStart) - 6 && point.X <= AnnTimeToX(p.piece.EditedEnd) + 6).FirstOrDefault();
+        var hit = ComputeAnnotationPieces().Where(p => p.lane == lane && point.X >= EditedTimeToAnnotationX(p.piece.EditedStart) - 6 && point.X <= EditedTimeToAnnotationX(p.piece.EditedEnd) + 6).FirstOrDefault();
         // Capture is taken even on a miss so the released event still arrives and clears capture.
         AnnotationTimelineCanvas.CapturePointer(e.Pointer);
         // FirstOrDefault on a tuple returns a default tuple rather than null, so a miss shows up
@@ -107,7 +107,7 @@ public sealed partial class EditorView : UserControl
         }
 
         var a = hit.piece.Annotation; _selectedAnnotation = a; _selectedSegment = null;
-        var left = AnnTimeToX(hit.piece.EditedStart); var right = AnnTimeToX(hit.piece.EditedEnd);
+        var left = EditedTimeToAnnotationX(hit.piece.EditedStart); var right = EditedTimeToAnnotationX(hit.piece.EditedEnd);
         // End handle is checked before start, so on a block narrower than 12px the end edge wins.
         _annotationDragMode = hit.piece.IsTrueEnd && Math.Abs(point.X - right) <= 6 ? TimelineDragMode.ResizeEnd : hit.piece.IsTrueStart && Math.Abs(point.X - left) <= 6 ? TimelineDragMode.ResizeStart : TimelineDragMode.MoveWhole;
         // Originals are stored so each move applies the total delta from the press point, not an

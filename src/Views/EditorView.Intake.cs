@@ -29,7 +29,7 @@ public sealed partial class EditorView
             : AnnotationTextEditor.EditAsync(XamlRoot, HostWindow, annotation, _project.EditedDuration);
 
     /// <summary>Probes a source for opening, with the face-prep folder that goes with it.</summary>
-    private async Task<VideoProbeResult> LoadWithFreshFacePrepDotDirectoryAsync(string path)
+    private async Task<VideoProbeResult> ProbeWithFacePrepDirectoryAsync(string path)
         => (await FacePrepProbeRetry.ProbeVideoAsync(path, EditProjectFileStore.ProjectFacePrepDirectory(path))).Probe;
 
     /// <summary>

@@ -545,7 +545,7 @@ public sealed partial class EditorView : UserControl
             }
             TrimMarkerParts?.Clear();
             TrimMarkerVideoPath = sourcePath;
-            VideoProbeResult probe = await LoadWithFreshFacePrepDotDirectoryAsync(sourcePath);
+            VideoProbeResult probe = await ProbeWithFacePrepDirectoryAsync(sourcePath);
             // The combined list already holds the corrupted numbers, so every excluded part is
             // reported under the first group and the second group is passed empty to avoid listing
             // a part twice.
@@ -624,8 +624,8 @@ public sealed partial class EditorView : UserControl
             if (foundSession.ManifestPath != null)
             {
                 EditorStatusText.Text = Loc.T("Editor.Status.CleaningUpRecording").Replace(Loc.EngineFileToken, path);
-                SessionExportRequest? conversionOutput = RecordingSessionManifestStore.TryBuildLegacyRecoveredSessionRequest(foundSession.ManifestPath, foundSession.Parts);
-                if (conversionOutput != null)
+                SessionExportRequest? recoveryRequest = RecordingSessionManifestStore.TryBuildLegacyRecoveredSessionRequest(foundSession.ManifestPath, foundSession.Parts);
+                if (recoveryRequest != null)
                 {
                     foundSession = RecordingSessionManifestStore.ResolveSession(path);
                     if (foundSession.AssembledVideoPath != null)
@@ -659,7 +659,7 @@ public sealed partial class EditorView : UserControl
                 string? normalizedPath = EditorVideoLoader.ResolveNormalizedIntake(path);
                 if (normalizedPath != null)
                 {
-                    probe = await LoadWithFreshFacePrepDotDirectoryAsync(normalizedPath);
+                    probe = await ProbeWithFacePrepDirectoryAsync(normalizedPath);
                     string? deleteOnClose = normalizedPath.EndsWith(EditorVideoLoader.NormalizedFileNameEnding, StringComparison.OrdinalIgnoreCase) ? normalizedPath : null;
                     await ApplyLoadedVideoAsync(normalizedPath, path, probe, deleteOnClose, statusText: Loc.T("Editor.Status.OpenedFromNormalized"));
                     return;
@@ -688,7 +688,7 @@ public sealed partial class EditorView : UserControl
                         Diagnostics.Log($"Recording duration guard skipped for sibling candidate {candidate}: {durationProbeEx.Message}");
                     }
                 }
-                probe = await LoadWithFreshFacePrepDotDirectoryAsync(normalizedCandidate);
+                probe = await ProbeWithFacePrepDirectoryAsync(normalizedCandidate);
                 string? deleteOnClose = normalizedCandidate.EndsWith(EditorVideoLoader.NormalizedFileNameEnding, StringComparison.OrdinalIgnoreCase) ? normalizedCandidate : null;
                 await ApplyLoadedVideoAsync(normalizedCandidate, candidate, probe, deleteOnClose, statusText: Loc.T("Editor.Status.OpenedFromNormalized"));
                 return;
@@ -709,7 +709,7 @@ public sealed partial class EditorView : UserControl
                 // With no usable intake, the raw file is opened without loudness normalization.
                 if (!legacy)
                 {
-                    probe = await LoadWithFreshFacePrepDotDirectoryAsync(path);
+                    probe = await ProbeWithFacePrepDirectoryAsync(path);
                     string label = Diagnostics.Step("ApplyLoadedVideo");
                     Diagnostics.Log($"{label} start: {path}");
                     await ApplyLoadedVideoAsync(path, path, probe, statusText: Loc.T("Editor.Status.OpenedWithoutLoudnessNormalization"));
@@ -719,7 +719,7 @@ public sealed partial class EditorView : UserControl
 
                 // Legacy case: open the existing legacy intake as-is so the video
                 // plays now, and build its replacement at the normalized path in the background.
-                probe = await LoadWithFreshFacePrepDotDirectoryAsync(legacyStaleNormalized);
+                probe = await ProbeWithFacePrepDirectoryAsync(legacyStaleNormalized);
                 await ApplyLoadedVideoAsync(legacyStaleNormalized, path, probe, statusText: Loc.T("Editor.Status.OpenedNoHeadroomWhileUpdating"));
 
                 string sourcePath = path;
@@ -756,7 +756,7 @@ public sealed partial class EditorView : UserControl
                 return;
             }
 
-            probe = await LoadWithFreshFacePrepDotDirectoryAsync(normalized);
+            probe = await ProbeWithFacePrepDirectoryAsync(normalized);
             // The first part of the previous session is captured before the session state is
             // cleared, because the sweep at the end of this method needs it.
             string? effectiveSourceForCleanup = TimelineSessionState.Session?.Parts.Count > 0

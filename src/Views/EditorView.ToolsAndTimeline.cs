@@ -47,15 +47,15 @@ public sealed partial class EditorView
 
     private void SetToolButtonActive(Button button, bool active)
     {
-        var inactiveForeground = active ? (Brush)new SolidColorBrush(Colors.White) : GetThemedBrush(button, "ClipFitTextPrimaryBrush");
+        var foreground = active ? (Brush)new SolidColorBrush(Colors.White) : GetThemedBrush(button, "ClipFitTextPrimaryBrush");
         button.Background = active ? (Brush)Microsoft.UI.Xaml.Application.Current.Resources["ClipFitAccentBrush"] : GetThemedBrush(button, "ClipFitSurfaceAltBrush");
-        button.Foreground = inactiveForeground;
+        button.Foreground = foreground;
 
         // The custom path icon sets Stroke in XAML; keep it in sync with the button foreground.
         if (button == LineToolButton)
         {
             // This icon's stroke does not follow Foreground, so it is set directly.
-            LineToolIconPath.Stroke = inactiveForeground;
+            LineToolIconPath.Stroke = foreground;
         }
     }
 
@@ -689,7 +689,7 @@ public sealed partial class EditorView
             _ => a.Type.ToString(),
         };
 
-    private double AnnTimeToX(TimeSpan editedTime)
+    private double EditedTimeToAnnotationX(TimeSpan editedTime)
     {
         if (_project is null || _project.EditedDuration <= TimeSpan.Zero)
         {

@@ -26,11 +26,11 @@ public sealed partial class EditorView : UserControl
         var maxLane = pieces.Count == 0 ? 0 : pieces.Max(p => p.lane);
         // Each lane takes AnnotationRowHeight plus a 2px gap, with 2px top padding; the canvas is
         // never shorter than 90, so one empty lane still leaves room to click.
-        AnnotationTimelineCanvas.Height = Math.Max(90, (maxLane + 1) * (AnnotationRowHeight + 2) + 2);
+        AnnotationTimelineCanvas.Height = Math.Max(90, (maxLane + 1) * (AnnotationRowHeight + AnnotationRowGap) + 2);
 
         for (var lane = 0; lane <= maxLane; lane++)
         {
-            var y = lane * (AnnotationRowHeight + 2) + 2;
+            var y = lane * (AnnotationRowHeight + AnnotationRowGap) + 2;
             var row = new Rectangle { Width = Math.Max(0, AnnotationTimelineCanvas.ActualWidth), Height = AnnotationRowHeight, Fill = new SolidColorBrush(Colors.White) { Opacity = lane % 2 == 0 ? 0.03 : 0 }, IsHitTestVisible = false };
             Canvas.SetLeft(row, 0);
             Canvas.SetTop(row, y);
@@ -45,7 +45,7 @@ public sealed partial class EditorView : UserControl
             var left = EditedTimeToAnnotationX(piece.EditedStart);
             var right = EditedTimeToAnnotationX(piece.EditedEnd);
             var selected = annotation == _selectedAnnotation;
-            var y = lane * (AnnotationRowHeight + 2) + 2;
+            var y = lane * (AnnotationRowHeight + AnnotationRowGap) + 2;
 
             var rect = new Rectangle { Width = Math.Max(4, right - left), Height = AnnotationRowHeight, Fill = new SolidColorBrush(ColorFromHex(annotation.ColorHex)) { Opacity = selected ? .95 : .55 }, Stroke = new SolidColorBrush(selected ? Colors.White : Colors.Black), StrokeThickness = selected ? 2 : 1, RadiusX = 4, RadiusY = 4, Tag = annotation };
             Canvas.SetLeft(rect, left);
@@ -92,10 +92,10 @@ public sealed partial class EditorView : UserControl
         var point = e.GetCurrentPoint(AnnotationTimelineCanvas).Position;
         // Lane index inverts the layout formula; the 2px top padding is ignored, so a click in a
         // gap counts toward the lane below the gap.
-        var lane = (int)(point.Y / (AnnotationRowHeight + 2));
+        var lane = (int)(point.Y / (AnnotationRowHeight + AnnotationRowGap));
         // Hit zone is widened 6px on each side so narrow blocks and their edges stay grabbable.
         // The first match wins when pieces overlap.
-        var hit = ComputeAnnotationPieces().Where(p => p.lane == lane && point.X >= EditedTimeToAnnotationX(p.piece.EditedStart) - 6 && point.X <= EditedTimeToAnnotationX(p.piece.EditedEnd) + 6).FirstOrDefault();
+        var hit = ComputeAnnotationPieces().Where(p => p.lane == lane && point.X >= EditedTimeToAnnotationX(p.piece.EditedStart) - AnnotationEdgeHitSlop && point.X <= EditedTimeToAnnotationX(p.piece.EditedEnd) + AnnotationEdgeHitSlop).FirstOrDefault();
         // Capture is taken even on a miss so the released event still arrives and clears capture.
         AnnotationTimelineCanvas.CapturePointer(e.Pointer);
         // FirstOrDefault on a tuple returns a default tuple rather than null, so a miss shows up
@@ -109,7 +109,7 @@ public sealed partial class EditorView : UserControl
         var a = hit.piece.Annotation; _selectedAnnotation = a; _selectedSegment = null;
         var left = EditedTimeToAnnotationX(hit.piece.EditedStart); var right = EditedTimeToAnnotationX(hit.piece.EditedEnd);
         // End handle is checked before start, so on a block narrower than 12px the end edge wins.
-        _annotationDragMode = hit.piece.IsTrueEnd && Math.Abs(point.X - right) <= 6 ? TimelineDragMode.ResizeEnd : hit.piece.IsTrueStart && Math.Abs(point.X - left) <= 6 ? TimelineDragMode.ResizeStart : TimelineDragMode.MoveWhole;
+        _annotationDragMode = hit.piece.IsTrueEnd && Math.Abs(point.X - right) <= AnnotationEdgeHitSlop ? TimelineDragMode.ResizeEnd : hit.piece.IsTrueStart && Math.Abs(point.X - left) <= AnnotationEdgeHitSlop ? TimelineDragMode.ResizeStart : TimelineDragMode.MoveWhole;
         // Originals are stored so each move applies the total delta from the press point, not an
         // accumulated one, which avoids drift.
         _annotationDragStartX = point.X; _annotationDragOriginalStart = a.StartTime; _annotationDragOriginalEnd = a.EndTime;

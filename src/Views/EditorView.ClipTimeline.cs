@@ -173,7 +173,7 @@ public sealed partial class EditorView : UserControl
             AddTrimHandle("TrimEndHandle", EditedTimeToX(editedTrimRange.Item2));
         }
 
-        AddPlayhead("PlayheadLine", "PlayheadFlag", top: 4, height: MarkerHeight, x: EditedTimeToX(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero));
+        AddPlayhead("PlayheadLine", "PlayheadFlag", top: MarkerTop, height: MarkerHeight, x: EditedTimeToX(_mediaPlayer.PlaybackSession?.Position ?? TimeSpan.Zero));
 
         UpdateTrimDurationText();
     }
@@ -184,7 +184,7 @@ public sealed partial class EditorView : UserControl
         var handle = new Rectangle
         {
             Name = name,
-            Width = 10,
+            Width = HandleWidth,
             Height = MarkerHeight,
             Fill = new SolidColorBrush(accent),
             Stroke = new SolidColorBrush(Colors.Black) { Opacity = 0.4 },
@@ -194,7 +194,7 @@ public sealed partial class EditorView : UserControl
         };
         // The handle is 10 px wide, so subtracting 5 centres it on the edge time.
         Canvas.SetLeft(handle, centerX - 5);
-        Canvas.SetTop(handle, 4);
+        Canvas.SetTop(handle, MarkerTop);
         TimelineCanvas.Children.Add(handle);
 
         // Small grip line to suggest a drag affordance.
@@ -318,7 +318,7 @@ public sealed partial class EditorView : UserControl
             var endX = EditedTimeToX(range.Item2);
             // The end edge is tested before the start edge, so on a clip narrower than about 20
             // px, where both 10 px zones overlap, a press grabs the end handle.
-            if (Math.Abs(point.X - endX) <= 10)
+            if (Math.Abs(point.X - endX) <= HandleHitSlop)
             {
                 _trimmingSegment = _selectedSegment;
                 _trimmingStartEdge = false;
@@ -328,7 +328,7 @@ public sealed partial class EditorView : UserControl
                 TimelineCanvas.CapturePointer(e.Pointer);
                 return;
             }
-            if (Math.Abs(point.X - startX) <= 10)
+            if (Math.Abs(point.X - startX) <= HandleHitSlop)
             {
                 _trimmingSegment = _selectedSegment;
                 _trimmingStartEdge = true;

@@ -54,8 +54,7 @@ public sealed partial class EditorView
         // annotation stays on the same footage after cuts.
         TimeSpan time = _project.EditedToSourceTime(_mediaPlayer.PlaybackSession.Position);
         TimeSpan duration = TimeSpan.FromSeconds(AnnotationDurationBox.Value);
-        AnnotationType? activeTool = _activeTool;
-        if (activeTool == AnnotationType.Text)
+        if (_activeTool == AnnotationType.Text)
         {
             ContentDialog dialog = new ContentDialog
             {
@@ -277,7 +276,7 @@ public sealed partial class EditorView
         }
         else if (result.Success)
         {
-            EditorStatusText.Text = Loc.TF("Editor.Export.ExportedFormat", Path.GetFileName(exportDialog.Options.OutputPath), $"{(double)result.FinalBytes / 1000000.0:0.0}");
+            EditorStatusText.Text = Loc.TF("Editor.Export.ExportedFormat", Path.GetFileName(exportDialog.Options.OutputPath), $"{result.FinalBytes / 1000000.0:0.0}");
         }
         else
         {

@@ -358,8 +358,8 @@ public sealed partial class EditorView : UserControl
         _pendingRestorePosition = restorePosition;
         _pendingAutoPlay = willPlay;
 
-        // The preview size is the source size converted to int.
-        _mediaPlayer.Source = MediaSource.CreateFromMediaStreamSource(composition.GeneratePreviewMediaStreamSource((int)_project.SourceWidth, (int)_project.SourceHeight));
+        // The preview is generated at the source size.
+        _mediaPlayer.Source = MediaSource.CreateFromMediaStreamSource(composition.GeneratePreviewMediaStreamSource(_project.SourceWidth, _project.SourceHeight));
         SeekSlider.Maximum = _project.EditedDuration.TotalMilliseconds;
         UpdateTrimDurationText();
     }

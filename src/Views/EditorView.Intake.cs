@@ -9,7 +9,7 @@ using Windows.Storage;
 namespace ClipFit.App.Views;
 
 /// <summary>
-/// What the open paths of EditorView.3 hand a probed source to: the project, preview and status
+/// What the open paths of EditorView.OpenAndSave hand a probed source to: the project, preview and status
 /// that follow from it.
 /// </summary>
 public sealed partial class EditorView
@@ -29,7 +29,7 @@ public sealed partial class EditorView
             : AnnotationTextEditor.EditAsync(XamlRoot, HostWindow, annotation, _project.EditedDuration);
 
     /// <summary>Probes a source for opening, with the face-prep folder that goes with it.</summary>
-    private async Task<VideoProbeResult> LoadWithFreshFacePrepDotDirectoryAsync(string path)
+    private async Task<VideoProbeResult> ProbeWithFacePrepDirectoryAsync(string path)
         => (await FacePrepProbeRetry.ProbeVideoAsync(path, EditProjectFileStore.ProjectFacePrepDirectory(path))).Probe;
 
     /// <summary>

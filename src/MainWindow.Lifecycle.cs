@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         // Hotkey id 1: Start/Stop.
         if (_appSettings.StartStopHotkeyEnabled)
         {
-            if (!_hotkeyService.TryRegister(1,
+            if (!_hotkeyService.TryRegister(StartStopHotkeyId,
                     _appSettings.StartStopHotkeyModifiers, _appSettings.StartStopHotkeyVirtualKey))
             {
                 Diagnostics.Log(
@@ -231,13 +231,13 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            _hotkeyService.Unregister(1);
+            _hotkeyService.Unregister(StartStopHotkeyId);
         }
 
         // Hotkey id 2: Pause/Resume.
         if (_appSettings.PauseResumeHotkeyEnabled)
         {
-            if (!_hotkeyService.TryRegister(2,
+            if (!_hotkeyService.TryRegister(PauseResumeHotkeyId,
                     _appSettings.PauseResumeHotkeyModifiers, _appSettings.PauseResumeHotkeyVirtualKey))
             {
                 Diagnostics.Log(
@@ -246,7 +246,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            _hotkeyService.Unregister(2);
+            _hotkeyService.Unregister(PauseResumeHotkeyId);
         }
     }
 
@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Window
     {
         _dispatcherQueue.TryEnqueue(() =>
         {
-            if (e.Id == 1) HandleStartStopHotkey();
-            else if (e.Id == 2) HandlePauseResumeHotkey();
+            if (e.Id == StartStopHotkeyId) HandleStartStopHotkey();
+            else if (e.Id == PauseResumeHotkeyId) HandlePauseResumeHotkey();
         });
     }
 

@@ -108,7 +108,7 @@ public sealed partial class MainWindow
         RefreshDashboard();
     }
 
-    // ------------ Audio-mode helpers (#8) ------------
+    // ------------ Audio-mode helpers ------------
 
     /// <summary>
     /// Decides the fresh-install default Audio Mode from whatever capture devices are actually
@@ -187,7 +187,7 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Shows/hides the System-audio and Microphone panels based on the current
-    /// <see cref="AudioMode"/> (#8).
+    /// <see cref="AudioMode"/>.
     /// </summary>
     private void UpdateAudioPanelVisibility()
     {
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
         _ => _appSettings.LearnedMaxFinalizeGrowthBytesWithAudio,
     };
 
-    // ------------ Save folder (#42) ------------
+    // ------------ Save folder ------------
 
     private async void OnChangeFolderClick(object sender, RoutedEventArgs e)
     {

@@ -247,7 +247,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't show the capture source selector", ex);
+            AppendToCrashLog("Couldn't show the capture source selector", ex);
             StatusText.Text = "Couldn't open the source selector: " + ex.Message;
             return;
         }

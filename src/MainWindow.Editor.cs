@@ -25,7 +25,7 @@ public sealed partial class MainWindow
 {
     private TimeSpan _editorPosition;
     private TimeSpan _editorDuration;
-    private bool _updatingEditorClipEditor;
+    private bool _renderingEditorControls;
     private readonly EditorTrimPreview _editorPreview = new();
     private readonly RecordingMetadataStore _recordingMetadataStore = new();
     private EditorSource? _activeEditorSource;
@@ -53,7 +53,7 @@ public sealed partial class MainWindow
         catch (Exception ex)
         {
             StatusText.Text = Loc.TF("Editor.Status.ExportFailedMessageFormat", ex.Message);
-            LogAndShowError("Couldn't open the trim editor", ex);
+            AppendToCrashLog("Couldn't open the trim editor", ex);
         }
         finally
         {
@@ -74,16 +74,16 @@ public sealed partial class MainWindow
         : _appSettings.SaveFolderPath;
 
     /// <summary>The editor's status lines also go to the diagnostic log.</summary>
-    private static void Append(string message) => Services.Diagnostics.Log("Editor: " + message);
+    private static void LogEditorStatus(string message) => Services.Diagnostics.Log("Editor: " + message);
 
     private static void TryLocateExportedFile(string path)
     {
         try { ShareHelper.RevealInExplorer(path); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException) { Append($"Couldn't show {path}: {ex.Message}"); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException) { LogEditorStatus($"Couldn't show {path}: {ex.Message}"); }
     }
 
     /// <summary>The marker indexes live in the recording's metadata, not in the transcript, so the section is read as it is.</summary>
-    private static MetadataSectionV2 ParseTranscriptReplacingImportant(string contents, int? important, int? important2) =>
+    private static MetadataSectionV2 ParseTranscript(string contents, int? important, int? important2) =>
         System.Text.Json.JsonSerializer.Deserialize<MetadataSectionV2>(contents) ?? new MetadataSectionV2([]);
 
     /// <summary>
@@ -171,13 +171,13 @@ public sealed partial class MainWindow
     /// Skipped while RenderEditorControls writes the slider, so programmatic updates don't seek the
     /// preview back.
     /// </summary>
-    private void EditorSeek_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) { if (!_updatingEditorClipEditor) _editorPreview.Seek(TimeSpan.FromSeconds(e.NewValue)); }
+    private void EditorSeek_ValueChanged(object sender, RangeBaseValueChangedEventArgs e) { if (!_renderingEditorControls) _editorPreview.Seek(TimeSpan.FromSeconds(e.NewValue)); }
     private void EditorSetStart_Click(object sender, RoutedEventArgs e) { EditorStartNumberBox.Value = _editorPosition.TotalSeconds; UpdateEditorCutFromControls(); }
     private void EditorSetEnd_Click(object sender, RoutedEventArgs e) { EditorEndNumberBox.Value = _editorPosition.TotalSeconds; UpdateEditorCutFromControls(); }
-    private void EditorStart_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_updatingEditorClipEditor) UpdateEditorCutFromControls(); }
-    private void EditorEnd_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_updatingEditorClipEditor) UpdateEditorCutFromControls(); }
-    private void EditorVolume_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_updatingEditorClipEditor) UpdateEditorVolumeMetadataFromControls(); }
-    private void EditorMute_CheckedChanged(object sender, RoutedEventArgs e) { if (!_updatingEditorClipEditor) UpdateEditorVolumeMetadataFromControls(); }
+    private void EditorStart_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_renderingEditorControls) UpdateEditorCutFromControls(); }
+    private void EditorEnd_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_renderingEditorControls) UpdateEditorCutFromControls(); }
+    private void EditorVolume_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args) { if (!_renderingEditorControls) UpdateEditorVolumeMetadataFromControls(); }
+    private void EditorMute_CheckedChanged(object sender, RoutedEventArgs e) { if (!_renderingEditorControls) UpdateEditorVolumeMetadataFromControls(); }
 
     /// <summary>
     /// Clamps both ends to 0..full duration before handing them to the preview; start-versus-end
@@ -217,7 +217,7 @@ public sealed partial class MainWindow
     {
         if (_editorPreview.Session == null || _activeEditorSource == null)
         {
-            Append(Loc.T("Editor.Status.NoSessionLoaded"));
+            LogEditorStatus(Loc.T("Editor.Status.NoSessionLoaded"));
             StatusText.Text = Loc.T("Editor.Status.NoSessionLoaded");
             return;
         }
@@ -233,7 +233,7 @@ public sealed partial class MainWindow
         if (string.IsNullOrWhiteSpace(sessionKey))
         {
             const string noSessionMessage = "No editable source is loaded.";
-            Append(noSessionMessage);
+            LogEditorStatus(noSessionMessage);
             StatusText.Text = noSessionMessage;
             return;
         }
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
             // file.
             if (_lastTranscriptContext?.FullPath == session.PrimaryFullPath)
             {
-                keptTranscript = _pendingTranscript ?? ParseTranscriptReplacingImportant(_lastTranscriptContext.TranscriptContents, null, null);
+                keptTranscript = _pendingTranscript ?? ParseTranscript(_lastTranscriptContext.TranscriptContents, null, null);
                 var scaleMs = Math.Max(0, _editorPreview.FullDuration.TotalMilliseconds);
                 // Times scale by trimmed length over full length, e.g. a 60 s take cut to 30 s
                 // multiplies every time by 0.5. Skipped when unedited or full length is 0,
@@ -299,7 +299,7 @@ public sealed partial class MainWindow
             var status = activeSource.Kind == EditorSourceKind.WholeTake ? Loc.TF("Editor.Status.SavedAsNewVideoFormat", Path.GetFileName(outputPath)) : Loc.TF("Editor.Status.SavedAndOpenedMergedTranscriptFormat", Path.GetFileName(outputPath));
             EditorMetadataStatusText.Text = status;
             StatusText.Text = status;
-            Append(status);
+            LogEditorStatus(status);
             // The Last Recording panel reloads from this path on the way out.
             _lastRecordingPath = outputPath;
             await ExitEditorAsync(true);
@@ -309,15 +309,15 @@ public sealed partial class MainWindow
             var message = Loc.TF("Editor.Status.ExportFailedMessageFormat", ex.Message);
             EditorMetadataStatusText.Text = message;
             StatusText.Text = message;
-            Append(message);
+            LogEditorStatus(message);
         }
         catch (Exception ex)
         {
             var message = Loc.TF("Editor.Status.ExportFailedMessageFormat", ex.Message);
             EditorMetadataStatusText.Text = message;
             StatusText.Text = message;
-            Append(message);
-            LogAndShowError("EditorApply_Click failed", ex);
+            LogEditorStatus(message);
+            AppendToCrashLog("EditorApply_Click failed", ex);
         }
         finally
         {
@@ -333,7 +333,7 @@ public sealed partial class MainWindow
     private void RenderEditorControls()
     {
         if (!Editor.IsEnabled) return;
-        _updatingEditorClipEditor = true;
+        _renderingEditorControls = true;
 
         _editorPosition = _editorPreview.Position;
         _editorDuration = _editorPreview.Duration;
@@ -366,6 +366,6 @@ public sealed partial class MainWindow
 
         // Any exception above would leave the flag set and block every editor handler until the
         // next full render.
-        _updatingEditorClipEditor = false;
+        _renderingEditorControls = false;
     }
 }

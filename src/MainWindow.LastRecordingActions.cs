@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Deletes only the original source file and keeps the split parts.
     /// </summary>
-    private async void DeleteLastPart_Click(object sender, RoutedEventArgs e)
+    private async void DeleteOriginal_Click(object sender, RoutedEventArgs e)
     {
         if (_lastRecordingSession?.OriginalFullPath == null) return;
 
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var deleteDialog = new ContentDialog
+        var retakeDialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             RequestedTheme = (Content as FrameworkElement)?.ActualTheme ?? ElementTheme.Default,
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
             CloseButtonText = Loc.T("Common.Cancel"),
             DefaultButton = ContentDialogButton.Primary
         };
-        var confirmation = await deleteDialog.ShowAsync();
+        var confirmation = await retakeDialog.ShowAsync();
         if (confirmation != ContentDialogResult.Primary) return;
 
         ReleaseLastRecordingPreview();
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
         if (dialog.ChangeFolderRequested)
         {
             try { await ShowSaveFolderPickerAsync(forcePrompt: true, isFirstRun: false); }
-            catch (Exception ex) { LogAndShowError("Couldn't change the recordings folder from Settings", ex); }
+            catch (Exception ex) { AppendToCrashLog("Couldn't change the recordings folder from Settings", ex); }
             RefreshDashboardStorage();
             return;
         }

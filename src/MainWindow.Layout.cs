@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
         CompletedDeleteButton.Click += OnDeleteRecordingClick;
         // Deleting only the original and retaking have no overlapping handler, so they get their own buttons.
         var deleteOriginalButton = new Button { Content = Loc.T("Dialogs.DeleteOriginal.Title") };
-        deleteOriginalButton.Click += DeleteLastPart_Click;
+        deleteOriginalButton.Click += DeleteOriginal_Click;
         var retakeButton = new Button { Content = Loc.T("Dialogs.Retake.Title") };
         retakeButton.Click += RedoLastRecording_Click;
         var trimButton = new Button { Content = Loc.T("Nav.Editor") };

@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't load the ClipFit brand icon", ex);
+            AppendToCrashLog("Couldn't load the ClipFit brand icon", ex);
         }
 
         try
@@ -493,7 +493,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't show the first-run folder picker", ex);
+            AppendToCrashLog("Couldn't show the first-run folder picker", ex);
         }
 
         if (_pendingAudioDefaultNotice is { } audioNotice)
@@ -518,10 +518,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Despite its name, this method only appends to crash.log under LocalApplicationData. Only
-    /// IOException is swallowed.
+    /// Only appends to crash.log under LocalApplicationData; nothing is shown. Only IOException is
+    /// swallowed.
     /// </summary>
-    private static void LogAndShowError(string context, Exception ex)
+    private static void AppendToCrashLog(string context, Exception ex)
     {
         try
         {
@@ -568,7 +568,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException)
         {
-            LogAndShowError("Couldn't enumerate audio devices", ex);
+            AppendToCrashLog("Couldn't enumerate audio devices", ex);
         }
     }
 

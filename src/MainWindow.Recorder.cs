@@ -239,8 +239,8 @@ namespace ClipFit.App
                     _ => Loc.T("Recorder.Dashboard.BalancedQuality")
                 };
                 DashboardQualityProfileText.Text = Loc.T("Recorder.Dashboard.FixedQualityNotAppAware");
-                var fixedBitrate = settings.Audio.Mode != AudioMode.NoAudio;
-                var planned = BitrateCalculator.EstimatePreflight(settings, fixedBitrate, CurrentLearnedOverheadBytes());
+                var fixedIncludeAudio = settings.Audio.Mode != AudioMode.NoAudio;
+                var planned = BitrateCalculator.EstimatePreflight(settings, fixedIncludeAudio, CurrentLearnedOverheadBytes());
                 DashboardQualityBitrateText.Text = Loc.TF("Recorder.Dashboard.TargetBitrateFormat", $"{planned.VideoBitrateBps / 1000:N0}");
                 return;
             }

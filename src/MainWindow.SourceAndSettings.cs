@@ -269,7 +269,7 @@ public sealed partial class MainWindow
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't change the recordings folder", ex);
+            AppendToCrashLog("Couldn't change the recordings folder", ex);
             StatusText.Text = "Couldn't open the folder picker: " + ex.Message;
         }
     }

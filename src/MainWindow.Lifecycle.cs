@@ -561,7 +561,7 @@ public sealed partial class MainWindow : Window
                 : "Follow Windows default (no playback device detected)";
             // An empty id stands for following the Windows default, and that entry always comes
             // first in the list.
-            playbackDevices.Insert(0, new AudioDeviceInfo(string.Empty, followDefaultLabel));
+            playbackDevices.Insert(0, new AudioDeviceInfo(FollowDefaultDeviceId, followDefaultLabel));
             PlaybackDeviceCombo.ItemsSource = playbackDevices;
 
             MicrophoneDeviceCombo.ItemsSource = AudioDeviceCatalog.GetCaptureDevices();

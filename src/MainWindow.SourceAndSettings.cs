@@ -167,7 +167,7 @@ public sealed partial class MainWindow
         {
             // No saved id selects the entry with an empty Id, and no warning is shown. If no such
             // entry exists, the selection becomes null.
-            combo.SelectedItem = devices.FirstOrDefault(d => d.Id == "");
+            combo.SelectedItem = devices.FirstOrDefault(d => d.Id == FollowDefaultDeviceId);
             return;
         }
 

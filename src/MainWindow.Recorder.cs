@@ -58,9 +58,8 @@ namespace ClipFit.App
         {
             if (_initializing) return;
             var id = (PlaybackDeviceCombo.SelectedItem as AudioDeviceInfo)?.Id;
-            // An empty id is stored as null. The fallback path below treats the playback combo as
-            // holding one extra item, presumably an entry with no id that means the default
-            // device.
+            // An empty id, the follow-default entry the playback combo always holds first, is stored
+            // as null.
             _recordingSettings.Audio.PlaybackDeviceId = string.IsNullOrEmpty(id) ? null : id;
             AudioDeviceWarningText.Visibility = Visibility.Collapsed;
             PersistSettings();
@@ -308,8 +307,8 @@ namespace ClipFit.App
                 // Device enumeration can fail (e.g. audio service down, COM transient).
                 // Fall back to combo-item count so the app doesn't crash.
                 Services.Diagnostics.Log($"RefreshDashboardAudioSources: device enumeration failed: {ex.Message}");
-                // The playback combo is taken to always hold that one extra item, so only a count
-                // above 1 counts as a real device. The microphone combo has no such item, so any
+                // The playback combo always holds the follow-default entry, so only a count above
+                // 1 counts as a real device. The microphone combo has no such item, so any
                 // entry counts.
                 playbackDeviceAvailable = PlaybackDeviceCombo.Items.Count > 1;
                 captureDeviceAvailable = MicrophoneDeviceCombo.Items.Count > 0;

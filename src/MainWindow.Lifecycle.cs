@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         // Hotkey id 1: Start/Stop.
         if (_appSettings.StartStopHotkeyEnabled)
         {
-            if (!_hotkeyService.TryRegister(1,
+            if (!_hotkeyService.TryRegister(StartStopHotkeyId,
                     _appSettings.StartStopHotkeyModifiers, _appSettings.StartStopHotkeyVirtualKey))
             {
                 Diagnostics.Log(
@@ -231,13 +231,13 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            _hotkeyService.Unregister(1);
+            _hotkeyService.Unregister(StartStopHotkeyId);
         }
 
         // Hotkey id 2: Pause/Resume.
         if (_appSettings.PauseResumeHotkeyEnabled)
         {
-            if (!_hotkeyService.TryRegister(2,
+            if (!_hotkeyService.TryRegister(PauseResumeHotkeyId,
                     _appSettings.PauseResumeHotkeyModifiers, _appSettings.PauseResumeHotkeyVirtualKey))
             {
                 Diagnostics.Log(
@@ -246,7 +246,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            _hotkeyService.Unregister(2);
+            _hotkeyService.Unregister(PauseResumeHotkeyId);
         }
     }
 
@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Window
     {
         _dispatcherQueue.TryEnqueue(() =>
         {
-            if (e.Id == 1) HandleStartStopHotkey();
-            else if (e.Id == 2) HandlePauseResumeHotkey();
+            if (e.Id == StartStopHotkeyId) HandleStartStopHotkey();
+            else if (e.Id == PauseResumeHotkeyId) HandlePauseResumeHotkey();
         });
     }
 
@@ -483,7 +483,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't load the ClipFit brand icon", ex);
+            AppendToCrashLog("Couldn't load the ClipFit brand icon", ex);
         }
 
         try
@@ -493,7 +493,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't show the first-run folder picker", ex);
+            AppendToCrashLog("Couldn't show the first-run folder picker", ex);
         }
 
         if (_pendingAudioDefaultNotice is { } audioNotice)
@@ -518,10 +518,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Despite its name, this method only appends to crash.log under LocalApplicationData. Only
-    /// IOException is swallowed.
+    /// Only appends to crash.log under LocalApplicationData; nothing is shown. Only IOException is
+    /// swallowed.
     /// </summary>
-    private static void LogAndShowError(string context, Exception ex)
+    private static void AppendToCrashLog(string context, Exception ex)
     {
         try
         {
@@ -561,14 +561,14 @@ public sealed partial class MainWindow : Window
                 : "Follow Windows default (no playback device detected)";
             // An empty id stands for following the Windows default, and that entry always comes
             // first in the list.
-            playbackDevices.Insert(0, new AudioDeviceInfo(string.Empty, followDefaultLabel));
+            playbackDevices.Insert(0, new AudioDeviceInfo(FollowDefaultDeviceId, followDefaultLabel));
             PlaybackDeviceCombo.ItemsSource = playbackDevices;
 
             MicrophoneDeviceCombo.ItemsSource = AudioDeviceCatalog.GetCaptureDevices();
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException)
         {
-            LogAndShowError("Couldn't enumerate audio devices", ex);
+            AppendToCrashLog("Couldn't enumerate audio devices", ex);
         }
     }
 

@@ -108,7 +108,7 @@ public sealed partial class MainWindow
         RefreshDashboard();
     }
 
-    // ------------ Audio-mode helpers (#8) ------------
+    // ------------ Audio-mode helpers ------------
 
     /// <summary>
     /// Decides the fresh-install default Audio Mode from whatever capture devices are actually
@@ -167,7 +167,7 @@ public sealed partial class MainWindow
         {
             // No saved id selects the entry with an empty Id, and no warning is shown. If no such
             // entry exists, the selection becomes null.
-            combo.SelectedItem = devices.FirstOrDefault(d => d.Id == "");
+            combo.SelectedItem = devices.FirstOrDefault(d => d.Id == FollowDefaultDeviceId);
             return;
         }
 
@@ -187,7 +187,7 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Shows/hides the System-audio and Microphone panels based on the current
-    /// <see cref="AudioMode"/> (#8).
+    /// <see cref="AudioMode"/>.
     /// </summary>
     private void UpdateAudioPanelVisibility()
     {
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
         _ => _appSettings.LearnedMaxFinalizeGrowthBytesWithAudio,
     };
 
-    // ------------ Save folder (#42) ------------
+    // ------------ Save folder ------------
 
     private async void OnChangeFolderClick(object sender, RoutedEventArgs e)
     {
@@ -269,7 +269,7 @@ public sealed partial class MainWindow
         }
         catch (Exception ex)
         {
-            LogAndShowError("Couldn't change the recordings folder", ex);
+            AppendToCrashLog("Couldn't change the recordings folder", ex);
             StatusText.Text = "Couldn't open the folder picker: " + ex.Message;
         }
     }

@@ -78,7 +78,7 @@ public sealed class RecordingSplitter
     public event EventHandler<SplitProgressEventArgs>? Progress;
 
     /// <summary>
-    /// Phase 8 App-Profile headroom fraction: the fraction of the final byte limit
+    /// App-Profile headroom fraction: the fraction of the final byte limit
     /// used as the <i>initial</i> planning byte budget of each part, giving normal
     /// overhead-driven oversizes room to correct in place while the final limit
     /// stays enforced. <c>Creative3D</c> uses 0.9; <c>Game3D</c> uses 0.85; every
@@ -96,7 +96,7 @@ public sealed class RecordingSplitter
     }
 
     /// <summary>
-    /// Phase 7.10 tiny-leftover-tail absorption rule. Returns <c>true</c> exactly
+    /// Tiny-leftover-tail absorption rule. Returns <c>true</c> exactly
     /// when the caller should extend the part to the true source end rather than
     /// leaving a separate short tail part: the remainder after
     /// <paramref name="normalSliceEnd"/> is strictly positive and shorter than the
@@ -128,10 +128,10 @@ public sealed class RecordingSplitter
     }
 
     /// <summary>
-    /// Phase 8 App-Profile-aware overload. <paramref name="appProfile"/> drives the
+    /// App-Profile-aware overload. <paramref name="appProfile"/> drives the
     /// <see cref="InitialHeadroomFraction"/> for each part's initial planning byte
-    /// budget; <see cref="AppQualityProfile.Unknown"/> preserves the pre-Phase-8 use
-    /// of the full final limit unchanged.
+    /// budget; <see cref="AppQualityProfile.Unknown"/> keeps the full final limit
+    /// unchanged.
     /// </summary>
     public SplitResult Split(
         string sourcePath,
@@ -256,7 +256,7 @@ public sealed class RecordingSplitter
                     var candidateSliceEnd = sliceEndCandidates[candidateIndex];
                     var isLastCandidate = candidateIndex == sliceEndCandidates.Length - 1;
 
-                    // Phase 8 App-Profile headroom: the planning budget starts below
+                    // App-Profile headroom: the planning budget starts below
                     // the final limit for Creative3D/Game3D and is shrunk by the
                     // in-part retry below on an oversize, while maxBytesPerPart stays
                     // the actually enforced output limit. Every other profile uses
@@ -368,7 +368,7 @@ public sealed class RecordingSplitter
         bool includeAudio,
         CancellationToken cancellationToken)
     {
-        // Reusing the existing (unchanged) Phase 2 edit model: a full-range project
+        // Reusing the editor's edit model: a full-range project
         // is split at `start` then `end`, then the leading/trailing pieces outside
         // this part's own window are removed, leaving exactly [start, end).
         var project = new EditProject

@@ -1,7 +1,7 @@
 namespace ClipFit.App.Services.Editing;
 
 /// <summary>
-/// The result of a one-shot Phase 7.9 size-limit correction: whether it was
+/// The result of a one-shot size-limit correction: whether it was
 /// attempted, whether it succeeded, the original's size, the corrected output's
 /// size, and (on failure) why.
 /// </summary>

@@ -133,13 +133,13 @@ public static class EditProjectFileStore
         return ProjectLoadResult.Ok(data);
     }
 
+    /// <summary>Sibling working folder for face preparation of a project's source, like its voiceovers folder.</summary>
+    public static string ProjectFacePrepDirectory(string projectFilePath) => projectFilePath + ".faceprep";
+
     /// <summary>
     /// The project file path that sits next to a given source file (same folder,
     /// <see cref="FileSuffix"/>).
     /// </summary>
-    /// <summary>Sibling working folder for face preparation of a project's source, like its voiceovers folder.</summary>
-    public static string ProjectFacePrepDirectory(string projectFilePath) => projectFilePath + ".faceprep";
-
     public static string DefaultPathFor(string sourcePath)
     {
         string? directory = Path.GetDirectoryName(sourcePath);

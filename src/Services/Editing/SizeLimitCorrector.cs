@@ -5,8 +5,6 @@ namespace ClipFit.App.Services.Editing;
 
 /// <summary>
 /// Re-encodes an already finished recording until it fits its size limit.
-/// </summary>
-/// <summary>
 /// Every early return leaves the file at path untouched; only the final File.Replace writes to it.
 /// Attempted is false when no export was started, and FinalBytes stays null until an export has
 /// returned.

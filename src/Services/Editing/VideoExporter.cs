@@ -119,7 +119,7 @@ public sealed class VideoExporter
             };
         }
 
-        // ***** Encode to a temp file in the destination's directory, never directly onto the
+        // Encode to a temp file in the destination's directory, never directly onto the
         // destination: a failed mid-encode export must not destroy an existing destination file
         // and must leave no `.mp4` masquerading as a successful export. The temp file is only
         // promoted to the destination path after the encoder has fully finalized and
@@ -154,7 +154,7 @@ public sealed class VideoExporter
             wantsAudio && options.PreserveAllAudioTracks && embeddedAudioTrackCount >= 2;
         int outputAudioTrackCount = shouldWriteSharedPcmTrack ? 2 : 1;
 
-        // **** Plan final bitrates before opening the readers. The muxer receives these same
+        // Plan final bitrates before opening the readers. The muxer receives these same
         // values, so MaxBytes is a real constraint rather than merely informational.
         var bitratePlan = ExportBitrateCalculator.Plan(
             totalKept,

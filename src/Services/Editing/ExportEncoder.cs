@@ -12,8 +12,6 @@ public sealed class ExportEncoder : IDisposable
     private const uint RateControlModeCbr = 0u;
     private static readonly Guid CodecApiCommonRateControlMode = new("1C0608E9-370C-4710-8A58-CB6181C42423");
 
-    // MFVideoInterlace_Progressive.
-    private const uint VideoInterlaceModeProgressive = 2u;
     private IMFSinkWriter? _sinkWriter;
     private bool _started;
     private bool _disposed;
@@ -55,7 +53,7 @@ public sealed class ExportEncoder : IDisposable
             videoOut.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
             videoOut.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
             videoOut.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)videoBitrateBps);
-            videoOut.Set(MediaTypeAttributeKeys.InterlaceMode, VideoInterlaceModeProgressive);
+            videoOut.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
             videoOut.Set(MediaTypeAttributeKeys.FrameSize, Pack(width, height));
             videoOut.Set(MediaTypeAttributeKeys.FrameRate, Pack(frameRate, 1));
             videoOut.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
@@ -70,7 +68,7 @@ public sealed class ExportEncoder : IDisposable
             // Frames are supplied as 32-bit BGRA; the writer inserts the conversion to the
             // encoder's input format.
             videoIn.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Argb32);
-            videoIn.Set(MediaTypeAttributeKeys.InterlaceMode, VideoInterlaceModeProgressive);
+            videoIn.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
             videoIn.Set(MediaTypeAttributeKeys.FrameSize, Pack(width, height));
             videoIn.Set(MediaTypeAttributeKeys.FrameRate, Pack(frameRate, 1));
             videoIn.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));

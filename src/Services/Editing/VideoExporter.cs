@@ -40,7 +40,7 @@ public sealed class VideoExporter
         /// the same path is returned whatever index is passed, which is why each embedded track has
         /// its own cache.
         /// </summary>
-        public IMFSourceReader Get(string path, int audioNativeStreamIndex = -3)
+        public IMFSourceReader Get(string path, int audioNativeStreamIndex = unchecked((int)SourceReaderIndex.FirstAudioStream))
         {
             for (int i = 0; i < _entries.Count; i++)
             {

@@ -93,10 +93,10 @@ public static class VideoProbe
     {
         try
         {
-            // Casting -1 selects the media source itself (MF_SOURCE_READER_MEDIASOURCE), which is
+            // MediaSource selects the media source itself (MF_SOURCE_READER_MEDIASOURCE), which is
             // where presentation attributes such as duration live.
             var variant = reader.GetPresentationAttribute(
-                unchecked((SourceReaderIndex)(-1)),
+                SourceReaderIndex.MediaSource,
                 PresentationDescriptionAttributeKeys.Duration);
             // The duration is in 100-nanosecond units, the same unit as TimeSpan ticks, so no
             // scaling is needed.

@@ -218,7 +218,6 @@ public sealed class RecordingSplitter
             MinPartDuration.TotalSeconds,
             probe.Duration.TotalSeconds);
         var estimatedTotalParts = Math.Max(1, (int)Math.Ceiling(probe.Duration.TotalSeconds / plannedSliceSeconds));
-        _ = probe.FrameRate;
 
         var parts = new List<SplitPartResult>();
         TimeSpan position = TimeSpan.Zero;

@@ -1,16 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Vortice.MediaFoundation;
+using ClipFit.App.Models;
 using ClipFit.App.Models.Editing;
-using ClipFit.App.Services.Editing;
 
 namespace ClipFit.App.Services.Editing;
-
-using System.Collections.Generic;
-using ClipFit.App.Models;
 
 public sealed class VideoExporter
 {
@@ -150,9 +148,9 @@ public sealed class VideoExporter
         int embeddedAudioTrackCount = Math.Max(0, project.EmbeddedAudioTrackCount);
         // This flag alone picks two output tracks. It must match the bitrate plan and the
         // encoder's track layout below.
-        bool shouldWriteSharedPcmTrack =
+        bool writeTwoAudioTracks =
             wantsAudio && options.PreserveAllAudioTracks && embeddedAudioTrackCount >= 2;
-        int outputAudioTrackCount = shouldWriteSharedPcmTrack ? 2 : 1;
+        int outputAudioTrackCount = writeTwoAudioTracks ? 2 : 1;
 
         // Plan final bitrates before opening the readers. The muxer receives these same
         // values, so MaxBytes is a real constraint rather than merely informational.
@@ -183,7 +181,7 @@ public sealed class VideoExporter
                 bitratePlan.VideoBitrateBps,
                 wantsAudio,
                 bitratePlan.AudioBitrateBps,
-                shouldWriteSharedPcmTrack);
+                writeTwoAudioTracks);
             using var compositor = new FrameCompositor(options.Width, options.Height);
             encoder.Start();
 
@@ -191,7 +189,7 @@ public sealed class VideoExporter
             var volumes = options.AudioTrackVolumes;
             // True whenever the source reports two embedded tracks, even if they aren't preserved
             // separately, because the mixing branch also needs track 1's stream index.
-            var hasSecondTrack = shouldWriteSharedPcmTrack || embeddedAudioTrackCount >= 2;
+            var hasSecondTrack = writeTwoAudioTracks || embeddedAudioTrackCount >= 2;
             foreach (var originalSegment in project.Segments)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -231,7 +229,7 @@ public sealed class VideoExporter
                     bool hasVoiceover = options.VoiceoverAssetsDirectory != null
                         && project.VoiceoverTakes.Count > 0;
 
-                    if (shouldWriteSharedPcmTrack && secondAudioIndex != null)
+                    if (writeTwoAudioTracks && secondAudioIndex != null)
                     {
                         // Each embedded track lands in its own output audio track. Narration is
                         // mixed into track 0, the one players play by default.

@@ -1,5 +1,3 @@
-using ClipFit.App.Models.Editing;
-
 namespace ClipFit.App.Services.Editing;
 
 public enum UnsavedChangesDecision

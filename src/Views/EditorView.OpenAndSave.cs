@@ -768,7 +768,7 @@ public sealed partial class EditorView : UserControl
             if (ImageFileExtensions.Contains(Path.GetExtension(path)))
             {
                 // Still images are given a fixed ten-second display length.
-                PhotoDisplaySession.Set(path, TimeSpan.FromSeconds(10));
+                PhotoDisplaySession.Set(path, PhotoDisplaySession.DefaultDisplayDuration);
             }
             await ApplyLoadedVideoAsync(normalized, path, probe, statusText: Loc.T("Editor.Status.OpenedFromNormalized"));
             // The sweep runs only after the new video is applied, so the file now loaded is never

@@ -482,22 +482,21 @@ public sealed partial class EditorView
     /// </summary>
     private static CanvasDragMode HitTestHandle(Annotation a, Point p, double w, double h)
     {
-        // The hit radius is in canvas pixels, which is roughly the 10-pixel handle size drawn by
+        // HandleHitRadius is in canvas pixels, which is roughly the 10-pixel handle size drawn by
         // DrawSelectionHandles.
-        const double hitRadius = 9.0;
         if (a.Type == AnnotationType.Freehand || a.Points.Count == 0)
         {
             return CanvasDragMode.None;
         }
         var p0 = new Point(a.Points[0].X * w, a.Points[0].Y * h);
-        if (Distance(p, p0) <= hitRadius)
+        if (Distance(p, p0) <= HandleHitRadius)
         {
             return CanvasDragMode.ResizePointA;
         }
         if (a.Points.Count > 1 && a.Type != AnnotationType.Text)
         {
             var p1 = new Point(a.Points[1].X * w, a.Points[1].Y * h);
-            if (Distance(p, p1) <= hitRadius)
+            if (Distance(p, p1) <= HandleHitRadius)
             {
                 return CanvasDragMode.ResizePointB;
             }

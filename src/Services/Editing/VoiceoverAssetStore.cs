@@ -3,7 +3,7 @@ using ClipFit.App.Models.Editing;
 namespace ClipFit.App.Services.Editing;
 
 /// <summary>
-/// Manages the on-disk lifecycle of voiceover audio assets. Each .clipfit project has a
+/// Manages the on-disk lifecycle of voiceover audio assets. Each project file has a
 /// sibling directory named "{projectfilename}.voiceovers". Recorded takes are stored as
 /// GUID-named .m4a files inside that directory. The store handles recording sessions
 /// (temp paths / finalize) and garbage collection so abandoned takes and orphaned assets don't
@@ -18,7 +18,8 @@ public static class VoiceoverAssetStore
     /// </summary>
     public static readonly TimeSpan StaleTempRecordingAge = TimeSpan.FromHours(1);
     /// <summary>
-    /// Appended to the full project file name, so "a.clipfit" pairs with "a.clipfit.voiceovers".
+    /// Appended to the full project file name, so "a.clipfitproject.json" pairs with
+    /// "a.clipfitproject.json.voiceovers".
     /// </summary>
     public const string AssetsDirectorySuffix = ".voiceovers";
 
